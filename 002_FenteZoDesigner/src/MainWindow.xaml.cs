@@ -42,6 +42,7 @@ namespace FenteZo.Designer
             vm.PropertyChanged += OnVmPropertyChanged;
 
             RefreshRecentFilesMenu();
+            vm.RecentFiles.CollectionChanged += (_, _) => RefreshRecentFilesMenu();
 
             // Docking runs on Loaded rather than in the constructor. The floating panel sets Owner
             // = this, and WPF rejects an owner window that has not been shown yet.
@@ -222,7 +223,7 @@ namespace FenteZo.Designer
                     Header = Path.GetFileName(path),
                     ToolTip = path
                 };
-                item.Click += async (_, _) => { };
+                item.Click += async (_, _) => await Vm.ExecuteOpen(path);
                 RecentFilesMenu.Items.Add(item);
             }
         }
@@ -401,6 +402,7 @@ namespace FenteZo.Designer
 
         private void TogglePlayPanel_Click(object sender, RoutedEventArgs e)
         {
+            Vm.PlayPanelVisible = !Vm.PlayPanelVisible;
         }
 
         private void About_Click(object sender, RoutedEventArgs e)
@@ -523,6 +525,20 @@ namespace FenteZo.Designer
             {
                 Owner = this
             }.ShowDialog();
+        }
+
+        private void ManageLibraries_Click(object sender, RoutedEventArgs e)
+        {
+            new ManageLibrariesWindow(Vm.Settings, Vm.Adventure) { Owner = this }.ShowDialog();
+            // The window gives no result, so after an import could have run the adventure is
+            // marked dirty, as after the media dialog.
+            if (Vm.Adventure != null) Vm.MarkDirty();
+        }
+
+        private void ExportFunctionLibrary_Click(object sender, RoutedEventArgs e)
+        {
+            if (Vm.Adventure == null) return;
+            new ExportFunctionLibraryWindow(Vm.Adventure, Vm.Settings) { Owner = this }.ShowDialog();
         }
 
         private void OnVerifyAdventureRequested(object? sender, EventArgs e)
@@ -662,7 +678,7 @@ namespace FenteZo.Designer
                     }
                     break;
                 }
-                case FenteZo.Core.Services.FindOwnerKind.Procedure:
+                case FenteZo.Core.Services.FindOwnerKind.GlobalProcedure:
                 {
                     if (r.Trigger != null)
                     {
@@ -679,7 +695,7 @@ namespace FenteZo.Designer
                     }
                     break;
                 }
-                case FenteZo.Core.Services.FindOwnerKind.Function:
+                case FenteZo.Core.Services.FindOwnerKind.GlobalFunction:
                 {
                     if (r.Trigger != null)
                     {
@@ -714,10 +730,10 @@ namespace FenteZo.Designer
                     }
                     return;
                 }
-                // Class and relation matches have no per-object editor, so the pattern editor is
-                // opened instead.
-                case FenteZo.Core.Services.FindOwnerKind.Classes:
-                case FenteZo.Core.Services.FindOwnerKind.Relations:
+                // Adventure command and command override matches have no per-object editor, so the
+                // pattern editor is opened instead.
+                case FenteZo.Core.Services.FindOwnerKind.AdventurePatterns:
+                case FenteZo.Core.Services.FindOwnerKind.PatternOverride:
                     OnPatternEditorRequested(this, EventArgs.Empty);
                     return;
                 case FenteZo.Core.Services.FindOwnerKind.Media:

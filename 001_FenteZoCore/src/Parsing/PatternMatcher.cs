@@ -401,7 +401,7 @@ public static class PatternMatcher
         var maxMatchedAll = scored.Max(s => s.MatchedCount);
         var matchedAllOnly = scored.Where(s => s.MatchedCount == maxMatchedAll).ToList();
 
-        if (ctx.ItemPref != ItemPreference.Any)
+        if (ctx.ItemPref != ItemPreference.None)
         {
             var wantCarriedFirst = ctx.ItemPref == ItemPreference.Carried;
             var preferred = matchedAllOnly.Where(s => ctx.CarriedItemIds.Contains(s.Item.Id) == wantCarriedFirst).ToList();
@@ -418,7 +418,7 @@ public static class PatternMatcher
         {
             var rep = bestCandidates
                 .Select(b => b.Item)
-                .OrderBy(i => ctx.ItemPref == ItemPreference.Any ? 0
+                .OrderBy(i => ctx.ItemPref == ItemPreference.None ? 0
                     : ctx.CarriedItemIds.Contains(i.Id) == (ctx.ItemPref == ItemPreference.Carried) ? 0 : 1)
                 .ThenBy(i => i.IsWorn != false ? 1 : 0)
                 .ThenBy(i => i.Id)
@@ -428,7 +428,7 @@ public static class PatternMatcher
 
         // For NotCarried with nothing outside the inventory, the first tied candidate is taken
         // instead of reporting ambiguity. For Carried the tie stays.
-        if (bestCandidates.Count > 1 && ctx.ItemPref != ItemPreference.Any)
+        if (bestCandidates.Count > 1 && ctx.ItemPref != ItemPreference.None)
         {
             var wantCarried = ctx.ItemPref == ItemPreference.Carried;
             var narrowed = bestCandidates.Where(b => ctx.CarriedItemIds.Contains(b.Item.Id) == wantCarried).ToList();

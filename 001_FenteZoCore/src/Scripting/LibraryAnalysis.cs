@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using FenteZo.Core.Localization;
 
 namespace FenteZo.Core.Scripting;
 

@@ -1014,7 +1014,7 @@ namespace FenteZo.Core.Scripting
                 {
                     // Pure symbol argument — wrap as special member expr with IsSymbol flag
                     var symbol = Advance().Lexeme;
-                    return new MemberCallExpr(new List<string> { symbol }, new List<ScriptNode>(), false, null!, isSymbol: true);
+                    return new MemberCallExpr(new List<string> { symbol }, new List<ScriptNode>(), false, null!, isBareArgSymbol: true);
                 }
             }
 

@@ -1,6 +1,7 @@
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using FenteZo.Core.Models;
 
 namespace FenteZo.Core.Scripting;
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using FenteZo.Core.Models;
-using FenteZo.Core.Models.Scripting;
 
 namespace FenteZo.Core.Services
 {

@@ -790,7 +790,7 @@ namespace FenteZo.Core.Services
             SoundMode mode = _adventure.SoundMode;
             // With no mode set, there is nothing to compare usage against, so only the note is
             // given.
-            if (mode == SoundMode.Unknown)
+            if (mode == SoundMode.Unspecified)
             {
                 _result.AddInfo("Adventure", where, "Sound mode isn't set, so players won't see a sound label. Choose one in Adventure Settings → Audio.");
                 return;

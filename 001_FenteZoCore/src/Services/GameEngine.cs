@@ -579,7 +579,7 @@ public class GameEngine
         if (noDesc.Count > 0)
         {
             string compact = string.Join(", ", noDesc.Select(l => text.Direction(l.Direction)));
-            lines.Add(text.System("exits", "Exits: " + compact + ".", new() { ["list"] = compact }));
+            lines.Add(text.System("exits", "Exits: " + compact + ".", new Dictionary<string, string> { ["list"] = compact }));
         }
 
         return lines;
@@ -944,7 +944,7 @@ public class GameEngine
                 // The first verb or literal of a pattern says which word a command starts with.
                 foreach (var token in pattern.Tokens)
                 {
-                    if (token.Kind is not (PatternTokenKind.Verb or PatternTokenKind.Literal))
+                    if (token.Kind is not (PatternTokenKind.Required or PatternTokenKind.Literal))
                         continue;
                     foreach (string variant in token.Variants)
                     {
@@ -1094,7 +1094,7 @@ public class GameEngine
             foreach (var pattern in action.Patterns)
             {
                 var verbToken = pattern.Tokens.FirstOrDefault(t =>
-                    t.RoleName == "VERB" && t.Kind is PatternTokenKind.Literal or PatternTokenKind.Verb);
+                    t.RoleName == "VERB" && t.Kind is PatternTokenKind.Literal or PatternTokenKind.Required);
                 if (verbToken == null) continue;
                 foreach (var variant in verbToken.Variants)
                 {
@@ -1627,7 +1627,7 @@ public class GameEngine
             // A failed save leaves LastActionWasSave as it was, so a quit straight afterwards
             // still asks first.
             result.OutputLines.Add(_state.Text.Get("save", "error",
-                               "Could not save: " + ex.Message, null, new() { ["error"] = ex.Message }));
+                               "Could not save: " + ex.Message, null, new Dictionary<string, string> { ["error"] = ex.Message }));
         }
         return result;
     }
@@ -2459,7 +2459,7 @@ public class GameEngine
         // to step back over; Custom (unknown-verb) actions always count.
         bool failedInPlace = action.ActionType != ActionType.Custom && !movedToNewLoc
             && !_state.Turn.PendingGoTo.HasValue
-            && (outcome == ActionOutcome.Failed || outcome is ActionOutcome.PartialFailed or ActionOutcome.AllFailed);
+            && (outcome == ActionOutcome.Failed);
         // For example, "drop lamp" without the lamp fails in place: no end-of-turn scripts, no
         // turn counted, no undo entry. Custom actions, moves and pending GoTo targets always
         // count.
@@ -2734,7 +2734,7 @@ public class GameEngine
         if (matchResult.AmbiguousCandidates.Count > 0)
         {
             // The candidates the player's own describing words pointed at.
-            var qualified = matchResult.AmbiguousCandidates.Where(c => c.Qualifiers.Count > 0).ToList();
+            var qualified = matchResult.AmbiguousCandidates.Where(c => c.MatchedTokens.Count > 0).ToList();
 
             // One of them is not a question: name it, and mention the others.
             var names = matchResult.AmbiguousCandidates
@@ -2749,19 +2749,19 @@ public class GameEngine
                                .Select(c => ItemLabel(c.Item, article)));
                 question = text.Get("prompt", "didyoumean",
                     $"Did you mean {one}? (Also here: {others})", null,
-                    new() { ["item"] = one, ["others"] = others });
+                    new Dictionary<string, string> { ["item"] = one, ["others"] = others });
             }
             else
                 question = text.Get("prompt", "which",
                     $"Which did you mean — {InList(names)}?", null,
-                    new() { ["list"] = InList(names) });
+                    new Dictionary<string, string> { ["list"] = InList(names) });
         }
         else if (matchResult.AmbiguousNpcCandidates.Count > 0)
         {
             string list = InList(matchResult.AmbiguousNpcCandidates
                 .Select(c => WithArticle(c.Npc.Label, article)).ToList());
             question = text.Get("prompt", "which", $"Which did you mean — {list}?", null,
-                                new() { ["list"] = list });
+                                new Dictionary<string, string> { ["list"] = list });
         }
         else
         {
@@ -3107,7 +3107,7 @@ public class GameEngine
             var builtIn = new BuiltInActionHandler(_state);
             (outcome, outputKey, builtInScript) = builtIn.Execute(action.ActionType, matchResult);
             result.Outcome = outcome;
-            result.IsFailure = outcome == ActionOutcome.Failed || outcome is ActionOutcome.PartialFailed or ActionOutcome.AllFailed;
+            result.IsFailure = outcome == ActionOutcome.Failed;
         }
 
         // Only a successful built-in counts as a move. A script that changed the location does
@@ -3317,7 +3317,7 @@ public class GameEngine
         {
             // Only the words a command begins with are verbs; optional words and
             // words after the first one are structure.
-            if (token.Kind is not (PatternTokenKind.Literal or PatternTokenKind.Verb or PatternTokenKind.Optional))
+            if (token.Kind is not (PatternTokenKind.Literal or PatternTokenKind.Required or PatternTokenKind.Optional))
                 continue;
             var pool = pastNoun || token.Kind == PatternTokenKind.Optional ? v.Structure : v.Verbs;
             foreach (string w in token.Variants) v.Add(pool, w);
@@ -3378,7 +3378,7 @@ public class GameEngine
             result.TypoNote = typo.Note;
         // The announcement is added before the corrected command's own output is merged in.
         result.AddLine(_state.Text.System("typoauto", "(Taking that as \"" + corrected + "\".)",
-                                          new() { ["command"] = corrected }));
+                                          new Dictionary<string, string> { ["command"] = corrected }));
         MergeTurnResult(result, sub);
         return result;
     }
@@ -3395,7 +3395,7 @@ public class GameEngine
         string exits = loc == null ? string.Empty : RoomText.ExitsText(_state, loc);
         result.AddLine(exits.Length == 0
             ? _state.Text.System("noexits", "There are no obvious exits.")
-            : _state.Text.System("exits", "Exits: " + exits + ".", new() { ["list"] = exits }));
+            : _state.Text.System("exits", "Exits: " + exits + ".", new Dictionary<string, string> { ["list"] = exits }));
         _state.LastActionWasSave = false;
         // A question changes nothing, so it leaves nothing for undo to step back over.
         DropUndoSnapshot();

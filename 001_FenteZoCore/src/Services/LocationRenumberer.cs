@@ -10,18 +10,6 @@ using FenteZo.Core.Models;
 namespace FenteZo.Core.Services;
 
 /// <summary>
-/// Path is the walk path of the string that matched; MappedId is null when ReferencedId is not a
-/// key of the mapping.
-/// </summary>
-public record ScriptLocationReference(string Path, string Line, int ReferencedId, int? MappedId);
-
-public class RenumberResult
-{
-    public Dictionary<int, int> Mapping = new();
-    public List<ScriptLocationReference> ScriptReferences = new();
-}
-
-/// <summary>
 /// Deterministically renumbers location IDs into a grid-ordered sequence (1…N, row-major top-down, snapped
 /// to cellW×cellH cells), remaps every adventure-data reference, and finds script references for review.
 /// </summary>
@@ -161,7 +149,7 @@ public static class LocationRenumberer
         {
             if (!int.TryParse(numText, out var id)) return;
             int? mapped = map.TryGetValue(id, out var n) ? n : null;
-            // Ids missing from the map are still reported, with a null MappedId. The same number
+            // Ids missing from the map are still reported, with a null NewId. The same number
             // can be reported more than once when several patterns match it.
             if (mapped == id) return; // unchanged anyway
             found.Add(new ScriptLocationReference(path, LineAround(text, m.Index), id, mapped));

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using FenteZo.Core.Extraction;
 using FenteZo.Core.Models;
 using FenteZo.Core.Scripting;
 

@@ -4,24 +4,6 @@ using FenteZo.Core.Models;
 using FenteZo.Core.Scripting;
 
 /// <summary>
-/// A single validation issue reported by the ScriptValidator.
-/// </summary>
-public class ValidationIssue
-{
-    /// <summary>Whether this is an error or a warning.</summary>
-    public ValidationSeverity Severity { get; init; }
-
-    /// <summary>Human-readable description.</summary>
-    public string Message { get; init; } = "";
-
-    /// <summary>1-based line number (0 when unknown).</summary>
-    public int Line { get; init; }
-
-    /// <summary>The identifier or token that triggered this issue.</summary>
-    public string Token { get; init; } = "";
-}
-
-/// <summary>
 /// Consolidated result of a script validation run.
 /// </summary>
 public class ValidationResult
@@ -38,9 +20,6 @@ public class ValidationResult
     /// <summary>All validation issues found.</summary>
     public List<ValidationIssue> Issues { get; init; } = new();
 }
-
-/// <summary>Severity levels for validation issues.</summary>
-public enum ValidationSeverity { Error, Warning }
 
 /// <summary>
 /// Semantic validator for FenteZo scripts. Performs parse checking, variable usage validation,

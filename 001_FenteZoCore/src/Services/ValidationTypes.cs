@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using FenteZo.Core.Localization;
 using FenteZo.Core.Models;
-using FenteZo.Core.Scripting.Errors;
 
 namespace FenteZo.Core.Services;
 

@@ -14,12 +14,12 @@ public static class FieldNeedBehavior
     private const string RecommendedNote = "Should be filled in.";
 
     /// <summary>
-    /// Only this class reads or writes these. The default of None means an unmarked box never
+    /// Only this class reads or writes these. The default of Optional means an unmarked box never
     /// blocks OK.
     /// </summary>
     private static readonly DependencyProperty NeedProperty =
         DependencyProperty.RegisterAttached("Need", typeof(FieldNeed), typeof(FieldNeedBehavior),
-            new PropertyMetadata(FieldNeed.None));
+            new PropertyMetadata(FieldNeed.Optional));
 
     private static readonly DependencyProperty LabelProperty =
         DependencyProperty.RegisterAttached("Label", typeof(string), typeof(FieldNeedBehavior),
@@ -31,7 +31,7 @@ public static class FieldNeedBehavior
     {
         FieldNeed need = FieldRules.Need(ownerType, field);
         // Fields without a rule keep their own tooltip and background, and get no handler.
-        if (need == FieldNeed.None)
+        if (need == FieldNeed.Optional)
             return;
 
         box.SetValue(NeedProperty, need);

@@ -283,7 +283,7 @@ namespace FenteZo.Designer.ViewModels
         private void InitCommands()
         {
             NewCommand = new AsyncRelayCommand(ExecuteNew);
-            OpenCommand = new AsyncRelayCommand(ExecuteOpen);
+            OpenCommand = new AsyncRelayCommand(() => ExecuteOpen());
             // Save needs unsaved edits. Save As only needs an open adventure.
             SaveCommand = new AsyncRelayCommand(ExecuteSave, () => HasAdventure && IsDirty);
             SaveAsCommand = new AsyncRelayCommand(ExecuteSaveAs, () => HasAdventure);
@@ -414,7 +414,9 @@ namespace FenteZo.Designer.ViewModels
             Map.BuildFromAdventure(adv, cols, rows);
         }
 
-        private async System.Threading.Tasks.Task ExecuteOpen()
+        /// <summary>Opens an adventure file. With no file name, the user picks one; the recent
+        /// files menu passes its path.</summary>
+        public async System.Threading.Tasks.Task ExecuteOpen(string? fileName = null)
         {
             if (!await ConfirmSaveOrDiscardAsync()) return;
             var dlg = new OpenFileDialog
@@ -422,7 +424,8 @@ namespace FenteZo.Designer.ViewModels
                 Title = "Open Adventure",
                 Filter = "FenteZo Adventure Package (*.gnp)|*.gnp|FenteZo Adventure JSON (*.gna)|*.gna|All files (*.*)|*.*"
             };
-            if (dlg.ShowDialog() != true) return;
+            if (fileName == null && dlg.ShowDialog() != true) return;
+            fileName ??= dlg.FileName;
             try
             {
                 string? libraryText = null;
@@ -430,14 +433,14 @@ namespace FenteZo.Designer.ViewModels
                 string? mediaFolder;
                 // Only .gna is read as plain JSON, with no media and no library. Anything else,
                 // including "All files", is loaded as a package.
-                if (dlg.FileName.EndsWith(".gna", System.StringComparison.OrdinalIgnoreCase))
+                if (fileName.EndsWith(".gna", System.StringComparison.OrdinalIgnoreCase))
                 {
-                    adv = await _json.LoadAdventureAsync(dlg.FileName);
+                    adv = await _json.LoadAdventureAsync(fileName);
                     mediaFolder = null;
                 }
                 else
                 {
-                    var result = await _pkg.LoadPackageAsync(dlg.FileName);
+                    var result = await _pkg.LoadPackageAsync(fileName);
                     adv = result.Adventure;
                     mediaFolder = result.MediaFolder;
                     libraryText = result.LibraryText;
@@ -445,9 +448,9 @@ namespace FenteZo.Designer.ViewModels
                 // These must follow ShowAdventure, which resets the path and clears the dirty
                 // flag.
                 ShowAdventure(adv, mediaFolder, libraryText);
-                CurrentFilePath = dlg.FileName;
+                CurrentFilePath = fileName;
                 IsDirty = false;
-                Settings.AddRecentFile(dlg.FileName);
+                Settings.AddRecentFile(fileName);
                 Settings.Save();
                 RefreshRecentFiles();
                 StatusText = "Loaded '" + Adventure!.AdventureName + "'";
@@ -890,7 +893,7 @@ namespace FenteZo.Designer.ViewModels
         public AdventureVerificationResult? VerifySyntax()
         {
             if (Adventure == null) return null;
-            var report = new AdventureVerifier(Adventure, Adventure.LanguageProfile).Verify(VerificationLevel.SyntaxOnly);
+            var report = new AdventureVerifier(Adventure, Adventure.LanguageProfile).Verify(VerificationLevel.Syntax);
             // The result is null both when no adventure is open and when there are no errors.
             return report.ErrorCount == 0 ? null : report;
         }

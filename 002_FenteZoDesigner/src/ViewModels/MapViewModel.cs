@@ -545,7 +545,7 @@ public class MapViewModel : ViewModelBase
             Id = nextId,
             Name = string.Empty,
             IsEnabled = true,
-            MovementMode = NpcMovementMode.InLocation
+            MovementMode = NpcMovementMode.Stationary
         };
         adventure.NPCs.Add(npc);
         loc.Model.NpcIds.Add(npc.Id);

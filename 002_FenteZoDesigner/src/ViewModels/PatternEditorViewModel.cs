@@ -132,7 +132,7 @@ namespace FenteZo.Designer.ViewModels
                 {
                     var entry = new PatternEditorEntry
                     {
-                        Type = PatternType.LanguageFile,
+                        Type = PatternType.Default,
                         IsDefault = true,
                         Owner = "(engine)",
                         OwnerId = 0,
@@ -157,7 +157,7 @@ namespace FenteZo.Designer.ViewModels
                         entry.CustomFailureText = ov.CustomFailureText;
                         // Same rule SaveEntries uses to decide whether an override is written at
                         // all.
-                        entry.IsModified = ov.Status != PatternStatus.Auto ||
+                        entry.IsModified = ov.Status != PatternStatus.Active ||
                                            !string.IsNullOrEmpty(ov.CustomFailureText) ||
                                            ov.OutcomeScripts.Count > 0;
 
@@ -294,7 +294,7 @@ namespace FenteZo.Designer.ViewModels
                         {
                             var entry = new PatternEditorEntry
                             {
-                                Type = PatternType.AdventureCommand,
+                                Type = PatternType.Global,
                                 Owner = "(adventure)",
                                 OwnerId = 0,
                                 Action = actionGlobal,
@@ -341,13 +341,13 @@ namespace FenteZo.Designer.ViewModels
                 {
                     var entry = new PatternEditorEntry
                     {
-                        Type = PatternType.LocationPattern,
+                        Type = PatternType.Location,
                         Owner = loc.Name,
                         OwnerId = loc.Id,
                         OriginalId = cp.Id,
                         Action = cp.Label ?? string.Empty,
                         Pattern = cp.Pattern,
-                        Status = cp.IsEnabled ? PatternStatus.Auto : PatternStatus.Bypassed
+                        Status = cp.IsEnabled ? PatternStatus.Active : PatternStatus.Removed
                     };
                     // Location, item and NPC patterns have a single outcome named "succeed"
                     // holding the inline script. The save reads it back with an exact,
@@ -368,13 +368,13 @@ namespace FenteZo.Designer.ViewModels
                 {
                     var entry = new PatternEditorEntry
                     {
-                        Type = PatternType.ItemPattern,
+                        Type = PatternType.Item,
                         Owner = item.Name,
                         OwnerId = item.Id,
                         OriginalId = cp.Id,
                         Action = cp.Label ?? string.Empty,
                         Pattern = cp.Pattern,
-                        Status = cp.IsEnabled ? PatternStatus.Auto : PatternStatus.Bypassed
+                        Status = cp.IsEnabled ? PatternStatus.Active : PatternStatus.Removed
                     };
                     entry.Outcomes.Add(new PatternOutcome
                     {
@@ -392,13 +392,13 @@ namespace FenteZo.Designer.ViewModels
                 {
                     var entry = new PatternEditorEntry
                     {
-                        Type = PatternType.NPCPattern,
+                        Type = PatternType.NPC,
                         Owner = npc.Name,
                         OwnerId = npc.Id,
                         OriginalId = cp.Id,
                         Action = cp.Label ?? string.Empty,
                         Pattern = cp.Pattern,
-                        Status = cp.IsEnabled ? PatternStatus.Auto : PatternStatus.Bypassed
+                        Status = cp.IsEnabled ? PatternStatus.Active : PatternStatus.Removed
                     };
                     entry.Outcomes.Add(new PatternOutcome
                     {
@@ -434,9 +434,9 @@ namespace FenteZo.Designer.ViewModels
                 List<PatternEntryViewModel> group = _allEntries
                     .Where(r => r.Entry.IsDefault && r.Entry.Action.Equals(actionKey, StringComparison.OrdinalIgnoreCase)).ToList();
 
-                // The status comes from the first row set to something other than Auto, else from
+                // The status comes from the first row set to something other than Active, else from
                 // the first row. The failure text likewise comes from the first row that has one.
-                PatternEditorEntry src = group.FirstOrDefault(r => r.Entry.Status != PatternStatus.Auto)?.Entry ?? vm.Entry;
+                PatternEditorEntry src = group.FirstOrDefault(r => r.Entry.Status != PatternStatus.Active)?.Entry ?? vm.Entry;
                 string failure = group.Select(r => r.Entry.CustomFailureText).FirstOrDefault(t => !string.IsNullOrEmpty(t)) ?? string.Empty;
                 var ov = new PatternOverride
                 {
@@ -456,7 +456,7 @@ namespace FenteZo.Designer.ViewModels
                 }
                 // The override is stored only when it differs from the defaults. This is the same
                 // test that sets IsModified on load, so an unchanged action leaves no entry.
-                if (ov.Status != PatternStatus.Auto || !string.IsNullOrEmpty(ov.CustomFailureText) || ov.OutcomeScripts.Count > 0)
+                if (ov.Status != PatternStatus.Active || !string.IsNullOrEmpty(ov.CustomFailureText) || ov.OutcomeScripts.Count > 0)
                 {
                     _adventure.PatternOverrides[actionKey] = ov;
                 }
@@ -482,7 +482,7 @@ namespace FenteZo.Designer.ViewModels
 
             // Rebuild adventure_patterns text
             List<IGrouping<string, PatternEditorEntry>> groups = _allEntries
-                .Where(e => e.Entry.Type == PatternType.AdventureCommand)
+                .Where(e => e.Entry.Type == PatternType.Global)
                 .Select(e => e.Entry)
                 .GroupBy(e => e.Action, StringComparer.OrdinalIgnoreCase)
                 .OrderBy(g => g.Key)
@@ -540,7 +540,7 @@ namespace FenteZo.Designer.ViewModels
                 // whose owner no longer exists are not written anywhere.
                 loc.Patterns.Clear();
                 foreach (PatternEditorEntry entry in _allEntries
-                    .Where(e => e.Entry.Type == PatternType.LocationPattern && e.Entry.OwnerId == loc.Id)
+                    .Where(e => e.Entry.Type == PatternType.Location && e.Entry.OwnerId == loc.Id)
                     .Select(e => e.Entry))
                 {
                     // A missing "succeed" outcome saves as an empty script.
@@ -551,7 +551,7 @@ namespace FenteZo.Designer.ViewModels
                         Label = entry.Action,
                         Pattern = entry.Pattern,
                         InlineScript = succeedOutcome?.Script ?? string.Empty,
-                        IsEnabled = entry.Status == PatternStatus.Auto,
+                        IsEnabled = entry.Status == PatternStatus.Active,
                         Priority = 0
                     });
                 }
@@ -562,7 +562,7 @@ namespace FenteZo.Designer.ViewModels
             {
                 item.Patterns.Clear();
                 foreach (PatternEditorEntry entry in _allEntries
-                    .Where(e => e.Entry.Type == PatternType.ItemPattern && e.Entry.OwnerId == item.Id)
+                    .Where(e => e.Entry.Type == PatternType.Item && e.Entry.OwnerId == item.Id)
                     .Select(e => e.Entry))
                 {
                     PatternOutcome succeedOutcome = entry.Outcomes.FirstOrDefault(o => o.Name == "succeed");
@@ -572,7 +572,7 @@ namespace FenteZo.Designer.ViewModels
                         Label = entry.Action,
                         Pattern = entry.Pattern,
                         InlineScript = succeedOutcome?.Script ?? string.Empty,
-                        IsEnabled = entry.Status == PatternStatus.Auto,
+                        IsEnabled = entry.Status == PatternStatus.Active,
                         Priority = 0
                     });
                 }
@@ -583,7 +583,7 @@ namespace FenteZo.Designer.ViewModels
             {
                 npc.Patterns.Clear();
                 foreach (PatternEditorEntry entry in _allEntries
-                    .Where(e => e.Entry.Type == PatternType.NPCPattern && e.Entry.OwnerId == npc.Id)
+                    .Where(e => e.Entry.Type == PatternType.NPC && e.Entry.OwnerId == npc.Id)
                     .Select(e => e.Entry))
                 {
                     PatternOutcome succeedOutcome = entry.Outcomes.FirstOrDefault(o => o.Name == "succeed");
@@ -593,7 +593,7 @@ namespace FenteZo.Designer.ViewModels
                         Label = entry.Action,
                         Pattern = entry.Pattern,
                         InlineScript = succeedOutcome?.Script ?? string.Empty,
-                        IsEnabled = entry.Status == PatternStatus.Auto,
+                        IsEnabled = entry.Status == PatternStatus.Active,
                         Priority = 0
                     });
                 }
@@ -707,7 +707,7 @@ namespace FenteZo.Designer.ViewModels
         public bool HasGlobalEntriesFor(string action)
         {
             // Only adventure-command rows count; language rows for the same action are ignored.
-            return _allEntries.Any(e => e.Entry.Type == PatternType.AdventureCommand
+            return _allEntries.Any(e => e.Entry.Type == PatternType.Global
                                         && e.Entry.Action.Equals(action, StringComparison.OrdinalIgnoreCase));
         }
 

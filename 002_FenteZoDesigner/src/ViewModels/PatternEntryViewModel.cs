@@ -170,7 +170,7 @@ namespace FenteZo.Designer.ViewModels
                     PatternType.Global => "Global",
                     PatternType.Location => "Location",
                     PatternType.Item => "Item",
-                    PatternType.Npc => "NPC",
+                    PatternType.NPC => "NPC",
                     _ => "?"
                 };
                 // For example a changed built-in Default with a script override shows "●Default

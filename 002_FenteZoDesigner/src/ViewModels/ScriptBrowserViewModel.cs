@@ -237,7 +237,7 @@ namespace FenteZo.Designer.ViewModels
 				var verifier = new AdventureVerifier(_adventure, _adventure.LanguageProfile, _library, enableShellExecScan: false);
 				// Verify runs on the thread pool. After the await, execution resumes on the
 				// captured UI context, so the item updates below stay on the UI thread.
-				var result = await System.Threading.Tasks.Task.Run(() => verifier.Verify(VerificationLevel.Strict));
+				var result = await System.Threading.Tasks.Task.Run(() => verifier.Verify(VerificationLevel.Structure));
 
 				// Reset
 				foreach (var s in _allItems)

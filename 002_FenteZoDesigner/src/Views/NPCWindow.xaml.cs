@@ -94,7 +94,7 @@ public partial class NPCWindow : Window
     this.ChkVisible.IsChecked = _npc.ItemsVisible;
 
     this.RbStationary.IsChecked = _npc.MovementMode == NpcMovementMode.Stationary;
-    this.RbRandomList.IsChecked = _npc.MovementMode == NpcMovementMode.RandomList;
+    this.RbRandomList.IsChecked = _npc.MovementMode == NpcMovementMode.RandomFromList;
     this.RbWander.IsChecked = _npc.MovementMode == NpcMovementMode.Wander;
     this.RbWeightedRandom.IsChecked = _npc.MovementMode == NpcMovementMode.WeightedRandom;
     this.RbPatrolRoute.IsChecked = _npc.MovementMode == NpcMovementMode.PatrolRoute;
@@ -366,7 +366,7 @@ public partial class NPCWindow : Window
     _npc.ItemsVisible = this.ChkVisible.IsChecked ?? false;
 
     // If no radio is checked, the NPC falls back to Stationary.
-    _npc.MovementMode = (this.RbRandomList.IsChecked ?? false) ? NpcMovementMode.RandomList
+    _npc.MovementMode = (this.RbRandomList.IsChecked ?? false) ? NpcMovementMode.RandomFromList
       : (this.RbWander.IsChecked ?? false) ? NpcMovementMode.Wander
       : (this.RbWeightedRandom.IsChecked ?? false) ? NpcMovementMode.WeightedRandom
       : (this.RbPatrolRoute.IsChecked ?? false) ? NpcMovementMode.PatrolRoute

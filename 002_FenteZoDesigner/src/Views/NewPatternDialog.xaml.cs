@@ -19,10 +19,10 @@ namespace FenteZo.Designer.Views
 			_adventure = adventure;
 			InitializeComponent();
 
-			TypeCombo.Items.Add(PatternType.General);
+			TypeCombo.Items.Add(PatternType.Global);
 			TypeCombo.Items.Add(PatternType.Location);
 			TypeCombo.Items.Add(PatternType.Item);
-			TypeCombo.Items.Add(PatternType.Npc);
+			TypeCombo.Items.Add(PatternType.NPC);
 			TypeCombo.SelectedIndex = 0;
 			TypeCombo.SelectionChanged += TypeCombo_SelectionChanged;
 
@@ -49,7 +49,7 @@ namespace FenteZo.Designer.Views
 
 			switch (type)
 			{
-				case PatternType.General:
+				case PatternType.Global:
 					// Adventure-wide entries always use owner id 0 and allow no other choice.
 					OwnerCombo.Items.Add(new OwnerItem("(adventure)", 0));
 					OwnerCombo.IsEnabled = false;
@@ -64,7 +64,7 @@ namespace FenteZo.Designer.Views
 						OwnerCombo.Items.Add(new OwnerItem(item.Name, item.Id));
 					OwnerCombo.IsEnabled = true;
 					break;
-				case PatternType.Npc:
+				case PatternType.NPC:
 					foreach (var npc in _adventure.NPCs.OrderBy(n => n.Name))
 						OwnerCombo.Items.Add(new OwnerItem(npc.Name, npc.Id));
 					OwnerCombo.IsEnabled = true;
@@ -152,7 +152,7 @@ namespace FenteZo.Designer.Views
 				OwnerId = owner.Id,
 				Action = action,
 				Pattern = pattern,
-				Status = PatternStatus.Unchanged
+				Status = PatternStatus.Active
 			};
 			DialogResult = true;
 		}

@@ -73,9 +73,9 @@ public partial class PatternEditorWindow : Window
         // binding matches them by value.
         if (sender is ComboBox combo && combo.Items.Count == 0)
         {
-            combo.Items.Add(PatternStatus.Implemented);
-            combo.Items.Add(PatternStatus.CustomFail);
-            combo.Items.Add(PatternStatus.Ignored);
+            combo.Items.Add(PatternStatus.Active);
+            combo.Items.Add(PatternStatus.Suppressed);
+            combo.Items.Add(PatternStatus.Removed);
         }
     }
 
@@ -106,7 +106,7 @@ public partial class PatternEditorWindow : Window
             // Restore Defaults is offered only for engine default rows that have been modified.
             RestoreDefaultsBtn.Visibility   = e2?.IsDefault == true && e2.IsModified ? Visibility.Visible : Visibility.Collapsed;
             ExtendPatternBtn.Visibility     = isDefault ? Visibility.Visible : Visibility.Collapsed;
-            CustomFailPanel.Visibility      = e2 is not null && e2.Status == PatternStatus.CustomFail
+            CustomFailPanel.Visibility      = e2 is not null && e2.Status == PatternStatus.Suppressed
                                               ? Visibility.Visible : Visibility.Collapsed;
 
             NonDefaultPanel.Visibility      = isDefault ? Visibility.Collapsed : Visibility.Visible;
@@ -242,7 +242,7 @@ public partial class PatternEditorWindow : Window
             MessageBoxImage.Question);
         if (answer != MessageBoxResult.Yes) return;
 
-        if (row is not null) row.Status = PatternStatus.Implemented;
+        if (row is not null) row.Status = PatternStatus.Active;
         if (row is not null) row.SetCustomFailureText(string.Empty);
         entry.IsModified = false;
         foreach (var o in entry.Outcomes)
@@ -479,7 +479,7 @@ public partial class PatternEditorWindow : Window
                 OwnerId = 0,
                 Action  = entry.Action,
                 Pattern = pattern,
-                Status  = PatternStatus.Implemented,
+                Status  = PatternStatus.Active,
             });
             // The copy whose phrasing equals the clicked row's is selected afterwards; if none
             // matches, the filters are still reset but nothing is selected.

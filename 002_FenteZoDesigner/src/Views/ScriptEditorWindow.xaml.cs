@@ -805,4 +805,407 @@ namespace FenteZo.Designer.Views
             return items;
         }
     }
+
+    // ── the window ─────────────────────────────────────────────────────────────
+
+    /// <summary>
+    /// Edits either one script (<see cref="GetScript"/>) or a set of named scripts such as an
+    /// owner's events (<see cref="GetScripts"/>). The text is checked with the Core's
+    /// ScriptValidator while typing, and findings are listed by line. The reference list and the
+    /// Ctrl+Space completion list come from <see cref="ScriptReferenceData"/>. OK returns true;
+    /// the caller reads the edited text afterwards. Cancel leaves the caller's data untouched,
+    /// because the window works on its own copy.
+    /// </summary>
+    public partial class ScriptEditorWindow : Window
+    {
+        /// <summary>Owner types whose scripts are events, so events can be added and removed.</summary>
+        private static readonly HashSet<string> EventOwnerTypes = new(StringComparer.Ordinal)
+        {
+            "Location", "Item", "NPC", "Global"
+        };
+
+        private readonly string _ownerType;
+        private readonly FenteZo.Core.Models.Adventure? _adventure;
+        private readonly LanguageProfile? _profile;
+        /// <summary>True when the window edits one script rather than a named set.</summary>
+        private readonly bool _single;
+        /// <summary>Working copy of the named scripts; the text of the selected one lives in the editor until committed.</summary>
+        private readonly Dictionary<string, string> _scripts = new();
+        private readonly List<ReferenceItem> _references = ScriptReferenceData.BuildReferenceList();
+        private readonly System.Windows.Threading.DispatcherTimer _validateTimer =
+            new() { Interval = TimeSpan.FromMilliseconds(600) };
+        private List<CompletionEntry>? _pool;
+        private string? _current;
+        private bool _loading;
+        private int _errorCount;
+
+        /// <summary>Line (1-based) to select when the window opens, e.g. a Find result. 0 = none.</summary>
+        public int InitialFindLine { get; set; }
+
+        /// <summary>Line (1-based) of a reported error to select when the window opens. 0 = none.</summary>
+        public int InitialErrorLine { get; set; }
+
+        /// <summary>Edits a set of named scripts; <paramref name="scriptToSelect"/> is shown first when present.</summary>
+        public ScriptEditorWindow(string ownerName, string ownerType, Dictionary<string, string> scripts,
+            FenteZo.Core.Models.Adventure? adventure = null, LanguageProfile? profile = null, string? scriptToSelect = null)
+            : this(ownerName, ownerType, adventure, profile, single: false)
+        {
+            foreach (var kv in scripts)
+            {
+                _scripts[kv.Key] = kv.Value ?? string.Empty;
+                ScriptList.Items.Add(kv.Key);
+            }
+            EventButtons.Visibility = EventOwnerTypes.Contains(ownerType) ? Visibility.Visible : Visibility.Collapsed;
+            // The requested script wins; otherwise the first one is shown.
+            if (scriptToSelect != null && _scripts.ContainsKey(scriptToSelect))
+                ScriptList.SelectedItem = scriptToSelect;
+            else if (ScriptList.Items.Count > 0)
+                ScriptList.SelectedIndex = 0;
+            else
+                Editor.IsEnabled = false;
+        }
+
+        /// <summary>Edits a single script.</summary>
+        public ScriptEditorWindow(string ownerName, string ownerType, string script,
+            FenteZo.Core.Models.Adventure? adventure = null)
+            : this(ownerName, ownerType, adventure, null, single: true)
+        {
+            ScriptListColumn.Width = new GridLength(0);
+            ScriptListPanel.Visibility = Visibility.Collapsed;
+            HeaderLabel.Text = ownerName;
+            _loading = true;
+            Editor.Text = script ?? string.Empty;
+            _loading = false;
+        }
+
+        private ScriptEditorWindow(string ownerName, string ownerType, FenteZo.Core.Models.Adventure? adventure,
+            LanguageProfile? profile, bool single)
+        {
+            InitializeComponent();
+            _ownerType = ownerType;
+            _adventure = adventure;
+            // The adventure's own profile is used when none is passed in.
+            _profile = profile ?? adventure?.LanguageProfile;
+            _single = single;
+            // A caller may still replace this title in its object initializer.
+            Title = $"Script Editor — {ownerName} ({ownerType})";
+            ReferenceList.ItemsSource = _references;
+            _validateTimer.Tick += (_, _) => { _validateTimer.Stop(); ValidateAll(); };
+            Loaded += OnLoaded;
+            Closed += (_, _) => _validateTimer.Stop();
+        }
+
+        /// <summary>The edited text of the single script (or of the script currently shown).</summary>
+        public string GetScript() => Editor.Text;
+
+        /// <summary>All named scripts as edited, including added ones and without removed ones.</summary>
+        public Dictionary<string, string> GetScripts()
+        {
+            CommitCurrent();
+            return new Dictionary<string, string>(_scripts);
+        }
+
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            // Callers make the editor read-only after construction, so the editing aids are
+            // switched off here.
+            if (Editor.IsReadOnly)
+            {
+                EventButtons.Visibility = Visibility.Collapsed;
+                RespondBtn.IsEnabled = false;
+            }
+            ValidateAll();
+            int line = InitialErrorLine > 0 ? InitialErrorLine : InitialFindLine;
+            if (line > 0) GoToLine(line);
+            else Editor.Focus();
+        }
+
+        // ── named scripts ──────────────────────────────────────────────────────
+
+        private void CommitCurrent()
+        {
+            if (_current != null) _scripts[_current] = Editor.Text;
+        }
+
+        private void ScriptList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            CommitCurrent();
+            _current = ScriptList.SelectedItem as string;
+            _loading = true;
+            Editor.Text = _current != null ? _scripts[_current] : string.Empty;
+            _loading = false;
+            Editor.IsEnabled = _current != null;
+            HeaderLabel.Text = _current ?? string.Empty;
+        }
+
+        private void AddScript_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new TriggerNameDialog(_ownerType) { Owner = this };
+            if (dlg.ShowDialog() != true) return;
+            string name = dlg.TriggerName;
+            // An existing name is just selected, so its script is never overwritten.
+            if (!_scripts.ContainsKey(name))
+            {
+                // Adventure-level triggers start from their suggested starter script.
+                _scripts[name] = _ownerType == "Global" ? Services.GlobalScriptTemplates.Load(name) : string.Empty;
+                ScriptList.Items.Add(name);
+            }
+            ScriptList.SelectedItem = name;
+            ValidateAll();
+        }
+
+        private void RemoveScript_Click(object sender, RoutedEventArgs e)
+        {
+            if (_current == null) return;
+            if (MessageBox.Show(this, $"Remove the script '{_current}'?", "Remove script",
+                    MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                return;
+            string name = _current;
+            // Cleared first so the selection change does not write the removed script back.
+            _current = null;
+            _scripts.Remove(name);
+            int index = ScriptList.SelectedIndex;
+            ScriptList.Items.Remove(name);
+            if (ScriptList.Items.Count > 0)
+                ScriptList.SelectedIndex = Math.Min(index, ScriptList.Items.Count - 1);
+            ValidateAll();
+        }
+
+        // ── validation ─────────────────────────────────────────────────────────
+
+        private void Editor_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            if (_loading) return;
+            // Restarting the timer checks the text once typing pauses.
+            _validateTimer.Stop();
+            _validateTimer.Start();
+        }
+
+        private void Validate_Click(object sender, RoutedEventArgs e) => ValidateAll();
+
+        /// <summary>Checks every script and lists the findings by script and line.</summary>
+        private void ValidateAll()
+        {
+            CommitCurrent();
+            var validator = new ScriptValidator(_adventure, _profile);
+            var rows = new List<IssueRow>();
+            int errors = 0, warnings = 0;
+            var toCheck = _single
+                ? new[] { new KeyValuePair<string?, string>(null, Editor.Text) }
+                : _scripts.Select(kv => new KeyValuePair<string?, string>(kv.Key, kv.Value)).ToArray();
+            foreach (var (name, text) in toCheck)
+            {
+                foreach (var issue in validator.Validate(text).Issues.OrderBy(i => i.Line))
+                {
+                    bool isError = issue.Severity == ValidationSeverity.Error;
+                    if (isError) errors++; else warnings++;
+                    string where = (name != null ? $"[{name}] " : string.Empty) + (issue.Line > 0 ? $"line {issue.Line}" : "script");
+                    rows.Add(new IssueRow(name, issue.Line, $"{(isError ? "✕" : "⚠")} {where}: {issue.Message}"));
+                }
+            }
+            IssueList.ItemsSource = rows;
+            _errorCount = errors;
+            StatusLabel.Text = errors + warnings == 0
+                ? "✔ No problems found"
+                : $"{errors} error(s), {warnings} warning(s) — double-click a finding to go to its line";
+        }
+
+        private void IssueList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            if (IssueList.SelectedItem is not IssueRow row) return;
+            if (row.Script != null && row.Script != _current) ScriptList.SelectedItem = row.Script;
+            GoToLine(row.Line);
+        }
+
+        /// <summary>Selects a 1-based line of the editor text and scrolls it into view.</summary>
+        private void GoToLine(int line)
+        {
+            string text = Editor.Text;
+            int start = 0;
+            for (int i = 1; i < line; i++)
+            {
+                int nl = text.IndexOf('\n', start);
+                // A line past the end of the text is ignored.
+                if (nl < 0) return;
+                start = nl + 1;
+            }
+            int end = text.IndexOf('\n', start);
+            if (end < 0) end = text.Length;
+            if (end > start && text[end - 1] == '\r') end--;
+            Editor.Focus();
+            Editor.Select(start, end - start);
+            // The line count is only known after layout, so scrolling waits for it.
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (line - 1 < Editor.LineCount) Editor.ScrollToLine(line - 1);
+            }), System.Windows.Threading.DispatcherPriority.Loaded);
+        }
+
+        private void Editor_SelectionChanged(object sender, RoutedEventArgs e)
+        {
+            if (CaretLabel == null) return;
+            string text = Editor.Text;
+            int caret = Math.Min(Editor.CaretIndex, text.Length);
+            int lineStart = caret == 0 ? 0 : text.LastIndexOf('\n', caret - 1) + 1;
+            int line = 1 + text.Take(caret).Count(c => c == '\n');
+            CaretLabel.Text = $"Ln {line}, Col {caret - lineStart + 1}";
+        }
+
+        // ── reference list, Respond palette and completion ────────────────────
+
+        /// <summary>Inserts text at the caret, replacing any selection.</summary>
+        private void InsertAtCaret(string text)
+        {
+            if (Editor.IsReadOnly || !Editor.IsEnabled) return;
+            int at = Editor.SelectionStart;
+            Editor.SelectedText = text;
+            Editor.Select(at + text.Length, 0);
+            Editor.Focus();
+        }
+
+        private void ReferenceFilter_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            string f = ReferenceFilter.Text.Trim();
+            ReferenceList.ItemsSource = f.Length == 0 ? _references : _references.Where(r =>
+                (r.Signature ?? string.Empty).Contains(f, StringComparison.OrdinalIgnoreCase) ||
+                (r.Summary ?? string.Empty).Contains(f, StringComparison.OrdinalIgnoreCase)).ToList();
+        }
+
+        private void InsertReference_Click(object sender, RoutedEventArgs e)
+        {
+            if (ReferenceList.SelectedItem is ReferenceItem item) InsertAtCaret(item.InsertText);
+        }
+
+        private void ReferenceList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            if (ReferenceList.SelectedItem is ReferenceItem item) InsertAtCaret(item.InsertText);
+        }
+
+        /// <summary>
+        /// Offers the default replies. Inside an event whose action is known only that action's
+        /// outcomes are listed, in the one-argument form; otherwise every action/outcome pair.
+        /// </summary>
+        private void Respond_Click(object sender, RoutedEventArgs e)
+        {
+            var options = ScriptReferenceData.RespondOptions();
+            string? action = _current != null ? ScriptReferenceData.ActionForTrigger(_current) : null;
+            if (action != null && !options.Any(o => string.Equals(o.Action, action, StringComparison.OrdinalIgnoreCase)))
+                action = null;
+            var menu = new ContextMenu { PlacementTarget = RespondBtn, Placement = PlacementMode.Top };
+            foreach (var (a, o, desc) in options)
+            {
+                if (action != null && !string.Equals(a, action, StringComparison.OrdinalIgnoreCase)) continue;
+                string text = action != null ? $"Respond(\"{o}\")" : $"Respond(\"{a}\", \"{o}\")";
+                var mi = new MenuItem { Header = text, ToolTip = desc };
+                mi.Click += (_, _) => InsertAtCaret(text);
+                menu.Items.Add(mi);
+            }
+            if (menu.Items.Count > 0) menu.IsOpen = true;
+        }
+
+        private void Editor_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Space && Keyboard.Modifiers == ModifierKeys.Control && !Editor.IsReadOnly)
+            {
+                e.Handled = true;
+                ShowCompletion();
+            }
+        }
+
+        /// <summary>The identifier (with dots) that ends at the caret.</summary>
+        private string WordBeforeCaret()
+        {
+            string text = Editor.Text;
+            int i = Editor.CaretIndex;
+            while (i > 0 && (char.IsLetterOrDigit(text[i - 1]) || text[i - 1] == '_' || text[i - 1] == '.')) i--;
+            return text.Substring(i, Editor.CaretIndex - i);
+        }
+
+        private void ShowCompletion()
+        {
+            if (_pool == null)
+            {
+                var settings = Models.AppSettings.Load();
+                _pool = ScriptReferenceData.BuildPool(
+                        ColourBrush(settings.EditorColKeyword), ColourBrush(settings.EditorColObject), ColourBrush(settings.EditorColFunction))
+                    .Select(p => new CompletionEntry(p.Label, p.Detail, p.Insert, p.Glyph, p.Colour)).ToList();
+            }
+            string prefix = WordBeforeCaret();
+            var matches = _pool.Where(p => p.Label.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (matches.Count == 0) return;
+            CompletionList.ItemsSource = matches;
+            CompletionList.SelectedIndex = 0;
+            Rect caret = Editor.GetRectFromCharacterIndex(Editor.CaretIndex);
+            CompletionPopup.HorizontalOffset = caret.Left;
+            CompletionPopup.VerticalOffset = caret.Bottom;
+            CompletionPopup.IsOpen = true;
+            CompletionList.Focus();
+        }
+
+        private static Brush ColourBrush(string colour)
+        {
+            // A colour the settings file cannot express falls back to the normal text colour.
+            try { return (Brush)new BrushConverter().ConvertFromString(colour)!; }
+            catch { return SystemColors.ControlTextBrush; }
+        }
+
+        private void AcceptCompletion()
+        {
+            CompletionPopup.IsOpen = false;
+            if (CompletionList.SelectedItem is not CompletionEntry entry) return;
+            int length = WordBeforeCaret().Length;
+            Editor.Select(Editor.CaretIndex - length, length);
+            InsertAtCaret(entry.Insert);
+        }
+
+        private void CompletionList_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            switch (e.Key)
+            {
+                case Key.Enter:
+                case Key.Tab:
+                    AcceptCompletion();
+                    break;
+                case Key.Escape:
+                    CompletionPopup.IsOpen = false;
+                    Editor.Focus();
+                    break;
+                case Key.Down:
+                    CompletionList.SelectedIndex = Math.Min(CompletionList.SelectedIndex + 1, CompletionList.Items.Count - 1);
+                    CompletionList.ScrollIntoView(CompletionList.SelectedItem);
+                    break;
+                case Key.Up:
+                    CompletionList.SelectedIndex = Math.Max(CompletionList.SelectedIndex - 1, 0);
+                    CompletionList.ScrollIntoView(CompletionList.SelectedItem);
+                    break;
+                default:
+                    return;
+            }
+            e.Handled = true;
+        }
+
+        private void CompletionList_MouseDoubleClick(object sender, MouseButtonEventArgs e) => AcceptCompletion();
+
+        // ── closing ───────────────────────────────────────────────────────────
+
+        private void OkButton_Click(object sender, RoutedEventArgs e)
+        {
+            ValidateAll();
+            // Errors do not block saving, as with the adventure itself; they are only confirmed.
+            if (!Editor.IsReadOnly && _errorCount > 0 &&
+                MessageBox.Show(this, $"The script has {_errorCount} error(s).\n\nKeep it anyway?", "Script errors",
+                    MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                return;
+            DialogResult = true;
+        }
+
+        /// <summary>A validation finding; the list shows its text.</summary>
+        internal sealed record IssueRow(string? Script, int Line, string Text)
+        {
+            public override string ToString() => Text;
+        }
+
+        /// <summary>One completion entry; properties, so the list template can bind to them.</summary>
+        internal sealed record CompletionEntry(string Label, string Detail, string Insert, string Glyph, Brush Colour);
+    }
 }

@@ -49,17 +49,15 @@ internal class TokenCardVm
         // words.
         switch (tok.Kind)
         {
-            case PatternTokenKind.Verb:
+            case PatternTokenKind.Required:
                 vm.Kind = CardKind.Verb;
                 vm.RoleName = tok.RoleName ?? "VERB";
                 // A verb with no variants serializes to an empty string.
                 foreach (string v in tok.Variants) vm.Words.Add(v);
                 break;
 
+            // ToPatternText writes only the braced words for an optional card, not RoleName.
             case PatternTokenKind.Optional:
-            // Both optional kinds become the same card kind, and ToPatternText writes only the
-            // braced words for it, not RoleName.
-            case PatternTokenKind.OptionalRole:
                 vm.Kind = CardKind.Optional;
                 vm.RoleName = tok.RoleName;
                 foreach (string v in tok.Variants) vm.Words.Add(v);
@@ -69,7 +67,7 @@ internal class TokenCardVm
                 if (vm.Words.Count == 0) vm.Words.Add("word");
                 break;
 
-            case PatternTokenKind.NounPlaceholder:
+            case PatternTokenKind.DynamicItem:
                 vm.Kind = CardKind.Entity;
                 vm.EntityType = "ITEM";
                 // Placeholders without a role name fall back to a per-type default: NOUN, TARGET
@@ -77,13 +75,13 @@ internal class TokenCardVm
                 vm.EntityRole = tok.RoleName ?? "NOUN";
                 break;
 
-            case PatternTokenKind.NpcPlaceholder:
+            case PatternTokenKind.DynamicNPC:
                 vm.Kind = CardKind.Entity;
                 vm.EntityType = "NPC";
                 vm.EntityRole = tok.RoleName ?? "TARGET";
                 break;
 
-            case PatternTokenKind.DirPlaceholder:
+            case PatternTokenKind.DynamicDir:
                 vm.Kind = CardKind.Entity;
                 vm.EntityType = "DIRECTION";
                 vm.EntityRole = tok.RoleName ?? "DIRECTION";

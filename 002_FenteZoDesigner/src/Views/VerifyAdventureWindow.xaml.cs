@@ -52,7 +52,7 @@ namespace FenteZo.Designer.Views
             System.Threading.Tasks.Task.Run(() =>
             {
                 var verifier = new AdventureVerifier(adventure, profile, library, false);
-                return verifier.Verify(VerificationLevel.Full);
+                return verifier.Verify(VerificationLevel.Structure);
             }).ContinueWith(t =>
             {
                 // On failure only the status text changes; _lastResult and the list keep the

@@ -182,10 +182,10 @@ namespace FenteZo.Core.Scripting.Handlers
 
                     return c.Ctx.State.CurrentLocation?.GetVariable(
                         c.Ctx.Str(c.Ctx.Evaluate(c.Args[0]), true))?.Value;
-                }, minArgs: 1, settable: true),
+                }, minArgs: 1, writable: true),
             ScriptMember.Any("Id", "Location.Id", "This location's id", (c) => c.Ctx.State.CurrentLocation?.Id),
             ScriptMember.Prop("Name", "Location.Name / Location(id).Name",
-                "The location's name", (c) => Selected(c)?.Name, settable: true),
+                "The location's name", (c) => Selected(c)?.Name, writable: true),
             ScriptMember.Call("HasItem", "Location.HasItem(id|\"name\")", "True if the item is here",
                 (c) => c.Ctx.ResolveItem(c.Args) is Item item
                     && (c.Ctx.State.CurrentLocation?.ItemIds.Contains(item.Id) ?? false)),
@@ -356,7 +356,7 @@ namespace FenteZo.Core.Scripting.Handlers
                         "alias"          => burg == null ? null : string.Join(", ", burg.Aliases),
                         _                => null,
                     };
-                }, hasChildren: true),
+                }),
             ScriptMember.Any("Script.Exists", "Location.Script(\"OnEnter\").Exists",
                 "True if this location has its own script for that trigger", (c) =>
                     ScriptInterpreter.ScriptExists(c.Ctx.State.CurrentLocation?.Events,
@@ -373,7 +373,7 @@ namespace FenteZo.Core.Scripting.Handlers
                 (c) => (float)(Selected(c)?.VisitAbsolute ?? 0)),
             ScriptMember.Prop("VisitCount", "Location.VisitCount",
                 "Times entered; reset when the long description changes",
-                (c) => (float)(Selected(c)?.VisitCount ?? 0), settable: true),
+                (c) => (float)(Selected(c)?.VisitCount ?? 0), writable: true),
             ScriptMember.Any("ExitsCount", "Location.ExitsCount", "Open exits here",
                 (c) => (float)(c.Ctx.State.CurrentLocation?.Links.Count(l => l.IsEnabled) ?? 0)),
             ScriptMember.Any("NPCCount", "Location.NPCCount", "Enabled NPCs here",

@@ -108,8 +108,7 @@ public sealed class TranscriptWriter
         // Volume appears only for commands that start sound. The "0.##" format drops trailing
         // zeros and rounds to two places: 100 becomes "100", 62.5 becomes "62.5", 33.333 becomes
         // "33.33".
-        if (c.Type == AudioCommandType.Play || c.Type == AudioCommandType.FadeIn
-            || c.Type == AudioCommandType.PlayMusic || c.Type == AudioCommandType.PlaySound)
+        if (c.Type == AudioCommandType.Play || c.Type == AudioCommandType.FadeIn)
         {
             sb.Append(" vol=").Append(c.Volume.ToString("0.##", CultureInfo.InvariantCulture));
         }

@@ -23,7 +23,7 @@ public static class SaveGameService
     /// installed or its updates are accepted, so later saves and updates have a baseline.
     /// </summary>
     public static string Baseline(Adventure adventure)
-        => JsonService.Serialize(adventure, JsonService.Canonical);
+        => JsonSerializer.Serialize(adventure, JsonService.Canonical);
 
     /// <summary>
     /// Serialises a live game. The adventure is stored as a diff against its baseline; everything
@@ -181,10 +181,10 @@ public static class SaveGameService
 
         RepairItems(state, notes);
 
-        // Exact is about revisions only, so notes can still hold skipped changes or repairs.
+        // Same is about revisions only, so notes can still hold skipped changes or repairs.
         var outcome = savedRevision == currentRevision
-            ? SaveLoadOutcome.Exact
-            : SaveLoadOutcome.RestoredWithChanges;
+            ? SaveLoadOutcome.Same
+            : SaveLoadOutcome.Updated;
 
         return new SaveLoadResult(state, outcome, notes);
     }
