@@ -17,7 +17,8 @@ switch (args[0])
         var state = new GameState
         {
             Adventure = loaded.Adventure,
-            Player = new Player { CurrentLocationId = loaded.Adventure.StartLocationId }
+            Player = new Player { CurrentLocationId = loaded.Adventure.StartLocationId },
+            SaveFilePath = Path.Combine(Path.GetTempPath(), "FenteZo_Example.gns")
         };
         var engine = new GameEngine(state, new MockLLMService(), loaded.Library);
         TurnResult result = engine.Initialise();
@@ -70,5 +71,9 @@ static void Print(TurnResult result)
     foreach (var line in result.OutputLines)
     {
         Console.WriteLine(line);
+    }
+    if (result.IsGameOver && !string.IsNullOrEmpty(result.GameOverMessage))
+    {
+        Console.WriteLine(result.GameOverMessage);
     }
 }

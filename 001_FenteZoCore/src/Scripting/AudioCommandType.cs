@@ -14,5 +14,7 @@ public enum AudioCommandType
     SetVolume,
     Ramp,
     StopAll,
-    DurationCap
+    DurationCap,
+    BackgroundMusic,
+    ExitBackgroundMusic
 }

@@ -2556,7 +2556,15 @@ public class GameEngine
             IsPlural = matchResult.IsPlural,
             Qualifiers = matchResult.Qualifiers,
             AmbiguousCandidates = matchResult.AmbiguousCandidates,
-            AmbiguousNpcCandidates = matchResult.AmbiguousNpcCandidates
+            AmbiguousNpcCandidates = matchResult.AmbiguousNpcCandidates,
+            TypedText = matchResult.TypedText,
+            TargetNPC = matchResult.TargetNPC,
+            MatchedTopic = matchResult.MatchedTopic,
+            IsAbsentMatch = matchResult.IsAbsentMatch,
+            AbsentNpc = matchResult.AbsentNpc,
+            AbsentItem = matchResult.AbsentItem,
+            StackCount = matchResult.StackCount,
+            StackAll = matchResult.StackAll
         };
     }
 

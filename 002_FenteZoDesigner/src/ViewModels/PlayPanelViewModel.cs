@@ -573,7 +573,6 @@ namespace FenteZo.Designer.ViewModels
                 case AudioCommandType.StopAll:
                     StopAllSounds();
                     break;
-                case AudioCommandType.Resume:
                 case AudioCommandType.SetVolume:
                     SetVolume(cmd.Alias, cmd.Volume);
                     break;
@@ -590,7 +589,7 @@ namespace FenteZo.Designer.ViewModels
                             player.Pause();
                     }
                     break;
-                case AudioCommandType.Unpause:
+                case AudioCommandType.Resume:
                     foreach (var (alias, player) in _activePlayers)
                     {
                         if (alias.Equals(cmd.Alias, StringComparison.OrdinalIgnoreCase))
