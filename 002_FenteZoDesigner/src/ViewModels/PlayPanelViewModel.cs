@@ -262,7 +262,7 @@ namespace FenteZo.Designer.ViewModels
             // When there is no "narrator" profile, narratorProfile stays null and null is passed
             // on.
             _state.Adventure.VoiceProfiles.TryGetValue("narrator", out var narratorProfile);
-            await _voiceManager.SetNarratorAsync(null, narratorProfile, replay: false);
+            await _voiceManager.SetNarratorAsync(null, narratorProfile);
         }
 
         // ---- Input history (arrow-up/down recall) --------------------------

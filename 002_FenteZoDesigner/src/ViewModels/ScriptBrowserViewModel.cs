@@ -234,7 +234,7 @@ namespace FenteZo.Designer.ViewModels
 		{
 			try
 			{
-				var verifier = new AdventureVerifier(_adventure, _adventure.LanguageProfile, _library, enableShellExecScan: false);
+				var verifier = new AdventureVerifier(_adventure, _adventure.LanguageProfile, _library, false);
 				// Verify runs on the thread pool. After the await, execution resumes on the
 				// captured UI context, so the item updates below stay on the UI thread.
 				var result = await System.Threading.Tasks.Task.Run(() => verifier.Verify(VerificationLevel.Structure));

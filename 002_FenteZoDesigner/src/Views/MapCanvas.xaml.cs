@@ -705,7 +705,7 @@ namespace FenteZo.Designer.Views
 
             // Open the editor with the adventure so the location picker works
             var newNpc = Vm.CreateNPCAtLocation(locVm, mainVm.Adventure).Model;
-            var win = new NPCWindow(newNpc, mainVm.Adventure, defaultLocationId: locVm.Model.Id)
+            var win = new NPCWindow(newNpc, mainVm.Adventure, currentLocationId: locVm.Model.Id)
             {
                 Owner = Application.Current.MainWindow
             };
@@ -726,7 +726,7 @@ namespace FenteZo.Designer.Views
             var mainVm = Application.Current.MainWindow?.DataContext as MainViewModel;
             // With no location given, the editor's default location id is 0.
             int defaultLocId = locVm?.Model.Id ?? 0;
-            var win = new NPCWindow(npc, mainVm?.Adventure, defaultLocationId: defaultLocId)
+            var win = new NPCWindow(npc, mainVm?.Adventure, currentLocationId: defaultLocId)
             {
                 Owner = Application.Current.MainWindow
             };

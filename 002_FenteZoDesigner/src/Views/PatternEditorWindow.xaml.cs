@@ -341,7 +341,7 @@ public partial class PatternEditorWindow : Window
             // Blank text returns the outcome to Default; any other text makes it Reworded.
             oo.Mode = string.IsNullOrWhiteSpace(dlg.ResultText)
                 ? OutcomeOverrideViewModel.ResponseMode.Default
-                : OutcomeOverrideViewModel.ResponseMode.Reworded;
+                : OutcomeOverrideViewModel.ResponseMode.Template;
             entry.NotifyModified();
             RestoreDefaultsBtn.Visibility = Visibility.Visible;
         }
@@ -370,7 +370,7 @@ public partial class PatternEditorWindow : Window
             // TemplateText is left as it was.
             oo.Mode = string.IsNullOrWhiteSpace(oo.ScriptText)
                 ? OutcomeOverrideViewModel.ResponseMode.Default
-                : OutcomeOverrideViewModel.ResponseMode.Scripted;
+                : OutcomeOverrideViewModel.ResponseMode.Script;
             entry.NotifyModified();
             RestoreDefaultsBtn.Visibility = Visibility.Visible;
         }

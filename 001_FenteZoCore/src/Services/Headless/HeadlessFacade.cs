@@ -20,7 +20,7 @@ public sealed record LoadedAdventure(Adventure Adventure, ScriptLibrary? Library
 public static class PackageLoader
 {
     /// <summary>
-    /// Loads either a FenteZo package (<c>.gna</c>) or a bare adventure JSON file. A bare file has
+    /// Loads either a FenteZo package (<c>.gnp</c>) or a bare adventure JSON file. A bare file has
     /// no scripts or media.
     /// </summary>
     public static async Task<LoadedAdventure> LoadAsync(string path, string? mediaFolder = null)
@@ -31,7 +31,7 @@ public static class PackageLoader
         }
 
         // Case-insensitive. Any other extension is read as bare adventure JSON.
-        if (path.EndsWith(".gna", StringComparison.OrdinalIgnoreCase))
+        if (path.EndsWith(".gnp", StringComparison.OrdinalIgnoreCase))
         {
             // Extracted to a throwaway folder unless the caller asked to keep the media.
             var temp = mediaFolder == null
