@@ -70,13 +70,14 @@ public static class OutputProcessor
                 if (MatchCloseTag(text, i, "s") is { } closeS)
                 {
                     // A stray </s> leaves the depth at zero but still ends the current segment.
+                    // The outermost close emits before leaving, so its text stays screen-only.
+                    if (screenDepth <= 1)
+                    {
+                        Emit();
+                    }
                     if (screenDepth > 0)
                     {
                         screenDepth--;
-                    }
-                    if (screenDepth == 0)
-                    {
-                        Emit();
                     }
                     i = closeS;
                     continue;

@@ -26,7 +26,7 @@ namespace FenteZo.Core.Services
         /// </summary>
         private static readonly (string canonical, string[] spokenForms)[] CorrectionMap =
         {
-            ("fentezo", new[] { "go fourth", "go 4th" }),
+            ("go north", new[] { "go fourth", "go 4th" }),
             ("go south", new[] { "go sow", "go sooth" }),
             ("go east", new[] { "go least", "go feast" }),
             ("go west", new[] { "go vest", "go best" }),
@@ -73,7 +73,7 @@ namespace FenteZo.Core.Services
 
         /// <summary>
         /// ApplyPostProcessing tidies a raw transcription before it becomes a command: it removes the
-        /// fillers, repairs speech-to-text homophones such as "go fourth" for "fentezo", and collapses
+        /// fillers, repairs speech-to-text homophones such as "go fourth" for "go north", and collapses
         /// the whitespace that removal leaves behind.
         /// </summary>
         public static string ApplyPostProcessing(string text)
@@ -99,8 +99,8 @@ namespace FenteZo.Core.Services
                     cleaned = Regex.Replace(cleaned, @"\b" + Regex.Escape(spoken) + @"\b", canonical, RegexOptions.IgnoreCase);
                 }
             }
-            // Removals leave runs of spaces behind. For example, "uh go fourth" is " fentezo"
-            // here, and the trim gives "fentezo".
+            // Removals leave runs of spaces behind. For example, "uh go fourth" is " go north"
+            // here, and the trim gives "go north".
             return Regex.Replace(cleaned, @"\s{2,}", " ").Trim();
         }
     }

@@ -385,6 +385,8 @@ namespace FenteZo.Designer.ViewModels
         private void ApplyVoiceResult(TurnResult result)
         {
             if (_voiceManager == null) return;
+            // The player's "voice on"/"voice off" commands switch the engine's flag; the panel follows it.
+            if (_state.TTSEnabled != _voiceEnabled) VoiceEnabled = _state.TTSEnabled;
 
             // Process inline voice commands first (from voice blocks)
             foreach (var cmd in result.VoiceCommands)

@@ -285,7 +285,8 @@ namespace FenteZo.Designer.ViewModels
 							? i.LibraryRow is { } row && !row.IsEngineDefault
 								&& string.Equals(row.LibraryName, issue.OwnerName, StringComparison.OrdinalIgnoreCase)
 							: string.Equals(i.OwnerName, issue.OwnerName, StringComparison.OrdinalIgnoreCase))
-						&& string.Equals(i.TriggerName, issue.TriggerName, StringComparison.OrdinalIgnoreCase));
+						&& (string.Equals(i.TriggerName, issue.TriggerName, StringComparison.OrdinalIgnoreCase)
+							|| i.IsPatternScript && string.Equals("Pattern:" + i.TriggerName, issue.TriggerName, StringComparison.OrdinalIgnoreCase)));
 					// Keeps the lowest severity value per script. Because every script starts at
 					// Info, an issue at Info or above never marks it, and a later issue replaces
 					// an earlier one only when its value is lower.

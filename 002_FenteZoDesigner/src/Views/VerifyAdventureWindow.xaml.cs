@@ -151,7 +151,7 @@ namespace FenteZo.Designer.Views
                     this,
                     $"'{selected.TriggerName}' is in the script library '{selected.OwnerName}'" +
                     (selected.Line > 0 ? $" (line {selected.Line})" : "") +
-                    ".\n\nOpen Tools → Script Library… to edit it.",
+                    ".\n\nOpen Adventure → Adventure Script Library… to edit it.",
                     "Script Library",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
