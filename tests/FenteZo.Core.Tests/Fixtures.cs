@@ -6,15 +6,10 @@ namespace FenteZo.Core.Tests;
 /// <summary>T1's sample adventure and a fresh temp folder, shared by the job tests.</summary>
 internal static class Fixtures
 {
-    /// <summary>The copy in the test output, else the example's own file beside this source.</summary>
-    public static string AdventurePath([System.Runtime.CompilerServices.CallerFilePath] string source = "")
-    {
-        var path = Path.Combine(AppContext.BaseDirectory, "adventure.json");
-        return File.Exists(path) ? path
-            : Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "examples", "FenteZo.Example", "adventure.json");
-    }
+    /// <summary>The example's adventure.json, copied beside the tests by the project file.</summary>
+    public static string AdventurePath => Path.Combine(AppContext.BaseDirectory, "adventure.json");
 
-    public static Adventure LoadAdventure() => new JsonService().LoadAdventure(AdventurePath());
+    public static Adventure LoadAdventure() => new JsonService().LoadAdventure(AdventurePath);
 
     public static GameEngine Start(Adventure adventure, out GameState state, int seed = 1)
     {

@@ -189,12 +189,17 @@ public class PackageAndSaveTests
     }
 
     [Fact]
-    public void SaveFromANewerEngineThrowsAndGarbageIsIncompatible()
+    public void SaveFromANewerEngineThrows()
     {
-        var installed = Fixtures.LoadAdventure();
-        Assert.Throws<InvalidDataException>(() => SaveGameService.Load("""{ "engineLevel": 2, "gameState": {}, "changes": [] }""", installed));
-        var garbage = SaveGameService.Load("[1]", installed);
-        Assert.Equal(SaveLoadOutcome.Incompatible, garbage.Outcome);
+        var ex = Assert.Throws<InvalidDataException>(() => SaveGameService.Load("""{ "engineLevel": 2, "gameState": {}, "changes": [] }""", Fixtures.LoadAdventure()));
+        Assert.Contains("engine level 2", ex.Message);
+    }
+
+    [Fact]
+    public void FileThatIsNotASaveIsIncompatible()
+    {
+        var result = SaveGameService.Load("[1]", Fixtures.LoadAdventure());
+        Assert.Equal((SaveLoadOutcome.Incompatible, "Not a save in the current format."), (result.Outcome, Assert.Single(result.Notes)));
     }
 
     [Fact]
