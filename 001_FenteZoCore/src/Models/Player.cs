@@ -39,24 +39,8 @@ public class Player
     public float GetCarrySize(IEnumerable<Item> items) => items.Where(i => HasItem(i.Id)).Sum(i => i.Size);
 
     /// <summary>Case-insensitive. Returns null when no variable has this name.</summary>
-    public Variable GetVariable(string name)
-    {
-        return Variables.FirstOrDefault(v => v.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-    }
+    public Variable GetVariable(string name) => Variable.Find(Variables, name);
 
-    /// <summary>
-    /// Because names match case-insensitively, an existing variable keeps its spelling.
-    /// </summary>
-    public void SetVariable(string name, object value)
-    {
-        var existing = GetVariable(name);
-        if (existing != null)
-        {
-            existing.Value = value;
-        }
-        else
-        {
-            Variables.Add(new Variable { Name = name, Value = value });
-        }
-    }
+    /// <summary>Because names match case-insensitively, an existing variable keeps its spelling.</summary>
+    public void SetVariable(string name, object value) => Variable.Set(Variables, name, value);
 }

@@ -29,4 +29,26 @@ public class Variable
             _ => VarType.String
         };
     }
+
+    /// <summary>Case-insensitive. Returns null when no variable has this name.</summary>
+    public static Variable Find(List<Variable> variables, string name)
+    {
+        return variables.FirstOrDefault(v => v.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
+    /// Because names match case-insensitively, an existing variable keeps its spelling.
+    /// </summary>
+    public static void Set(List<Variable> variables, string name, object value)
+    {
+        var existing = Find(variables, name);
+        if (existing != null)
+        {
+            existing.Value = value;
+        }
+        else
+        {
+            variables.Add(new Variable { Name = name, Value = value });
+        }
+    }
 }
