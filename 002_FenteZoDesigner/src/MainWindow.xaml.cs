@@ -265,6 +265,18 @@ namespace FenteZo.Designer
                 Vm.MarkDirty();
         }
 
+        /// <summary>
+        /// The adventure's own command file as text; the adventure is marked dirty only on OK.
+        /// </summary>
+        private void AdventurePatterns_Click(object sender, RoutedEventArgs e)
+        {
+            if (Vm.Adventure == null) return;
+            var dlg = new AdventurePatternEditor(Vm.Adventure.AdventurePatterns) { Owner = this };
+            if (dlg.ShowDialog() != true) return;
+            Vm.Adventure.AdventurePatterns = dlg.PatternText;
+            Vm.MarkDirty();
+        }
+
         private void ResizeGrid_Click(object sender, RoutedEventArgs e)
         {
             if (Vm.Adventure == null)

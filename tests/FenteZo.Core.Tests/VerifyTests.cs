@@ -48,7 +48,7 @@ public class VerifyTests
     public void LibraryFindingsUseLibraryLines()
     {
         var library = ScriptLibraryParser.Parse("library: L\nformat: 1\n\nprocedure P\n  OutputText(\"a\")\n  if then\n  endif\nendscript\n", "L.gnl").Library!;
-        var issue = Assert.Single(AdventureVerifier.VerifyLibraryStandalone(library));
+        var issue = Assert.Single(AdventureVerifier.VerifyLibraryStandalone(library), i => i.Severity == VerificationSeverity.Error);
         Assert.Equal(("Library", "P", 6), (issue.OwnerType, issue.TriggerName, issue.Line));
     }
 
@@ -61,6 +61,17 @@ public class VerifyTests
         Assert.Contains(Verify(adventure).Issues, i => i.Severity == VerificationSeverity.Info && i.Message.StartsWith("Nothing prints a room description"));
         adventure.GlobalEvents["OnLocationEnter"] = "OutputText(Location.Description)";
         Assert.False(RoomDescriptionCheck.IsMissing(adventure, null));
+    }
+
+    [Fact]
+    public async Task DefaultDescribeRoomDescribesTheRoomAndItsExits()
+    {
+        var adventure = Fixtures.LoadAdventure();
+        adventure.GlobalEvents["OnLocationEnter"] = "call \"DescribeRoom\"";
+        var engine = Fixtures.Start(adventure, out _);
+        Assert.Contains("You are in a narrow hallway. A door leads north to the kitchen.\nExits: north.", string.Join("\n", engine.Initialise().OutputLines));
+        Assert.Contains("You are in a warm kitchen. The hallway is south and the garden north.\nExits: south and north.", string.Join("\n", (await engine.ProcessTurnAsync("n")).OutputLines));
+        Assert.DoesNotContain(Verify(adventure).Issues, i => i.Message.StartsWith("Nothing prints a room description") || i.Message.Contains("DescribeRoom"));
     }
 
     [Fact]

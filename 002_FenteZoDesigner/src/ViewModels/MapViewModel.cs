@@ -64,7 +64,13 @@ public class MapViewModel : ViewModelBase
     public double BoxWidth  => _settings.LocationBoxWidth;
     public double BoxHeight => _settings.LocationBoxHeight;
     public double Gap       => _settings.GridGap;
-    public void NotifySettingsChanged() => OnPropertyChanged(nameof(Settings));
+    public void NotifySettingsChanged()
+    {
+        OnPropertyChanged(nameof(Settings));
+        // The canvas size follows the box size and gap, which come from the settings.
+        OnPropertyChanged(nameof(CanvasWidth));
+        OnPropertyChanged(nameof(CanvasHeight));
+    }
 
     public double CanvasWidth  => Columns * (BoxWidth  + Gap) + Gap;
     public double CanvasHeight => Rows    * (BoxHeight + Gap) + Gap;

@@ -10,8 +10,8 @@ namespace FenteZo.Designer.Views;
 /// <summary>
 /// Edits the adventure's own top-level settings: name, author, version, language, description,
 /// start location, front screen and intro, score and rooms-explored display, sound, volume,
-/// command matching, narrator voice and save compatibility. The fields are written back only on
-/// OK; the caller then marks the adventure changed.
+/// command matching, narrator voice, save compatibility and the voice profiles. The fields are
+/// written back only on OK; the caller then marks the adventure changed.
 /// </summary>
 public partial class AdventureSettingsWindow : Window
 {
@@ -19,6 +19,8 @@ public partial class AdventureSettingsWindow : Window
     private const string NoImage = "(none)";
 
     private readonly Adventure _adventure;
+    /// <summary>Working copy of the voice profiles, written back on OK.</summary>
+    private readonly Dictionary<string, VoiceProfile> _voices;
 
     public AdventureSettingsWindow(Adventure adventure)
     {
@@ -60,6 +62,8 @@ public partial class AdventureSettingsWindow : Window
         TxtNarratorVoice.Text = adventure.NarratorVoiceId;
         TxtSavesFrom.Text     = adventure.SavesCompatibleFromRevision.ToString();
         TxtRevision.Text      = $"(current revision {adventure.RevisionNumber})";
+        _voices = new Dictionary<string, VoiceProfile>(adventure.VoiceProfiles);
+        RefreshVoices();
 
         TxtName.Focus();
     }
@@ -111,7 +115,37 @@ public partial class AdventureSettingsWindow : Window
         if (CmbStrictness.SelectedItem is MatchStrictness strictness) _adventure.MatchStrictness = strictness;
         _adventure.NarratorVoiceId   = TxtNarratorVoice.Text.Trim();
         _adventure.SavesCompatibleFromRevision = savesFrom;
+        _adventure.VoiceProfiles = _voices;
 
         DialogResult = true;
+    }
+
+    private void RefreshVoices() =>
+        LstVoices.ItemsSource = _voices.Keys.OrderBy(k => k, StringComparer.OrdinalIgnoreCase).ToList();
+
+    private void AddVoice_Click(object sender, RoutedEventArgs e) => EditVoice(null);
+
+    private void EditVoice_Click(object sender, RoutedEventArgs e)
+    {
+        if (LstVoices.SelectedItem is string key) EditVoice(key);
+    }
+
+    /// <summary>
+    /// A new profile is stored under its name; an edited one keeps its key, which NPCs and the
+    /// narrator refer to.
+    /// </summary>
+    private void EditVoice(string? key)
+    {
+        var dlg = new VoiceProfileEditorDialog(key == null ? new VoiceProfile() : _voices[key]) { Owner = this };
+        if (dlg.ShowDialog() != true) return;
+        _voices[key ?? dlg.Profile.Name] = dlg.Profile;
+        RefreshVoices();
+    }
+
+    private void RemoveVoice_Click(object sender, RoutedEventArgs e)
+    {
+        if (LstVoices.SelectedItem is not string key) return;
+        _voices.Remove(key);
+        RefreshVoices();
     }
 }

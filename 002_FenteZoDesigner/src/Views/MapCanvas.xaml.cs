@@ -378,13 +378,14 @@ namespace FenteZo.Designer.Views
 
         /// <summary>
         /// UpdateLayout refreshes the viewport size before it is used. Offsets are clamped at 0: a
-        /// box centred at x = 160 in an 800 px viewport scrolls to 0, not −240.
+        /// box centred at x = 160 in an 800 px viewport scrolls to 0, not −240. The centre is
+        /// scaled by the zoom, because the canvas is drawn scaled.
         /// </summary>
         public void CenterOn(LocationViewModel locVm)
         {
             MapScroller.UpdateLayout();
-            double cx = locVm.X + locVm.Width  / 2.0;
-            double cy = locVm.Y + locVm.Height / 2.0;
+            double cx = (locVm.X + locVm.Width  / 2.0) * Vm.Zoom;
+            double cy = (locVm.Y + locVm.Height / 2.0) * Vm.Zoom;
             MapScroller.ScrollToHorizontalOffset(Math.Max(0, cx - MapScroller.ViewportWidth  / 2));
             MapScroller.ScrollToVerticalOffset(  Math.Max(0, cy - MapScroller.ViewportHeight / 2));
         }
@@ -1044,6 +1045,7 @@ namespace FenteZo.Designer.Views
                 {
                     if (mainVm?.Adventure == null) return;
                     mainVm.Adventure.StartLocationId = locVm.Id;
+                    Vm.SetStartLocation(locVm.Id);
                     mainVm.MarkDirty();
                     mainVm.StatusText = $"Start location set to '{locVm.DisplayName}'";
                 };
@@ -1057,6 +1059,10 @@ namespace FenteZo.Designer.Views
                 var copyLoc = new MenuItem { Header = "📋 Copy Location\tCtrl+C" };
                 copyLoc.Click += (_, _) => CopyLocation(locVm);
                 ctx.Items.Add(copyLoc);
+
+                var dupLoc = new MenuItem { Header = "⧉ Duplicate Location" };
+                dupLoc.Click += (_, _) => DuplicateLocation(locVm);
+                ctx.Items.Add(dupLoc);
 
                 // ── Paste entries (shown when there is something in the clipboard) ─
                 if (_npcClip != null)

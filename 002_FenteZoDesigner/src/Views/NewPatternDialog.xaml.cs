@@ -152,7 +152,10 @@ namespace FenteZo.Designer.Views
 				OwnerId = owner.Id,
 				Action = action,
 				Pattern = pattern,
-				Status = PatternStatus.Active
+				Status = PatternStatus.Active,
+				// The same "succeed" outcome loaded commands carry, so the new command's script
+				// can be edited and is saved.
+				Outcomes = { new PatternOutcome { Name = "succeed" } }
 			};
 			DialogResult = true;
 		}
