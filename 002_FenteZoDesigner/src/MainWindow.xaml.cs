@@ -407,7 +407,7 @@ namespace FenteZo.Designer
                     "Input Recording", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            var dlg = new RecordingEditorWindow(current, -1) { Owner = this };
+            var dlg = new RecordingEditorWindow(current, Vm.ReplayStoppedLine) { Owner = this };
             if (dlg.ShowDialog() == true && dlg.Result != null)
                 Vm.SetRecording(dlg.Result);
         }

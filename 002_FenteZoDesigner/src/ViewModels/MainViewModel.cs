@@ -660,6 +660,7 @@ namespace FenteZo.Designer.ViewModels
             // edits made during play are picked up.
             PlayPanel = new PlayPanelViewModel(_adventure, Settings, _mediaFolder, () => CurrentScriptLibrary);
             PlayPanel.LocationChanged += (currentId, visitedIds) => Map.UpdatePlayState(currentId, visitedIds);
+            PlayPanel.ReplayEnded += (stoppedAt, _) => ReplayStoppedLine = stoppedAt;
             // Recording and break settings are applied before Initialise so they hold from the
             // first step the game runs.
             PlayPanel.Recorder.IsRecording = RecorderEnabled;
@@ -715,6 +716,9 @@ namespace FenteZo.Designer.ViewModels
         /// <summary>A loaded or just-finished recording. Null until one exists or is loaded.</summary>
         public GniFile? Recording { get; private set; }
 
+        /// <summary>The command the last replay stopped at (-1 if none), highlighted when the recording is viewed.</summary>
+        public int ReplayStoppedLine { get; private set; } = -1;
+
         /// <summary>Stop replaying at the first place the game disagrees with the recording.</summary>
         public bool RecorderBreakOnFailure
         {
@@ -736,12 +740,14 @@ namespace FenteZo.Designer.ViewModels
             // The recorder of a running session is also loaded, so GetRecording returns this file
             // during play.
             Recording = file;
+            ReplayStoppedLine = -1;
             PlayPanel?.Recorder.Load(file);
         }
 
         public void ClearRecording()
         {
             PlayPanel?.Recorder.Clear();
+            ReplayStoppedLine = -1;
             // Only the lines are cleared. The recording object and its adventure, version and
             // language stay.
             Recording?.Lines.Clear();

@@ -40,7 +40,7 @@ public class MapViewModel : ViewModelBase
 
     public AppSettings Settings => _settings;
 
-    public MapViewModel(AppSettings settings) { _settings = settings; }
+    public MapViewModel(AppSettings settings) { _settings = settings; Zoom = settings.CanvasZoom; }
 
     // ------------------------------------------------------------------
     // Grid properties
@@ -81,7 +81,7 @@ public class MapViewModel : ViewModelBase
         get => _zoom;
         // Out-of-range values are stored at the bound rather than rejected, e.g. 10 becomes 4.0
         // and 0.1 becomes 0.25.
-        set => Set(ref _zoom, Math.Clamp(value, 0.25, 4.0));
+        set { Set(ref _zoom, Math.Clamp(value, 0.25, 4.0)); _settings.CanvasZoom = _zoom; }
     }
     public void SetZoomPreset(double zoom) => Zoom = zoom;
 
@@ -485,10 +485,8 @@ public class MapViewModel : ViewModelBase
     // ------------------------------------------------------------------
     public void CreateItemAtLocation(LocationViewModel locVm, FenteZo.Core.Models.Adventure adventure)
     {
-        // Ids are max + 1, so an id freed by deleting the highest item is handed out again.
-        int newId = adventure.Items.Count > 0
-            ? adventure.Items.Max(i => i.Id) + 1
-            : 1;
+        // Ids come from the adventure's allocator, as for duplicated and pasted items.
+        int newId = adventure.AllocateItemId();
 
         var item = new Item
         {
@@ -559,7 +557,7 @@ public class MapViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Same max + 1 scheme as items, so deleting the highest NPC lets its id be reused.
+    /// Max + 1, so deleting the highest NPC lets its id be reused.
     /// </summary>
     private static int AllocateNPCId(Adventure adventure)
         => adventure.NPCs.Count > 0 ? adventure.NPCs.Max(n => n.Id) + 1 : 1;

@@ -916,7 +916,7 @@ namespace FenteZo.Designer.Views
             }
             ValidateAll();
             int line = InitialErrorLine > 0 ? InitialErrorLine : InitialFindLine;
-            if (line > 0) GoToLine(line);
+            if (line > 0) GoToLine(Editor, line);
             else Editor.Focus();
         }
 
@@ -1014,13 +1014,13 @@ namespace FenteZo.Designer.Views
         {
             if (IssueList.SelectedItem is not IssueRow row) return;
             if (row.Script != null && row.Script != _current) ScriptList.SelectedItem = row.Script;
-            GoToLine(row.Line);
+            GoToLine(Editor, row.Line);
         }
 
-        /// <summary>Selects a 1-based line of the editor text and scrolls it into view.</summary>
-        private void GoToLine(int line)
+        /// <summary>Selects a 1-based line of the box's text and scrolls it into view.</summary>
+        internal static void GoToLine(TextBox box, int line)
         {
-            string text = Editor.Text;
+            string text = box.Text;
             int start = 0;
             for (int i = 1; i < line; i++)
             {
@@ -1032,12 +1032,12 @@ namespace FenteZo.Designer.Views
             int end = text.IndexOf('\n', start);
             if (end < 0) end = text.Length;
             if (end > start && text[end - 1] == '\r') end--;
-            Editor.Focus();
-            Editor.Select(start, end - start);
+            box.Focus();
+            box.Select(start, end - start);
             // The line count is only known after layout, so scrolling waits for it.
-            Dispatcher.BeginInvoke(new Action(() =>
+            box.Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (line - 1 < Editor.LineCount) Editor.ScrollToLine(line - 1);
+                if (line - 1 < box.LineCount) box.ScrollToLine(line - 1);
             }), System.Windows.Threading.DispatcherPriority.Loaded);
         }
 

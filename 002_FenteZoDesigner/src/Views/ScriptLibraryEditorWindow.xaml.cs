@@ -120,21 +120,7 @@ public partial class ScriptLibraryEditorWindow : Window
     /// <summary>Selects a 1-based line of the library text and scrolls it into view.</summary>
     private void GoToLine(int line)
     {
-        if (line < 1) return;
-        string text = LibraryText.Text;
-        int start = 0;
-        for (int i = 1; i < line; i++)
-        {
-            int nl = text.IndexOf('\n', start);
-            if (nl < 0) return;
-            start = nl + 1;
-        }
-        int end = text.IndexOf('\n', start);
-        if (end < 0) end = text.Length;
-        if (end > start && text[end - 1] == '\r') end--;
-        LibraryText.Focus();
-        LibraryText.Select(start, end - start);
-        if (line - 1 < LibraryText.LineCount) LibraryText.ScrollToLine(line - 1);
+        if (line >= 1) ScriptEditorWindow.GoToLine(LibraryText, line);
     }
 
     private void Save_Click(object sender, RoutedEventArgs e)
