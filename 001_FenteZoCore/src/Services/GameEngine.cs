@@ -2459,7 +2459,7 @@ public class GameEngine
         // to step back over; Custom (unknown-verb) actions always count.
         bool failedInPlace = action.ActionType != ActionType.Custom && !movedToNewLoc
             && !_state.Turn.PendingGoTo.HasValue
-            && (outcome == ActionOutcome.Failed);
+            && outcome == ActionOutcome.Failed;
         // For example, "drop lamp" without the lamp fails in place: no end-of-turn scripts, no
         // turn counted, no undo entry. Custom actions, moves and pending GoTo targets always
         // count.
@@ -2915,7 +2915,7 @@ public class GameEngine
         }
 
         // For example, a link north described as "a wooden door" turns "wooden door" or "go to the
-        // wooden door" into "fentezo".
+        // wooden door" into "go north".
         return $"go {candidates[0].Direction}";
     }
 

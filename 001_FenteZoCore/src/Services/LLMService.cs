@@ -68,7 +68,7 @@ public class MockLLMService : ILLMService
         string[] words = PatternMatcher.Normalise(context.PlayerInput);
 
         // The first rule that matches wins, so the order is behaviour. A direction named anywhere
-        // beats every verb, e.g. "take the north lamp" gives "fentezo" when north is open.
+        // beats every verb, e.g. "take the north lamp" gives "go north" when north is open.
         foreach (string dir in context.AvailableDirections)
             if (Has(words, dir)) return Confident("go " + dir);
 
