@@ -1,4 +1,5 @@
 using FenteZo.Core.Models;
+using FenteZo.Core.Scripting;
 using FenteZo.Core.Services;
 
 namespace FenteZo.Core.Tests;
@@ -11,11 +12,11 @@ internal static class Fixtures
 
     public static Adventure LoadAdventure() => new JsonService().LoadAdventure(AdventurePath);
 
-    public static GameEngine Start(Adventure adventure, out GameState state, int seed = 1)
+    public static GameEngine Start(Adventure adventure, out GameState state, int seed = 1, ScriptLibrary? library = null)
     {
         state = new GameState { Adventure = adventure, Player = new Player { CurrentLocationId = adventure.StartLocationId } };
         state.SetSeed(seed);
-        return new GameEngine(state, new MockLLMService());
+        return new GameEngine(state, new MockLLMService(), library);
     }
 
     public static string TempFolder()

@@ -10,32 +10,13 @@ namespace FenteZo.Core.Tests;
 /// </summary>
 public class PlayFeatureTests
 {
-    private sealed class Game
-    {
-        public GameState State = null!;
-        public TurnResult Last = null!;
-        public GameEngine Engine = null!;
-
-        public async Task<string> Type(string input)
-        {
-            Last = await Engine.ProcessTurnAsync(input);
-            return string.Join("\n", Last.OutputLines);
-        }
-
-        public Item Item(string name) => State.Adventure.GetItemByName(name);
-    }
-
     /// <summary>The sample adventure, tweaked, without its ticking clock so replies read exactly.</summary>
-    private static Game Start(Action<Adventure>? tweak = null, ScriptLibrary? library = null)
-    {
-        var adventure = Fixtures.LoadAdventure();
-        adventure.GlobalEvents.Remove("OnGameStart");
-        tweak?.Invoke(adventure);
-        var state = new GameState { Adventure = adventure, Player = new Player { CurrentLocationId = adventure.StartLocationId } };
-        state.SetSeed(7);
-        var engine = new GameEngine(state, new MockLLMService(), library);
-        return new Game { State = state, Engine = engine, Last = engine.Initialise() };
-    }
+    private static SampleGame Start(Action<Adventure>? tweak = null, ScriptLibrary? library = null)
+        => new SampleGame(tweak: adventure =>
+        {
+            adventure.GlobalEvents.Remove("OnGameStart");
+            tweak?.Invoke(adventure);
+        }, library: library, seed: 7);
 
     // ── Items ────────────────────────────────────────────────────────────
 

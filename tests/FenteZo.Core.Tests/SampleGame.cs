@@ -1,4 +1,5 @@
 using FenteZo.Core.Models;
+using FenteZo.Core.Scripting;
 using FenteZo.Core.Services;
 
 namespace FenteZo.Core.Tests;
@@ -14,9 +15,12 @@ internal sealed class SampleGame
     public TurnResult Opening { get; }
     public TurnResult Last { get; private set; }
 
-    public SampleGame(string saveFilePath = "")
+    /// <summary><paramref name="tweak"/> changes the loaded adventure before the game starts.</summary>
+    public SampleGame(string saveFilePath = "", Action<Adventure>? tweak = null, ScriptLibrary? library = null, int seed = 42)
     {
-        Engine = Fixtures.Start(Fixtures.LoadAdventure(), out var state, seed: 42);
+        var adventure = Fixtures.LoadAdventure();
+        tweak?.Invoke(adventure);
+        Engine = Fixtures.Start(adventure, out var state, seed, library);
         State = state;
         State.SaveFilePath = saveFilePath;
         Opening = Last = Engine.Initialise();
