@@ -126,7 +126,6 @@ namespace FenteZo.Designer
         {
             // Reset splitters
             GridLength Px(double v) => new(v);
-            GridLength Star(double v) => new(v, GridUnitType.Star);
 
             ColLeft.Width = Px(0); ColLeft.MinWidth = 0;
             ColRight.Width = Px(0); ColRight.MinWidth = 0;
@@ -171,7 +170,7 @@ namespace FenteZo.Designer
                     // A stored width of 50 or less counts as unset and falls back to 320. MinWidth
                     // 150 stops the splitter from dragging the panel shut.
                     double width = Vm.Settings.PlayPanelWidth > 50 ? Vm.Settings.PlayPanelWidth : 320;
-                    ColRight.Width = Star(width); ColRight.MinWidth = 150;
+                    ColRight.Width = Px(width); ColRight.MinWidth = 150;
                     // The 5-pixel splitter column only appears when the panel is docked on that
                     // side. Elsewhere it stays at zero and cannot be grabbed.
                     ColRightSplit.Width = Px(5);
@@ -182,7 +181,7 @@ namespace FenteZo.Designer
                 case PlayPanelMode.DockLeft:
                 {
                     double width = Vm.Settings.PlayPanelWidth > 50 ? Vm.Settings.PlayPanelWidth : 320;
-                    ColLeft.Width = Star(width); ColLeft.MinWidth = 150;
+                    ColLeft.Width = Px(width); ColLeft.MinWidth = 150;
                     ColLeftSplit.Width = Px(5);
                     Grid.SetRow(PlayPanelHost, 0); Grid.SetRowSpan(PlayPanelHost, 5);
                     Grid.SetColumn(PlayPanelHost, 0); Grid.SetColumnSpan(PlayPanelHost, 1);
@@ -193,7 +192,7 @@ namespace FenteZo.Designer
                     // A stored height of 50 or less falls back to 300. MinHeight 100 keeps the
                     // panel from being dragged closed.
                     double height = Vm.Settings.PlayPanelHeight > 50 ? Vm.Settings.PlayPanelHeight : 300;
-                    RowTop.Height = Star(height); RowTop.MinHeight = 100;
+                    RowTop.Height = Px(height); RowTop.MinHeight = 100;
                     RowTopSplit.Height = Px(5);
                     Grid.SetRow(PlayPanelHost, 0); Grid.SetRowSpan(PlayPanelHost, 1);
                     Grid.SetColumn(PlayPanelHost, 0); Grid.SetColumnSpan(PlayPanelHost, 5);
@@ -202,7 +201,7 @@ namespace FenteZo.Designer
                 case PlayPanelMode.DockBottom:
                 {
                     double height = Vm.Settings.PlayPanelHeight > 50 ? Vm.Settings.PlayPanelHeight : 300;
-                    RowBottom.Height = Star(height); RowBottom.MinHeight = 100;
+                    RowBottom.Height = Px(height); RowBottom.MinHeight = 100;
                     RowBotSplit.Height = Px(5);
                     Grid.SetRow(PlayPanelHost, 4); Grid.SetRowSpan(PlayPanelHost, 1);
                     Grid.SetColumn(PlayPanelHost, 0); Grid.SetColumnSpan(PlayPanelHost, 5);
@@ -841,6 +840,8 @@ namespace FenteZo.Designer
             if (await Vm.ConfirmSaveOrDiscardAsync())
             {
                 _closeConfirmed = true;
+                // A prompt answered at once finishes inside OnClosing, where WPF refuses Close().
+                await Task.Yield();
                 Close();
             }
         }

@@ -4,7 +4,7 @@ using FenteZo.Core.Services;
 
 namespace FenteZo.Core.Tests;
 
-/// <summary>T1's sample adventure and a fresh temp folder, shared by the job tests.</summary>
+/// <summary>The example host's sample adventure and a fresh temp folder, shared by the job tests.</summary>
 internal static class Fixtures
 {
     /// <summary>The example's adventure.json, copied beside the tests by the project file.</summary>

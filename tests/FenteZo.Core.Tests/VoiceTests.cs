@@ -57,6 +57,30 @@ public class VoiceTests
         Assert.Empty(provider.Spoken);
     }
 
+    /// <summary>An IAudioWaitBridge that writes down the sounds it is asked to play and wait for.</summary>
+    private sealed class RecordingBridge : IAudioWaitBridge
+    {
+        public List<(string File, string Alias, int? Volume)> Played { get; } = new();
+        public Task WaitForAliasAsync(string alias, CancellationToken ct) => Task.CompletedTask;
+        public Task PlayFileAndWaitAsync(string file, string alias, int? volume, CancellationToken ct)
+        {
+            Played.Add((file, alias, volume));
+            return Task.CompletedTask;
+        }
+    }
+
+    [Fact]
+    public async Task PlayAndWaitTagReachesTheBridgeBeforeTheSpeechAfterIt()
+    {
+        var provider = new RecordingProvider();
+        var bridge = new RecordingBridge();
+        var voices = new VoiceManager(provider, new(), bridge);
+        await voices.SpeakAsync(OutputProcessor.Parse("The door opens. <AUDIO_PLAYWAIT:creak,40> It is dark."));
+
+        Assert.Equal(("creak", "creak", (int?)40), Assert.Single(bridge.Played));
+        Assert.Equal(new[] { "The door opens.", "It is dark." }, provider.Spoken.Select(s => s.Text));
+    }
+
     [Fact]
     public void SentenceSplitterKeepsTitlesAndDropsCaptions()
     {

@@ -217,7 +217,7 @@ public static class OutputProcessor
         var parts = content.Split(',');
         var alias = parts[0].Trim();
         var volume = parts.Length > 1 && int.TryParse(parts[1].Trim(), out var v) ? v : 100;
-        var cmd = new AudioWaitCommand { Type = AudioWaitType.PlayWait, Alias = alias, Volume = volume };
+        var cmd = new AudioWaitCommand { Type = AudioWaitType.PlayWait, File = alias, Alias = alias, Volume = volume };
         return (close + 1, cmd);
     }
 

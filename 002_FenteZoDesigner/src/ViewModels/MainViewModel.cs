@@ -352,6 +352,7 @@ namespace FenteZo.Designer.ViewModels
             SeedDefaultScriptLibrary();
             // The grid is built after the scripts and library are in place on the adventure.
             Map.CreateNewGrid(adv, columns, rows);
+            Map.SetStartLocation(adv.StartLocationId);
             // With no path, the first Save goes to Save As. IsDirty is true so Save is enabled and
             // auto-save covers the new adventure.
             CurrentFilePath = null;
@@ -543,6 +544,7 @@ namespace FenteZo.Designer.ViewModels
                     // gets the package's cache folder for that path.
                     string mediaFolder = _mediaFolder ?? AdventurePackageService.GetMediaCacheFolder(path);
                     await _pkg.SavePackageAsync(_adventure, path, mediaFolder, _scriptLibraryText);
+                    _mediaFolder = mediaFolder;
                 }
                 CurrentFilePath = path;
                 IsDirty = false;

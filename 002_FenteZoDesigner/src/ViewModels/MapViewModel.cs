@@ -165,6 +165,15 @@ public class MapViewModel : ViewModelBase
             }
             Locations.Remove(loc);
         }
+        // Exits of the remaining locations that led to a deleted one go too, and a link left with
+        // no destination goes with them.
+        if (adventure != null)
+        {
+            var gone = toRemove.Select(l => l.Id).ToHashSet();
+            foreach (var other in adventure.Locations)
+                other.Links.RemoveAll(link => link.Destinations.RemoveAll(d => gone.Contains(d.LocationId)) > 0
+                                              && link.Destinations.Count == 0);
+        }
         RebuildLinkLines();
     }
 
@@ -483,7 +492,7 @@ public class MapViewModel : ViewModelBase
     // ------------------------------------------------------------------
     // Items
     // ------------------------------------------------------------------
-    public void CreateItemAtLocation(LocationViewModel locVm, FenteZo.Core.Models.Adventure adventure)
+    public Item CreateItemAtLocation(LocationViewModel locVm, FenteZo.Core.Models.Adventure adventure)
     {
         // Ids come from the adventure's allocator, as for duplicated and pasted items.
         int newId = adventure.AllocateItemId();
@@ -496,6 +505,7 @@ public class MapViewModel : ViewModelBase
         adventure.Items.Add(item);
         locVm.Model.ItemIds.Add(newId);
         locVm.RebuildItemTiles(adventure);
+        return item;
     }
 
     public void UpdateItemTilePositions(FenteZo.Core.Models.Adventure adventure)
@@ -549,6 +559,7 @@ public class MapViewModel : ViewModelBase
             Id = nextId,
             Name = string.Empty,
             IsEnabled = true,
+            CurrentLocationId = loc.Model.Id,
             MovementMode = NpcMovementMode.Stationary
         };
         adventure.NPCs.Add(npc);

@@ -321,9 +321,6 @@ namespace FenteZo.Designer.ViewModels
             InputText = string.Empty;
             AddLine("> " + input);
 
-            // Don't let a spoken line run on under a new turn (fire-and-forget).
-            _voiceManager?.Stop();
-
             // Recorded before the comment check, so comment lines are kept in the recording. The
             // raw input is kept even when the engine repairs a typo.
             Recorder.Append(input);
@@ -420,6 +417,8 @@ namespace FenteZo.Designer.ViewModels
                     _voiceManager.Resume();
                     break;
                 default:
+                    // Don't let a spoken line run on under a new turn (fire-and-forget).
+                    _voiceManager.Stop();
                     // Speech runs only when no meta action is present and voice is on. SpeakAsync
                     // is not awaited.
                     if (result.SpeechSegments.Count > 0 && _voiceEnabled)
@@ -567,6 +566,7 @@ namespace FenteZo.Designer.ViewModels
             switch (cmd.Type)
             {
                 case AudioCommandType.Play:
+                case AudioCommandType.FadeIn:
                     PlaySound(cmd.Alias, cmd.Loop, cmd.Volume);
                     break;
                 case AudioCommandType.Stop:
@@ -576,6 +576,7 @@ namespace FenteZo.Designer.ViewModels
                     StopAllSounds();
                     break;
                 case AudioCommandType.SetVolume:
+                case AudioCommandType.Ramp:
                     SetVolume(cmd.Alias, cmd.Volume);
                     break;
                 case AudioCommandType.BackgroundMusic:
@@ -599,11 +600,13 @@ namespace FenteZo.Designer.ViewModels
                     }
                     break;
                 case AudioCommandType.FadeOut:
-                    // Stops and removes the track once the fade duration has elapsed.
+                    // Stops and removes the track once the fade time has elapsed, at once when it is 0.
                     var fadePlayer = _activePlayers.FirstOrDefault(x => x.Alias.Equals(cmd.Alias, StringComparison.OrdinalIgnoreCase)).Player;
-                    if (fadePlayer != null && cmd.DurationMs > 0)
+                    if (fadePlayer != null && cmd.FadeMs <= 0)
+                        StopSound(cmd.Alias);
+                    else if (fadePlayer != null)
                     {
-                        var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(cmd.DurationMs) };
+                        var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(cmd.FadeMs) };
                         timer.Tick += (_, _) =>
                         {
                             timer.Stop();

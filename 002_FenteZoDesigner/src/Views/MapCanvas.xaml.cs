@@ -648,11 +648,10 @@ namespace FenteZo.Designer.Views
             var mainVm = Application.Current.MainWindow?.DataContext as MainViewModel;
             if (mainVm?.Adventure == null) return;
 
-            Vm.CreateItemAtLocation(locVm, mainVm.Adventure);
-            // New item is always the last tile; open editor immediately
-            if (mainVm.Settings.OpenItemEditorOnCreate && locVm.ItemTiles.Count > 0)
+            var newItem = Vm.CreateItemAtLocation(locVm, mainVm.Adventure);
+            // Open the editor on the new item immediately
+            if (mainVm.Settings.OpenItemEditorOnCreate)
             {
-                var newItem = locVm.ItemTiles[^1].Item.Model;
                 var win = new ItemWindow(newItem, mainVm.Adventure) { Owner = Application.Current.MainWindow };
                 if (win.ShowDialog() == true)
                 {
