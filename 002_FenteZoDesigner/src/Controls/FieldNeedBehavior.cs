@@ -1,7 +1,6 @@
 using FenteZo.Core.Services;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 
 namespace FenteZo.Designer.Controls;
 
@@ -71,7 +70,7 @@ public static class FieldNeedBehavior
     /// and returns false. Walks up the logical tree, selecting every enclosing TabItem.</summary>
     public static bool CheckRequired(Window owner, DependencyObject root)
     {
-        // Only the first empty required box in visual-tree order is reported; any others surface
+        // Only the first empty required box in logical-tree order is reported; any others surface
         // on later OK presses.
         TextBox? empty = Descendants<TextBox>(root)
             .FirstOrDefault(b => (FieldNeed)b.GetValue(NeedProperty) == FieldNeed.Required && string.IsNullOrWhiteSpace(b.Text));
@@ -120,14 +119,15 @@ public static class FieldNeedBehavior
         panel.Children.Insert(0, Legend());
     }
 
-    /// <summary>Walks the visual descendants of <paramref name="root"/>.</summary>
+    /// <summary>Walks the logical descendants of <paramref name="root"/>, so it works before the
+    /// window is shown and reaches the content of tabs that are not selected.</summary>
     private static IEnumerable<T> Descendants<T>(DependencyObject root)
         where T : DependencyObject
     {
-        // Depth-first: each child is yielded before its own descendants.
-        for (int i = 0, count = VisualTreeHelper.GetChildrenCount(root); i < count; i++)
+        // Depth-first: each child is yielded before its own descendants. Logical children that
+        // are not elements (such as a button's string content) are skipped.
+        foreach (DependencyObject child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
         {
-            DependencyObject child = VisualTreeHelper.GetChild(root, i);
             if (child is T match)
             {
                 yield return match;

@@ -290,7 +290,36 @@ namespace FenteZo.Designer.ViewModels
                     {
                         string actionGlobal = kvp.Key;
                         ActionDefinition cmdDef = kvp.Value;
-                        foreach (CompiledPattern cp in cmdDef.Patterns)
+                        // The outcomes belong to the action, so all its rows share the same
+                        // outcome objects: a script edited on any row is saved once for the
+                        // action. Every response variant is kept, one per line.
+                        List<PatternOutcome> outcomes = new List<PatternOutcome>();
+                        foreach (var respKvp in cmdDef.Responses)
+                        {
+                            outcomes.Add(new PatternOutcome
+                            {
+                                Name = respKvp.Key,
+                                ResponseText = string.Join("\n", respKvp.Value.Select(t => t.Raw))
+                            });
+                        }
+                        foreach (var scriptKvp in cmdDef.OutcomeScripts)
+                        {
+                            string outcomeName = scriptKvp.Key;
+                            string script = scriptKvp.Value;
+                            var existing = outcomes.FirstOrDefault(o => o.Name.Equals(outcomeName, StringComparison.OrdinalIgnoreCase));
+                            if (existing != null)
+                            {
+                                existing.Script = script;
+                            }
+                            else
+                            {
+                                outcomes.Add(new PatternOutcome { Name = outcomeName, Script = script });
+                            }
+                        }
+                        // An action with responses or scripts but no phrasing of its own (e.g.
+                        // rewording a built-in action) gets one row with an empty phrasing, so it
+                        // is kept on save.
+                        foreach (string phrasing in cmdDef.Patterns.Count > 0 ? cmdDef.Patterns.Select(p => p.Raw) : new[] { string.Empty })
                         {
                             var entry = new PatternEditorEntry
                             {
@@ -298,30 +327,9 @@ namespace FenteZo.Designer.ViewModels
                                 Owner = "(adventure)",
                                 OwnerId = 0,
                                 Action = actionGlobal,
-                                Pattern = cp.Raw
+                                Pattern = phrasing
                             };
-                            foreach (var respKvp in cmdDef.Responses)
-                            {
-                                entry.Outcomes.Add(new PatternOutcome
-                                {
-                                    Name = respKvp.Key,
-                                    ResponseText = respKvp.Value.Count > 0 ? respKvp.Value[0].Raw : string.Empty
-                                });
-                            }
-                            foreach (var scriptKvp in cmdDef.OutcomeScripts)
-                            {
-                                string outcomeName = scriptKvp.Key;
-                                string script = scriptKvp.Value;
-                                var existing = entry.Outcomes.FirstOrDefault(o => o.Name.Equals(outcomeName, StringComparison.OrdinalIgnoreCase));
-                                if (existing != null)
-                                {
-                                    existing.Script = script;
-                                }
-                                else
-                                {
-                                    entry.Outcomes.Add(new PatternOutcome { Name = outcomeName, Script = script });
-                                }
-                            }
+                            entry.Outcomes.AddRange(outcomes);
                             // Adventure command rows have no primary row and are not IsDefault, so
                             // the language save loops skip them.
                             _allEntries.Add(new PatternEntryViewModel(entry, null));
@@ -491,7 +499,7 @@ namespace FenteZo.Designer.ViewModels
             // Each group is written as all pattern lines, then response lines, then script blocks.
             // Action "dance" with pattern "dance", response "You dance." and script "score 1"
             // gives "dance - dance", then "dance succeed - You dance.", then "dance succeed.script
-            // -" followed by "    score 1".
+            // - score 1" with any further script lines below it.
             if (groups.Count > 0)
             {
                 var sb = new StringBuilder();
@@ -499,29 +507,33 @@ namespace FenteZo.Designer.ViewModels
                 foreach (IGrouping<string, PatternEditorEntry> group in groups)
                 {
                     sb.AppendLine();
-                    foreach (PatternEditorEntry entry in group)
+                    // A row with an empty phrasing only carries the action's outcomes.
+                    foreach (PatternEditorEntry entry in group.Where(e => !string.IsNullOrWhiteSpace(e.Pattern)))
                     {
                         sb.AppendLine($"{entry.Action} - {entry.Pattern}");
                     }
-                    foreach (PatternEditorEntry entry in group)
+                    // Rows of one action share their outcome objects, so Distinct writes each
+                    // outcome once per action rather than once per row.
+                    List<PatternOutcome> outcomes = group.SelectMany(e => e.Outcomes).Distinct().ToList();
+                    foreach (PatternOutcome outcome in outcomes.Where(o => !string.IsNullOrWhiteSpace(o.ResponseText)))
                     {
-                        foreach (PatternOutcome outcome in entry.Outcomes.Where(o => !string.IsNullOrWhiteSpace(o.ResponseText)))
+                        // Each response variant is its own line.
+                        foreach (string variant in outcome.ResponseText.Split('\n').Where(v => !string.IsNullOrWhiteSpace(v)))
                         {
-                            sb.AppendLine($"{entry.Action} {outcome.Name} - {outcome.ResponseText}");
+                            sb.AppendLine($"{group.Key} {outcome.Name} - {variant.Trim()}");
                         }
                     }
-                    foreach (PatternEditorEntry entry in group)
+                    foreach (PatternOutcome outcome in outcomes.Where(o => !string.IsNullOrWhiteSpace(o.Script)))
                     {
-                        foreach (PatternOutcome outcome in entry.Outcomes.Where(o => !string.IsNullOrWhiteSpace(o.Script)))
+                        // The parser reads the script's first line after " - " and the lines below
+                        // it up to a blank line, so the first line goes on the header and blank
+                        // lines are left out. Lines are split on '\n', and TrimEnd also drops a
+                        // trailing '\r' from CRLF text; the parser keeps each line's indentation.
+                        List<string> lines = outcome.Script.Split('\n').Select(l => l.TrimEnd()).Where(l => l.Length > 0).ToList();
+                        sb.AppendLine($"{group.Key} {outcome.Name}.script - {lines[0].Trim()}");
+                        foreach (string line in lines.Skip(1))
                         {
-                            sb.AppendLine($"{entry.Action} {outcome.Name}.script -");
-                            // Lines are split on '\n', and TrimEnd also drops a trailing '\r' from
-                            // CRLF text. Each script line is indented four spaces under its
-                            // header.
-                            foreach (string line in outcome.Script.Split('\n'))
-                            {
-                                sb.AppendLine("    " + line.TrimEnd());
-                            }
+                            sb.AppendLine(line);
                         }
                     }
                 }
@@ -538,6 +550,9 @@ namespace FenteZo.Designer.ViewModels
             {
                 // The list is rebuilt from the rows whose OwnerId matches this location. Rows
                 // whose owner no longer exists are not written anywhere.
+                // Priority and event are not edited here, so they are taken from the pattern the
+                // row was loaded from (OriginalId 0 is a new row).
+                List<CommandPattern> originals = loc.Patterns.ToList();
                 loc.Patterns.Clear();
                 foreach (PatternEditorEntry entry in _allEntries
                     .Where(e => e.Entry.Type == PatternType.Location && e.Entry.OwnerId == loc.Id)
@@ -545,6 +560,7 @@ namespace FenteZo.Designer.ViewModels
                 {
                     // A missing "succeed" outcome saves as an empty script.
                     PatternOutcome succeedOutcome = entry.Outcomes.FirstOrDefault(o => o.Name == "succeed");
+                    CommandPattern original = originals.FirstOrDefault(p => entry.OriginalId != 0 && p.Id == entry.OriginalId);
                     loc.Patterns.Add(new CommandPattern
                     {
                         Id = entry.OriginalId != 0 ? entry.OriginalId : _adventure.AllocatePatternId(),
@@ -552,7 +568,8 @@ namespace FenteZo.Designer.ViewModels
                         Pattern = entry.Pattern,
                         InlineScript = succeedOutcome?.Script ?? string.Empty,
                         IsEnabled = entry.Status == PatternStatus.Active,
-                        Priority = 0
+                        Priority = original?.Priority ?? 0,
+                        EventName = original?.EventName ?? string.Empty
                     });
                 }
             }
@@ -560,12 +577,14 @@ namespace FenteZo.Designer.ViewModels
             // Rebuild item patterns
             foreach (Item item in _adventure.Items)
             {
+                List<CommandPattern> originals = item.Patterns.ToList();
                 item.Patterns.Clear();
                 foreach (PatternEditorEntry entry in _allEntries
                     .Where(e => e.Entry.Type == PatternType.Item && e.Entry.OwnerId == item.Id)
                     .Select(e => e.Entry))
                 {
                     PatternOutcome succeedOutcome = entry.Outcomes.FirstOrDefault(o => o.Name == "succeed");
+                    CommandPattern original = originals.FirstOrDefault(p => entry.OriginalId != 0 && p.Id == entry.OriginalId);
                     item.Patterns.Add(new CommandPattern
                     {
                         Id = entry.OriginalId != 0 ? entry.OriginalId : _adventure.AllocatePatternId(),
@@ -573,7 +592,8 @@ namespace FenteZo.Designer.ViewModels
                         Pattern = entry.Pattern,
                         InlineScript = succeedOutcome?.Script ?? string.Empty,
                         IsEnabled = entry.Status == PatternStatus.Active,
-                        Priority = 0
+                        Priority = original?.Priority ?? 0,
+                        EventName = original?.EventName ?? string.Empty
                     });
                 }
             }
@@ -581,12 +601,14 @@ namespace FenteZo.Designer.ViewModels
             // Rebuild NPC patterns
             foreach (NPC npc in _adventure.NPCs)
             {
+                List<CommandPattern> originals = npc.Patterns.ToList();
                 npc.Patterns.Clear();
                 foreach (PatternEditorEntry entry in _allEntries
                     .Where(e => e.Entry.Type == PatternType.NPC && e.Entry.OwnerId == npc.Id)
                     .Select(e => e.Entry))
                 {
                     PatternOutcome succeedOutcome = entry.Outcomes.FirstOrDefault(o => o.Name == "succeed");
+                    CommandPattern original = originals.FirstOrDefault(p => entry.OriginalId != 0 && p.Id == entry.OriginalId);
                     npc.Patterns.Add(new CommandPattern
                     {
                         Id = entry.OriginalId != 0 ? entry.OriginalId : _adventure.AllocatePatternId(),
@@ -594,7 +616,8 @@ namespace FenteZo.Designer.ViewModels
                         Pattern = entry.Pattern,
                         InlineScript = succeedOutcome?.Script ?? string.Empty,
                         IsEnabled = entry.Status == PatternStatus.Active,
-                        Priority = 0
+                        Priority = original?.Priority ?? 0,
+                        EventName = original?.EventName ?? string.Empty
                     });
                 }
             }

@@ -34,6 +34,14 @@ public partial class AdventurePatternEditor : Window
         try
         {
             var actions = PatternFileParser.Parse(text);
+            // The parser only logs a phrasing that does not compile, so each phrasing line
+            // ("verb - phrasing", a head without a qualifier) is compiled again here, which throws.
+            foreach (string line in text.Split('\n').Select(l => l.Trim()).Where(l => !l.StartsWith('#') && l.Contains(" - ")))
+            {
+                int sep = line.IndexOf(" - ", StringComparison.Ordinal);
+                if (!line[..sep].Trim().Contains(' '))
+                    PatternCompiler.Compile(line[(sep + 3)..].Trim());
+            }
             // Phrasings are counted across all actions. Responses are summed per response group,
             // so an action with groups of 2 and 1 adds 3.
             int phrasings = actions.Values.Sum(a => a.Patterns.Count);

@@ -109,9 +109,9 @@ namespace FenteZo.Designer.Views
 
 			try
 			{
-				// The parser is given the same "action - phrasing" line form it reads, and any
-				// exception it throws is shown and keeps Create disabled.
-				PatternFileParser.Parse($"{action} - {pattern}");
+				// The phrasing is compiled as the engine compiles it (the file parser would only
+				// log a bad one), and any exception it throws is shown and keeps Create disabled.
+				PatternCompiler.Compile(pattern);
 				ValidateResult.Text = "✓ Phrasing is valid";
 				ValidateResult.Foreground = FindResource("BrushAccentSuccess") as System.Windows.Media.Brush;
 				_validated = true;

@@ -209,12 +209,10 @@ public partial class PatternEditorWindow : Window
         ValidateResult.Visibility = Visibility.Visible;
         try
         {
-            // The parser expects "Action - Pattern" when an action exists. For example, Action
-            // "Take" with Pattern "pick up lamp" gives "Take - pick up lamp". The parse result is
-            // discarded; only a thrown exception marks the entry invalid, and its Message becomes
-            // ValidationError.
-            PatternFileParser.Parse(string.IsNullOrWhiteSpace(entry.Action)
-                ? entry.Pattern : $"{entry.Action} - {entry.Pattern}");
+            // The phrasing is compiled as the engine compiles it; the file parser would only log a
+            // bad one. The result is discarded; only a thrown exception marks the entry invalid,
+            // and its Message becomes ValidationError.
+            PatternCompiler.Compile(entry.Pattern);
             entry.IsValidated       = true;
             entry.ValidationError   = string.Empty;
             ValidateResult.Text     = "✓ Phrasing is valid";
@@ -549,9 +547,8 @@ public partial class PatternEditorWindow : Window
             validCount++;
             try
             {
-                // Same input format as ValidateBtn_Click, so single and bulk validation agree.
-                PatternFileParser.Parse(string.IsNullOrWhiteSpace(entryVm.Entry.Action)
-                    ? entryVm.Entry.Pattern : $"{entryVm.Entry.Action} - {entryVm.Entry.Pattern}");
+                // Same check as ValidateBtn_Click, so single and bulk validation agree.
+                PatternCompiler.Compile(entryVm.Entry.Pattern);
                 entryVm.Entry.IsValidated    = true;
                 entryVm.Entry.ValidationError = string.Empty;
             }
