@@ -45,6 +45,22 @@ public class ScriptTests
     }
 
     [Fact]
+    public void BasicStyleScriptTurnedCanonicalRunsToExpectedOutput()
+    {
+        const string basic = """
+            Dim total = 0
+            Do 3 Times
+                Dim total = total + 2
+            Loop
+            If total = 6 And Not False Then
+                Print("total " + total + ", \"Not now\"")
+            End If
+            """;
+        string canonical = StyleProfileFactory.GetProfile("Basic", "Canonical").ToCanonical(basic);
+        Assert.Equal(new[] { "total 6, \"Not now\"" }, new ScriptInterpreter(State()).Run(canonical).OutputLines);
+    }
+
+    [Fact]
     public void ValidatorReportsSyntaxErrorWithItsLine()
     {
         var result = new ScriptValidator().Validate("let a = 1\nif a = 1 then\n  let = 2\nendif");

@@ -167,9 +167,9 @@ namespace FenteZo.Core.Scripting
             while (i < text.Length)
             {
                 char c = text[i];
-                // Every quote outside a comment toggles string state. There is no escape handling,
-                // so a quoted quote also toggles.
-                if (!inComment && c == '"')
+                // Every quote outside a comment toggles string state, except a quote escaped with a
+                // backslash inside a string (\" as the lexer reads it).
+                if (!inComment && c == '"' && !(inString && i > 0 && text[i - 1] == '\\'))
                 {
                     inString = !inString;
                 }

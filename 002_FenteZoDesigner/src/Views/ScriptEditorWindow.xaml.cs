@@ -835,6 +835,13 @@ namespace FenteZo.Designer.Views
         private readonly System.Windows.Threading.DispatcherTimer _validateTimer =
             new() { Interval = TimeSpan.FromMilliseconds(600) };
         private List<CompletionEntry>? _pool;
+        /// <summary>Preferences → Script style and Format codes: the editor shows scripts in this
+        /// profile and hands them back canonical.</summary>
+        private readonly StyleProfile _style;
+        private readonly Models.AppSettings _settings = Models.AppSettings.Load();
+        /// <summary>The highlighting palette of the settings, indexed by <see cref="Hue"/>.</summary>
+        private readonly Brush[] _palette;
+        private readonly HashSet<string> _keywords, _booleans, _functionWords;
         private string? _current;
         private bool _loading;
         private int _errorCount;
@@ -852,7 +859,7 @@ namespace FenteZo.Designer.Views
         {
             foreach (var kv in scripts)
             {
-                _scripts[kv.Key] = kv.Value ?? string.Empty;
+                _scripts[kv.Key] = _style.FromCanonical(kv.Value ?? string.Empty);
                 ScriptList.Items.Add(kv.Key);
             }
             EventButtons.Visibility = EventOwnerTypes.Contains(ownerType) ? Visibility.Visible : Visibility.Collapsed;
@@ -874,13 +881,26 @@ namespace FenteZo.Designer.Views
             ScriptListPanel.Visibility = Visibility.Collapsed;
             HeaderLabel.Text = ownerName;
             _loading = true;
-            Editor.Text = script ?? string.Empty;
+            Editor.Text = _style.FromCanonical(script ?? string.Empty);
             _loading = false;
         }
 
         private ScriptEditorWindow(string ownerName, string ownerType, FenteZo.Core.Models.Adventure? adventure,
             LanguageProfile? profile, bool single)
         {
+            _style = StyleProfileFactory.GetProfile(_settings.ScriptStyleProfile, _settings.FormatCodeStyle);
+            _palette = new[]
+            {
+                _settings.EditorColKeyword, _settings.EditorColString, _settings.EditorColNumber, _settings.EditorColComment,
+                _settings.EditorColFunction, _settings.EditorColFuncName, _settings.EditorColObject, _settings.EditorColBoolean,
+                _settings.EditorColVarString, _settings.EditorColVarNumber, _settings.EditorColVarBool, _settings.EditorColVarUnknown
+            }.Select(ColourBrush).ToArray();
+            // Canonical words read in every profile, so they are keywords next to the profile's own.
+            _keywords = StyleProfileFactory.GetProfile("English").GetDisplayKeywords().Concat(_style.GetDisplayKeywords())
+                .SelectMany(k => k.Split(' ')).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            _booleans = _style.GetDisplayBooleans().Concat(new[] { "true", "false" }).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            _functionWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+                { "function", "call", "run", "gosub", _style.Keywords.GetValueOrDefault("call") ?? "call" };
             InitializeComponent();
             _ownerType = ownerType;
             _adventure = adventure;
@@ -896,13 +916,13 @@ namespace FenteZo.Designer.Views
         }
 
         /// <summary>The edited text of the single script (or of the script currently shown).</summary>
-        public string GetScript() => Editor.Text;
+        public string GetScript() => _style.ToCanonical(Editor.Text);
 
         /// <summary>All named scripts as edited, including added ones and without removed ones.</summary>
         public Dictionary<string, string> GetScripts()
         {
             CommitCurrent();
-            return new Dictionary<string, string>(_scripts);
+            return _scripts.ToDictionary(kv => kv.Key, kv => _style.ToCanonical(kv.Value));
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e)
@@ -947,7 +967,7 @@ namespace FenteZo.Designer.Views
             if (!_scripts.ContainsKey(name))
             {
                 // Adventure-level triggers start from their suggested starter script.
-                _scripts[name] = _ownerType == "Global" ? Services.GlobalScriptTemplates.Load(name) : string.Empty;
+                _scripts[name] = _ownerType == "Global" ? _style.FromCanonical(Services.GlobalScriptTemplates.Load(name)) : string.Empty;
                 ScriptList.Items.Add(name);
             }
             ScriptList.SelectedItem = name;
@@ -975,6 +995,7 @@ namespace FenteZo.Designer.Views
 
         private void Editor_TextChanged(object sender, TextChangedEventArgs e)
         {
+            Highlight();
             if (_loading) return;
             // Restarting the timer checks the text once typing pauses.
             _validateTimer.Stop();
@@ -995,7 +1016,7 @@ namespace FenteZo.Designer.Views
                 : _scripts.Select(kv => new KeyValuePair<string?, string>(kv.Key, kv.Value)).ToArray();
             foreach (var (name, text) in toCheck)
             {
-                foreach (var issue in validator.Validate(text).Issues.OrderBy(i => i.Line))
+                foreach (var issue in validator.Validate(_style.ToCanonical(text)).Issues.OrderBy(i => i.Line))
                 {
                     bool isError = issue.Severity == ValidationSeverity.Error;
                     if (isError) errors++; else warnings++;
@@ -1051,12 +1072,89 @@ namespace FenteZo.Designer.Views
             CaretLabel.Text = $"Ln {line}, Col {caret - lineStart + 1}";
         }
 
+        // ── highlighting ───────────────────────────────────────────────────────
+
+        /// <summary>Kinds of script text, in the order of the palette.</summary>
+        private enum Hue { Keyword, String, Number, Comment, Function, FuncName, Object, Boolean, VarString, VarNumber, VarBool, VarUnknown }
+
+        /// <summary>Comments, strings (which may run over lines, as the lexer reads them), numbers and words.</summary>
+        private static readonly Regex Tokens = new(
+            @"(?<c>(?:#|//)[^\r\n]*)|(?<s>""(?:\\.|[^""\\])*""?|'(?:\\.|[^'\\])*'?)|(?<n>\b\d+(?:\.\d+)?)|(?<w>[\p{L}_][\p{L}\p{Nd}_]*)");
+
+        /// <summary>"name = value" or "name to value"; the start of the value tells the variable's kind.</summary>
+        private static readonly Regex Assignments = new(
+            @"(?<n>[\p{L}_][\p{L}\p{Nd}_]*)[ \t]*(?:=|\bto\b)[ \t]*(?<v>[""']|-?\d|[\p{L}_]+)", RegexOptions.IgnoreCase);
+
+        private static readonly HashSet<string> Objects =
+            ScriptMemberCatalog.All.Select(m => m.Object).ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Rebuilds the coloured copy of the editor's text shown under it.</summary>
+        private void Highlight()
+        {
+            string text = Editor.Text;
+            // A variable takes the kind of the first value assigned to it.
+            var kinds = new Dictionary<string, Hue>(StringComparer.OrdinalIgnoreCase);
+            foreach (Match a in Assignments.Matches(text))
+            {
+                string v = a.Groups["v"].Value;
+                kinds.TryAdd(a.Groups["n"].Value, v[0] is '"' or '\'' ? Hue.VarString
+                    : v[0] == '-' || char.IsDigit(v[0]) ? Hue.VarNumber : _booleans.Contains(v) ? Hue.VarBool : Hue.VarUnknown);
+            }
+            var inlines = HighlightText.Inlines;
+            inlines.Clear();
+            int at = 0;
+            Match? previous = null;
+            foreach (Match m in Tokens.Matches(text))
+            {
+                if (m.Index > at) inlines.Add(new System.Windows.Documents.Run(text[at..m.Index]));
+                inlines.Add(new System.Windows.Documents.Run(m.Value) { Foreground = _palette[(int)HueOf(text, m, previous, kinds)] });
+                at = m.Index + m.Length;
+                previous = m;
+            }
+            if (at < text.Length) inlines.Add(new System.Windows.Documents.Run(text[at..]));
+        }
+
+        private Hue HueOf(string text, Match m, Match? previous, Dictionary<string, Hue> kinds)
+        {
+            if (m.Groups["c"].Success) return Hue.Comment;
+            if (m.Groups["s"].Success) return Hue.String;
+            if (m.Groups["n"].Success) return Hue.Number;
+            int b = m.Index, e = m.Index + m.Length;
+            while (b > 0 && text[b - 1] is ' ' or '\t') b--;
+            while (e < text.Length && text[e] is ' ' or '\t') e++;
+            char before = b > 0 ? text[b - 1] : '\0', after = e < text.Length ? text[e] : '\0';
+            // The name after "function", "function." or "call" on the same line.
+            if (previous != null && previous.Groups["w"].Success && _functionWords.Contains(previous.Value)
+                && text[(previous.Index + previous.Length)..m.Index].Trim(' ', '\t', '.').Length == 0)
+                return Hue.FuncName;
+            // After '.' a word is a member: a method when called, else a property.
+            if (before == '.') return after == '(' ? Hue.Function : Hue.Object;
+            if (_booleans.Contains(m.Value)) return Hue.Boolean;
+            if (_keywords.Contains(m.Value)) return Hue.Keyword;
+            if (after == '.' || Objects.Contains(m.Value)) return Hue.Object;
+            if (after == '(') return Hue.Function;
+            return kinds.TryGetValue(m.Value, out Hue kind) ? kind : Hue.VarUnknown;
+        }
+
+        /// <summary>Keeps the coloured copy under the text box's text as it scrolls, cut to its view.</summary>
+        private void Editor_ScrollChanged(object sender, ScrollChangedEventArgs e)
+        {
+            if (e.OriginalSource is not ScrollViewer view) return;
+            Rect first = Editor.GetRectFromCharacterIndex(0);
+            if (first.IsEmpty) return;
+            Point corner = view.TranslatePoint(new Point(), Editor);
+            HighlightText.RenderTransform = new TranslateTransform(first.Left, first.Top);
+            HighlightText.Clip = new RectangleGeometry(
+                new Rect(corner.X - first.Left, corner.Y - first.Top, view.ViewportWidth, view.ViewportHeight));
+        }
+
         // ── reference list, Respond palette and completion ────────────────────
 
         /// <summary>Inserts text at the caret, replacing any selection.</summary>
         private void InsertAtCaret(string text)
         {
             if (Editor.IsReadOnly || !Editor.IsEnabled) return;
+            text = _style.FromCanonical(text);
             int at = Editor.SelectionStart;
             Editor.SelectedText = text;
             Editor.Select(at + text.Length, 0);
@@ -1125,10 +1223,12 @@ namespace FenteZo.Designer.Views
         {
             if (_pool == null)
             {
-                var settings = Models.AppSettings.Load();
                 _pool = ScriptReferenceData.BuildPool(
-                        ColourBrush(settings.EditorColKeyword), ColourBrush(settings.EditorColObject), ColourBrush(settings.EditorColFunction))
-                    .Select(p => new CompletionEntry(p.Label, p.Detail, p.Insert, p.Glyph, p.Colour)).ToList();
+                        ColourBrush(_settings.EditorColKeyword), ColourBrush(_settings.EditorColObject), ColourBrush(_settings.EditorColFunction))
+                    .Select(p => new CompletionEntry(_style.FromCanonical(p.Label), p.Detail, p.Insert, p.Glyph, p.Colour)).ToList();
+                // The profile's keywords the pool does not offer yet; inserts are turned into the profile at the caret.
+                _pool.AddRange(_style.GetDisplayKeywords().Where(k => !_pool.Any(p => p.Label.Equals(k, StringComparison.OrdinalIgnoreCase)))
+                    .Select(k => new CompletionEntry(k, "keyword", _style.ToCanonical(k), "⌨", _palette[(int)Hue.Keyword])));
             }
             string prefix = WordBeforeCaret();
             var matches = _pool.Where(p => p.Label.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).ToList();

@@ -26,6 +26,9 @@ public partial class ScriptLibraryEditorWindow : Window
     private readonly string? _path;
     private readonly DispatcherTimer _checkTimer = new() { Interval = TimeSpan.FromMilliseconds(800) };
     private ScriptLibraryParseResult? _parsed;
+    /// <summary>Preferences → Script style and Format codes: the text is shown in this profile and
+    /// checked and saved canonical.</summary>
+    private readonly StyleProfile _style;
 
     /// <summary>The saved library text; null until Save succeeds.</summary>
     public string? ResultText { get; private set; }
@@ -43,7 +46,9 @@ public partial class ScriptLibraryEditorWindow : Window
         _adventure = adventure;
         _path = path;
         Title = "Script Library — " + _sourceName;
-        LibraryText.Text = ScriptLibraryParser.ToText(library);
+        var settings = Models.AppSettings.Load();
+        _style = StyleProfileFactory.GetProfile(settings.ScriptStyleProfile, settings.FormatCodeStyle);
+        LibraryText.Text = _style.FromCanonical(ScriptLibraryParser.ToText(library));
         _checkTimer.Tick += (_, _) => { _checkTimer.Stop(); Check(); };
         Closed += (_, _) => _checkTimer.Stop();
         Check();
@@ -53,7 +58,7 @@ public partial class ScriptLibraryEditorWindow : Window
     private void Check()
     {
         _checkTimer.Stop();
-        string text = LibraryText.Text;
+        string text = _style.ToCanonical(LibraryText.Text);
         _parsed = ScriptLibraryParser.Parse(text, _sourceName);
         ScriptLibrary? lib = _parsed.Library;
 
@@ -141,7 +146,7 @@ public partial class ScriptLibraryEditorWindow : Window
                 "Script Library", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
             return;
 
-        string text = LibraryText.Text;
+        string text = _style.ToCanonical(LibraryText.Text);
         if (_path != null)
         {
             try
