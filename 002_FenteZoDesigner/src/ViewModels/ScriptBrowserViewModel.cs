@@ -368,6 +368,21 @@ namespace FenteZo.Designer.ViewModels
 			OnPropertyChanged(nameof(StatusSummary));
 		}
 
+		/// <summary>
+		/// Adds an empty global procedure, or a global function as its definition
+		/// (<c>function.Name()</c> … <c>endfunction</c>, which the engine looks up by name), rebuilds
+		/// the list and returns the row to open. An existing name is kept as it is, and
+		/// <paramref name="added"/> is false.
+		/// </summary>
+		public ScriptBrowserItemViewModel AddGlobalScript(string name, bool isProcedure, out bool added)
+		{
+			var scripts = isProcedure ? _adventure.GlobalProcedures : _adventure.GlobalFunctions;
+			added = scripts.TryAdd(name, isProcedure ? string.Empty : $"function.{name}()\n\n    return \nendfunction");
+			Refresh();
+			return Make(isProcedure ? "Procedure" : "Function", _adventure.AdventureName, name, scripts[name],
+				type: isProcedure ? "named" : "function");
+		}
+
 		private IEnumerable<ScriptBrowserItemViewModel> EnumerateScripts()
 		{
 			var adv = _adventure;

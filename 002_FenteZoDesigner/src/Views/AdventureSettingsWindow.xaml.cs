@@ -10,8 +10,8 @@ namespace FenteZo.Designer.Views;
 /// <summary>
 /// Edits the adventure's own top-level settings: name, author, version, language, description,
 /// start location, front screen and intro, score and rooms-explored display, sound, volume,
-/// command matching, narrator voice, save compatibility and the voice profiles. The fields are
-/// written back only on OK; the caller then marks the adventure changed.
+/// command matching, narrator voice, save compatibility, the voice profiles and the global
+/// variables. The fields are written back only on OK; the caller then marks the adventure changed.
 /// </summary>
 public partial class AdventureSettingsWindow : Window
 {
@@ -21,6 +21,8 @@ public partial class AdventureSettingsWindow : Window
     private readonly Adventure _adventure;
     /// <summary>Working copy of the voice profiles, written back on OK.</summary>
     private readonly Dictionary<string, VoiceProfile> _voices;
+    /// <summary>Rows of the Global Variables grid, written back as typed variables on OK.</summary>
+    private readonly List<GlobalVarRow> _globalVars;
 
     public AdventureSettingsWindow(Adventure adventure)
     {
@@ -64,6 +66,10 @@ public partial class AdventureSettingsWindow : Window
         TxtRevision.Text      = $"(current revision {adventure.RevisionNumber})";
         _voices = new Dictionary<string, VoiceProfile>(adventure.VoiceProfiles);
         RefreshVoices();
+        ColGlobalVarType.ItemsSource = Enum.GetValues<VarType>();
+        _globalVars = adventure.GlobalVariables.Select(v => new GlobalVarRow
+            { Name = v.Name, Type = v.Type, ValueText = Convert.ToString(v.Value) ?? string.Empty }).ToList();
+        GlobalVarsGrid.ItemsSource = _globalVars;
 
         TxtName.Focus();
     }
@@ -92,6 +98,22 @@ public partial class AdventureSettingsWindow : Window
             TxtSavesFrom.Focus();
             return;
         }
+        // The last cell edit is committed first. Rows without a name are dropped; a value that
+        // does not read as its type keeps the dialog open on the Global Variables tab.
+        GlobalVarsGrid.CommitEdit(DataGridEditingUnit.Row, true);
+        var globals = new List<Variable>();
+        foreach (var row in _globalVars.Where(r => !string.IsNullOrWhiteSpace(r.Name)))
+        {
+            object? value = ToValue(row.Type, row.ValueText);
+            if (value == null)
+            {
+                MessageBox.Show(this, $"The value of the global variable '{row.Name.Trim()}' is not a {row.Type}.", "Invalid",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+                GlobalVarsTab.IsSelected = true;
+                return;
+            }
+            globals.Add(new Variable { Name = row.Name.Trim(), Type = row.Type, Value = value });
+        }
 
         // Single-line fields are trimmed; the texts are kept exactly as typed.
         _adventure.AdventureName = TxtName.Text.Trim();
@@ -116,9 +138,22 @@ public partial class AdventureSettingsWindow : Window
         _adventure.NarratorVoiceId   = TxtNarratorVoice.Text.Trim();
         _adventure.SavesCompatibleFromRevision = savesFrom;
         _adventure.VoiceProfiles = _voices;
+        _adventure.GlobalVariables = globals;
 
         DialogResult = true;
     }
+
+    /// <summary>
+    /// The value a row's text stands for under its type (a Float as a double, as the adventure
+    /// file reads it); null when the text does not read as that type. A String keeps its text.
+    /// </summary>
+    private static object? ToValue(VarType type, string text) => type switch
+    {
+        VarType.Bool  => bool.TryParse(text.Trim(), out bool b) ? b : null,
+        VarType.Int   => int.TryParse(text.Trim(), out int i) ? i : null,
+        VarType.Float => double.TryParse(text.Trim(), out double d) ? d : null,
+        _             => text,
+    };
 
     private void RefreshVoices() =>
         LstVoices.ItemsSource = _voices.Keys.OrderBy(k => k, StringComparer.OrdinalIgnoreCase).ToList();

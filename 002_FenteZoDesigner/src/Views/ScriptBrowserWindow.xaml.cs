@@ -14,7 +14,8 @@ namespace FenteZo.Designer.Views;
 /// The view of <see cref="ScriptBrowserViewModel"/>: every script of the adventure and its
 /// library, filtered and searched, with a preview. Edit opens the script in the
 /// <see cref="ScriptEditorWindow"/> and writes the result back to its owner; library scripts are
-/// shown read-only, as they are edited in the script library.
+/// shown read-only, as they are edited in the script library. New… adds a global procedure or
+/// function and opens it the same way.
 /// </summary>
 public partial class ScriptBrowserWindow : Window
 {
@@ -48,6 +49,19 @@ public partial class ScriptBrowserWindow : Window
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
+
+    /// <summary>
+    /// Adds a global procedure or function under the name asked for and opens it in the editor
+    /// like Edit does; cancelling the editor keeps the new entry.
+    /// </summary>
+    private void New_Click(object sender, RoutedEventArgs e)
+    {
+        var dlg = new NewFunctionNameDialog { Owner = this };
+        if (dlg.ShowDialog() != true) return;
+        var item = _vm.AddGlobalScript(dlg.FunctionName.Trim(), dlg.IsProcedure, out bool added);
+        if (added) (Application.Current.MainWindow?.DataContext as MainViewModel)?.MarkDirty();
+        OnEditRequested(this, item);
+    }
 
     /// <summary>Opens the row's script and stores the edited text where the row came from.</summary>
     private void OnEditRequested(object? sender, ScriptBrowserItemViewModel item)
