@@ -588,13 +588,13 @@ public static class PatternMatcher
         }
 
         // With a quantifier but no name match, the first word that equals a label word, or a
-        // singular of one, selects every visible item sharing it.
+        // singular of one, selects every candidate item sharing it.
         if (hasQuantifier && found.Count == 0)
         {
             for (var i = searchStart; i < words.Length; i++)
             {
                 var deps = Singulars(words[i]);
-                var matching = ctx.VisibleItems.Where(x => Normalise(x.Label).Any(w => w == words[i] || deps.Contains(w))).ToList();
+                var matching = (ctx.ItemCandidatesOverride ?? ctx.VisibleItems).Where(x => Normalise(x.Label).Any(w => w == words[i] || deps.Contains(w))).ToList();
                 if (matching.Count > 0)
                 {
                     found.AddRange(matching);
