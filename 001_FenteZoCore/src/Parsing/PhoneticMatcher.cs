@@ -60,7 +60,7 @@ public static class PhoneticMatcher
                     // The i++ consumes the h, so "ch" yields a single X.
                     if (next == 'h') { sb.Append('X'); i++; }
                     else if (next is 'e' or 'i' or 'y') sb.Append('S');
-                    else if (next != 'k') sb.Append('K');
+                    else sb.Append('K');
                     break;
                 case 'd':
                     // "dge" and "dgi" read as J, and i += 2 skips the g and the vowel after it.
