@@ -243,20 +243,25 @@ namespace FenteZo.Core.Scripting.Handlers
                     if (gv == null) return null;
                     // The item is detached from its current holder before being handed over, so it
                     // is never listed under two owners.
-                    c.Ctx.RemoveItemFromOwner(gv.Id);
                     if (c.Args.Count > 0)
                     {
                         string target = c.Ctx.Str(c.Ctx.Evaluate(c.Args[0]));
                         // "Player" selects the player. Any other text is looked up as an NPC name.
                         if (c.Ctx.Eq(target, "Player"))
                         {
+                            c.Ctx.RemoveItemFromOwner(gv.Id);
                             c.Ctx.State.Player.CarriedItemIds.Add(gv.Id);
                             // An item handed to the player always starts unworn.
                             gv.IsWorn = false;
                         }
                         else
                         {
-                            c.Ctx.State.Adventure.GetNPCByName(target)?.CarriedItemIds.Add(gv.Id);
+                            var npc = c.Ctx.State.Adventure.GetNPCByName(target);
+                            if (npc != null)
+                            {
+                                c.Ctx.RemoveItemFromOwner(gv.Id);
+                                npc.CarriedItemIds.Add(gv.Id);
+                            }
                         }
                     }
                     return null;
@@ -266,7 +271,7 @@ namespace FenteZo.Core.Scripting.Handlers
                 "Moves it to this location",
                 (c) =>
                 {
-                    Item dv = Named(c);
+                    Item dv = Outer(c);
                     if (dv != null)
                     {
                         c.Ctx.RemoveItemFromOwner(dv.Id);
@@ -283,9 +288,13 @@ namespace FenteZo.Core.Scripting.Handlers
                     Item mov = Outer(c);
                     if (mov != null && c.Args.Count > 0)
                     {
-                        c.Ctx.RemoveItemFromOwner(mov.Id);
                         // The argument is resolved as a location, either by id or by name.
-                        c.Ctx.ResolveLocation(c.Ctx.Evaluate(c.Args[0]))?.ItemIds.Add(mov.Id);
+                        var dest = c.Ctx.ResolveLocation(c.Ctx.Evaluate(c.Args[0]));
+                        if (dest != null)
+                        {
+                            c.Ctx.RemoveItemFromOwner(mov.Id);
+                            dest.ItemIds.Add(mov.Id);
+                        }
                     }
                     return null;
                 }),
