@@ -120,10 +120,15 @@ namespace FenteZo.Core.Scripting.Handlers
                         return;
                     }
                 case "name":
-                    // This writes only the current location's name, though the getter can read
-                    // another place.
-                    if (_ctx.State.CurrentLocation != null) _ctx.State.CurrentLocation.Name = _ctx.Str(value, true);
-                    return;
+                    {
+                        // A target arg picks another location, as the getter can read another
+                        // place.
+                        Location target = assign.Target.Args.Count > 0
+                            ? _ctx.ResolveLocation(_ctx.Evaluate(assign.Target.Args[0]))
+                            : _ctx.State.CurrentLocation;
+                        if (target != null) target.Name = _ctx.Str(value, true);
+                        return;
+                    }
                 case "furniture":
                     if (chain.Count != 3) throw new ScriptException("Furniture requires 3-element chain");
                     AssignFurniture(assign, chain, value);
