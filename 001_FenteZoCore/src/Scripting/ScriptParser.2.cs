@@ -40,6 +40,8 @@ namespace FenteZo.Core.Scripting
         /// newline handling must not swallow/require it (see ExpectNewLineOrEOF).
         /// </summary>
         private int _oneLineDepth;
+        // Multi-line ifs still open around the statement being parsed.
+        private int _ifBlockDepth;
 
         /// <summary>Non-fatal syntax errors collected while parsing (empty when parsing succeeded).</summary>
         public IReadOnlyList<string> ParseErrors => _parseErrors;
@@ -298,12 +300,13 @@ namespace FenteZo.Core.Scripting
             // reaches this point yields null without moving, and this guard then reports it and
             // skips it. A null after progress, such as a blank line or a let that failed and
             // resynchronised, adds no error.
-            if (stmt == null && _pos == before && !IsAtEnd())
+            if (_pos == before && !IsAtEnd())
             {
                 // Nothing recognised and the cursor did not advance — a stray token.
                 // Don't let the parse loop re-try the same token forever: record the error and skip it.
                 _parseErrors.Add($"Unexpected '{Current().Lexeme}' at line {Current().Line}");
                 Advance();
+                stmt = null;
             }
             return stmt;
         }
@@ -483,18 +486,19 @@ namespace FenteZo.Core.Scripting
                 else
                 {
                     // Not closed on this line: `if c then stmt [else stmt]` takes one
-                    // statement per branch and an optional trailing endif.
+                    // statement per branch and an optional trailing endif. Inside an open
+                    // multi-line if, an else or endif on a later line closes that block instead.
                     var body = ParseStatement();
                     var thenList = body != null ? new List<ScriptNode> { body } : new List<ScriptNode>();
                     var elseList = new List<ScriptNode>();
-                    if (Check(TokenType.Else))
+                    if ((_ifBlockDepth == 0 || _tokens[_pos - 1].Type != TokenType.NewLine) && Check(TokenType.Else))
                     {
                         Advance();
                         var elseStmt = ParseStatement();
                         if (elseStmt != null)
                             elseList.Add(elseStmt);
                     }
-                    if (Check(TokenType.EndIf))
+                    if ((_ifBlockDepth == 0 || _tokens[_pos - 1].Type != TokenType.NewLine) && Check(TokenType.EndIf))
                         Advance();
                     return new IfStmt(condition, thenList, elseList);
                 }
@@ -502,6 +506,7 @@ namespace FenteZo.Core.Scripting
 
             // Multi-line block: skip newline
             SkipNewLines();
+            _ifBlockDepth++;
 
             // Parse true statements
             var thenStmts = new List<ScriptNode>();
@@ -526,6 +531,7 @@ namespace FenteZo.Core.Scripting
                 elseStmtsList = ParseElseChain();
                 // Don't consume endif: the recursive chain already consumed it in its
                 // innermost branch.
+                _ifBlockDepth--;
                 return new IfStmt(condition, thenStmts, elseStmtsList);
             }
 
@@ -545,6 +551,7 @@ namespace FenteZo.Core.Scripting
                     // Consume the endif immediately for single-line form
                     if (Check(TokenType.EndIf))
                         Advance();
+                    _ifBlockDepth--;
                     return new IfStmt(condition, thenStmts, elseStmtsList);
                 }
 
@@ -563,6 +570,7 @@ namespace FenteZo.Core.Scripting
 
             Consume(TokenType.EndIf, "Expected 'endif'");
             ExpectNewLineOrEOF();
+            _ifBlockDepth--;
 
             return new IfStmt(condition, thenStmts, elseStmtsList);
         }
@@ -586,9 +594,10 @@ namespace FenteZo.Core.Scripting
                     var stmt = ParseStatement();
                     if (stmt != null)
                         elseBody.Add(stmt);
-                    if (Check(TokenType.EndIf))
+                    if (Check(TokenType.Else) || Check(TokenType.ElseIf))
+                        elseElseBody = ParseElseChain(); // the recursive chain consumes the endif
+                    else if (Check(TokenType.EndIf))
                         Advance();
-                    // Don't recurse into another elseif — we already consumed the endif
                 }
                 else
                 {
