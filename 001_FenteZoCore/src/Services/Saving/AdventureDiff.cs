@@ -175,7 +175,9 @@ public static class AdventureDiff
             Diff(path, o.Element, e.Element, changes);
             path.RemoveAt(path.Count - 1);
         }
-        foreach (var e in oldList)
+        // Removes are emitted from the last element back, so removing one occurrence does not
+        // renumber those still to be removed.
+        foreach (var e in Enumerable.Reverse(oldList))
         {
             if (fresh.Contains(Id(e)))
             {
