@@ -281,6 +281,8 @@ public class ScriptValidator
                 // Unknown and passes every check below.
                 var targetType = InferMemberType(compound.Target, definedVars);
                 var opType = InferExprType(compound.Value, definedVars);
+                CheckMember(compound.Target, definedVars, issues);
+                CheckExpr(compound.Value, definedVars, issues);
 
                 // += stays allowed on String and Number targets; only a Boolean target is
                 // rejected.
