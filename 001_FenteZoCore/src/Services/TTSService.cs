@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using FenteZo.Core.Models;
 
@@ -27,13 +28,13 @@ public class DeliverySettings
         {
             // Signed percentage: "-10%" becomes -0.10.
             Pitch = profile.Pitch != "default" && profile.Pitch.EndsWith('%')
-                    && float.TryParse(profile.Pitch.TrimEnd('%'), out float p)
+                    && float.TryParse(profile.Pitch.TrimEnd('%'), NumberStyles.Float, CultureInfo.InvariantCulture, out float p)
                     ? p / 100f : 0f,
-            Rate = profile.Rate != "default" && float.TryParse(profile.Rate, out float r)
+            Rate = profile.Rate != "default" && float.TryParse(profile.Rate, NumberStyles.Float, CultureInfo.InvariantCulture, out float r)
                     ? r : 1.0f,
             Volume = profile.Volume == "quiet" ? 0.5f
                    : profile.Volume == "loud" ? 1.0f
-                   : profile.Volume.EndsWith('%') && float.TryParse(profile.Volume.TrimEnd('%'), out float v) ? v / 100f
+                   : profile.Volume.EndsWith('%') && float.TryParse(profile.Volume.TrimEnd('%'), NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v / 100f
                    : 1.0f,
         };
     }
