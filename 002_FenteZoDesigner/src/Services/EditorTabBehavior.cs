@@ -96,6 +96,9 @@ namespace FenteZo.Designer.Services
             // the selection touches.
             var lineStart = selStart == 0 ? 0 : text.LastIndexOf('\n', Math.Max(0, selStart - 1)) + 1;
             var selEnd = selStart + selLength;
+            // A selection ending right after a newline stops at that line, not the next one.
+            var endsAtNewline = selLength > 0 && text[selEnd - 1] == '\n';
+            if (endsAtNewline) selEnd--;
             // The block runs to the end of the line holding the selection end, or to the end of
             // the text when no newline follows.
             var lineEnd = text.IndexOf('\n', selEnd);
@@ -133,7 +136,7 @@ namespace FenteZo.Designer.Services
             box.Select(lineStart, lineEnd - lineStart);
             box.SelectedText = newBlock;
             // Reselecting the whole rewritten block lets repeated presses act on the same lines.
-            box.Select(lineStart, newBlock.Length);
+            box.Select(lineStart, newBlock.Length + (endsAtNewline ? 1 : 0));
         }
 
         /// <summary>
