@@ -580,7 +580,7 @@ namespace FenteZo.Designer.ViewModels
                     SetVolume(cmd.Alias, cmd.Volume);
                     break;
                 case AudioCommandType.BackgroundMusic:
-                    PlaySound(cmd.Alias, loop: false, volume: cmd.Volume);
+                    PlaySound(cmd.Alias, loop: true, volume: cmd.Volume);
                     break;
                 case AudioCommandType.ExitBackgroundMusic:
                     StopSound(cmd.Alias);
@@ -714,6 +714,10 @@ namespace FenteZo.Designer.ViewModels
             // Disposing the registration when the method exits detaches the callback from the
             // token.
             using var registration = ct.Register(() => tcs.TrySetCanceled(ct));
+            // A stop closes the player without MediaEnded, so leaving the active list also ends the wait.
+            while (!tcs.Task.IsCompleted && _activePlayers.Any(x => x.Player == player))
+                await Task.WhenAny(tcs.Task, Task.Delay(100));
+            tcs.TrySetResult();
             await tcs.Task;
         }
 
