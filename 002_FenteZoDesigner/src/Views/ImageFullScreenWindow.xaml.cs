@@ -34,6 +34,7 @@ namespace FenteZo.Designer.Views
             _timer.Interval = TimeSpan.FromSeconds(5);
             _timer.Tick += (_, _) => Close();
             _timer.Start();
+            Closed += (_, _) => _timer.Stop();
         }
 
         private void Window_Close(object sender, RoutedEventArgs e)
