@@ -822,6 +822,7 @@ namespace FenteZo.Designer.Views
             if (locVm != null && mainVm?.Adventure != null)
             {
                 locVm.Model.NpcIds.Remove(src.Id);
+                mainVm.Adventure.NPCs.Remove(src);
                 locVm.RebuildNpcTiles(mainVm.Adventure.NPCs, locVm.Width, locVm.Height);
                 mainVm.MarkDirty();
             }
