@@ -215,8 +215,12 @@ namespace FenteZo.Designer.Views
 
             StopPlayback();
 
+            ImagePreview.Source = null;
+            SoundFileName.Text  = string.Empty;
+
             if (MediaList.SelectedItem is not MediaItem item)
             {
+                DescriptionBox.Text = string.Empty;
                 return;
             }
 
