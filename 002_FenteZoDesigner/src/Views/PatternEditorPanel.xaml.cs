@@ -48,6 +48,7 @@ namespace FenteZo.Designer.Views
 		/// A value of -1 means no token card is selected.
 		/// </summary>
 		private int _selectedCardIndex = -1;
+		private bool _cardsInvalid;
 
 		/// <summary>Name of the adventure being edited.</summary>
 		public string AdventureName { get; set; } = string.Empty;
@@ -116,6 +117,8 @@ namespace FenteZo.Designer.Views
 				TxtPriority.Text = _current.Priority.ToString();
 
 				// Determine script mode
+				TxtInlineScript.Text = string.Empty;
+				TxtTrigger.Text = string.Empty;
 				if (!string.IsNullOrWhiteSpace(_current.InlineScript))
 				{
 					RadScriptInline.IsChecked = true;
@@ -360,10 +363,11 @@ namespace FenteZo.Designer.Views
 
 		private void ParsePatternToCards(string pattern)
 		{
-			// On a syntax error the card list stays empty. Any later card edit then commits from
-			// that empty list, which replaces the pattern text.
+			// On a syntax error the card list stays empty and adding cards is blocked, so the
+			// pattern text is not replaced.
 			_tokenCards.Clear();
 			_selectedCardIndex = -1;
+			_cardsInvalid = false;
 			if (!string.IsNullOrWhiteSpace(pattern))
 			{
 				try
@@ -374,6 +378,7 @@ namespace FenteZo.Designer.Views
 				}
 				catch (PatternSyntaxException)
 				{
+					_cardsInvalid = true;
 					// Invalid pattern — show empty visual; code view shows the real error
 				}
 			}
@@ -460,7 +465,7 @@ namespace FenteZo.Designer.Views
 
 		private void AddToken_MenuClick(object sender, RoutedEventArgs e)
 		{
-			if (!(sender is System.Windows.Controls.MenuItem menuItem))
+			if (!(sender is System.Windows.Controls.MenuItem menuItem) || _cardsInvalid)
 				return;
 			// A menu item without a Tag falls back to a verb card.
 			string type = menuItem.Tag?.ToString() ?? "Verb";
@@ -653,14 +658,9 @@ namespace FenteZo.Designer.Views
 		/// <summary>Refreshes the list display but preserves the current selection.</summary>
 		private void RefreshPatternListPreserveSelection()
 		{
-			// Clearing ItemsSource raises SelectionChanged with no selected item, which sets
-			// _current to null and reloads an empty editor. The selection is saved first so it can
-			// be restored, and restoring it reloads the fields.
-			var saved = _current;
-			PatternList.ItemsSource = null;
-			PatternList.ItemsSource = _patterns;
-			if (saved != null)
-				PatternList.SelectedItem = saved;
+			// Items.Refresh redraws the labels and keeps the selection, so the editor is not
+			// reloaded, and the label box keeps its text, caret and focus while typing.
+			PatternList.Items.Refresh();
 		}
 	}
 }
