@@ -283,7 +283,7 @@ public partial class PlayPanel : UserControl
     // ── Adventure markup parser (<B>, <I>, <COL:x>, <FONT:y>) ───────────────
 
     private static readonly Regex _markupTagRx = new(
-        @"<(B|I|(?:COL|FONT):[^>]+)>(.*?)<\/(?:B|I|COL|FONT)>",
+        @"<((?<k>B|I)|(?<k>COL|FONT):[^>]+)>(.*?)<\/\k<k>>",
         RegexOptions.Singleline | RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     // Parses Adventure-style supplementary markup into WPF inlines:
