@@ -656,6 +656,30 @@ namespace FenteZo.Designer.Views
                     System.Globalization.CultureInfo.InvariantCulture, out var versionIncrement) || versionIncrement <= 0)
             { ShowError("Version increment must be a positive number, e.g. 0.1 or 0.01."); return false; }
 
+            if (((CbStyleProfile.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "English")
+                    .Equals("Custom", StringComparison.OrdinalIgnoreCase))
+            {
+                var customErrors = ValidateCustomRows();
+                if (customErrors.Count > 0)
+                {
+                    ShowError("Cannot save — custom keyword profile has issues:\n\n" +
+                              string.Join("\n", customErrors.Select(m => "• " + m)));
+                    return false;
+                }
+            }
+
+            if (((CbFormatCodeStyle.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "HTML")
+                    .Equals("UserDefined", StringComparison.OrdinalIgnoreCase))
+            {
+                var formatErrors = ValidateCustomFormatRows();
+                if (formatErrors.Count > 0)
+                {
+                    ShowError("Cannot save — custom format codes have issues:\n\n" +
+                              string.Join("\n", formatErrors.Select(m => "• " + m)));
+                    return false;
+                }
+            }
+
             // When no radio in a group is checked, the last branch applies. That is SnapThenFree
             // here, Always for links, Dots for grid style, DockRight for the play panel, Mock for
             // the provider and System for the theme.
@@ -714,17 +738,9 @@ namespace FenteZo.Designer.Views
 
             // ── Script profile ────────────────────────────────────────────────
             var profileTag = (CbStyleProfile.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "English";
+            // The custom rows were validated before the first write.
             if (profileTag.Equals("Custom", StringComparison.OrdinalIgnoreCase))
-            {
-                var valErrors = ValidateCustomRows();
-                if (valErrors.Count > 0)
-                {
-                    ShowError("Cannot save — custom keyword profile has issues:\n\n" +
-                              string.Join("\n", valErrors.Select(e => "• " + e)));
-                    return false;
-                }
                 SaveCustomProfile();
-            }
             _settings.ScriptStyleProfile = profileTag;
             // Runs after SaveCustomProfile, so it follows the write, and it runs for every profile
             // choice, not only Custom.
@@ -733,16 +749,7 @@ namespace FenteZo.Designer.Views
             // ── Format codes ──────────────────────────────────────────────────
             var formatTag = (CbFormatCodeStyle.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "HTML";
             if (formatTag.Equals("UserDefined", StringComparison.OrdinalIgnoreCase))
-            {
-                var valErrors = ValidateCustomFormatRows();
-                if (valErrors.Count > 0)
-                {
-                    ShowError("Cannot save — custom format codes have issues:\n\n" +
-                              string.Join("\n", valErrors.Select(e => "• " + e)));
-                    return false;
-                }
                 SaveCustomFormatProfile();
-            }
             _settings.FormatCodeStyle = formatTag;
 
             var oldTheme = _settings.Theme;
