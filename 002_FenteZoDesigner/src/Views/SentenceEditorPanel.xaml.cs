@@ -30,7 +30,7 @@ internal class TokenCardVm
     /// <summary>Serialize this token back to pattern text.</summary>
     public string ToPatternText() => Kind switch
     {
-        CardKind.Verb => Words.Count == 0 ? string.Empty : "VERB=[" + string.Join("|", Words) + "]",
+        CardKind.Verb => Words.Count == 0 ? string.Empty : (RoleName ?? "VERB") + "=[" + string.Join("|", Words) + "]",
         CardKind.Optional => Words.Count switch
         {
             0 => string.Empty,
