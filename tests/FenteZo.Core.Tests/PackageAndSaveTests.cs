@@ -227,4 +227,15 @@ public class PackageAndSaveTests
         var result = AdventureDiff.Apply(target, changes);
         Assert.Contains("no longer exists", Assert.Single(result.Skipped));
     }
+
+    [Fact]
+    public void DiffRemovesEveryDroppedElementThatSharesAKey()
+    {
+        var baseline = System.Text.Json.Nodes.JsonNode.Parse("""{ "Timers": [ { "Name": "t", "V": 1 }, { "Name": "t", "V": 2 }, { "Name": "t", "V": 3 } ] }""")!;
+        var current = System.Text.Json.Nodes.JsonNode.Parse("""{ "Timers": [ { "Name": "t", "V": 1 } ] }""")!;
+        var target = baseline.DeepClone();
+        var result = AdventureDiff.Apply(target, AdventureDiff.Compute(baseline, current));
+        Assert.Empty(result.Skipped);
+        Assert.True(System.Text.Json.Nodes.JsonNode.DeepEquals(current, target));
+    }
 }

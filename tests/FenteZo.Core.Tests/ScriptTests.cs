@@ -163,4 +163,54 @@ public class ScriptTests
             """;
         Assert.Equal(new[] { "x", "after" }, new ScriptInterpreter(State()).Run(script).OutputLines);
     }
+
+    [Fact]
+    public void OneLineIfsLeaveTheEnclosingBlocksElseAndEndifAlone()
+    {
+        const string script = """
+            let a = 2
+            if a = 2 then
+                if a = 3 then OutputText("inner")
+            else
+                OutputText("outer else")
+            endif
+            if a = 1 then
+                OutputText("one")
+            elseif a = 2 then OutputText("two")
+            else
+                OutputText("other")
+            endif
+            if a = 2 then OutputText("two again")
+            else OutputText("never")
+            """;
+        Assert.Equal(new[] { "two", "two again" }, new ScriptInterpreter(State()).Run(script).OutputLines);
+        var parse = Task.Run(() => new ScriptParser(new ScriptLexer("if 1 = 1 then 5 endif").Tokenise()).Parse());
+        Assert.True(parse.Wait(TimeSpan.FromSeconds(10)), "a stray token in a one-line if must not loop");
+    }
+
+    [Fact]
+    public void ItemMovesKeepTheItemWhenTheTargetIsUnknownAndNamesGoToTheChosenLocation()
+    {
+        var adventure = Fixtures.LoadAdventure();
+        var state = new GameState { Adventure = adventure, Player = new Player { CurrentLocationId = 1 } };
+        new ScriptInterpreter(state).Run("""
+            Item("lamp").Give("Nobody")
+            Item("box").MoveTo(99)
+            Item("coat").Give(Player)
+            Item("coat").Drop()
+            Location(3).Name = "Orchard"
+            """);
+        Assert.Equal(new[] { 1, 3 }, adventure.GetLocation(1)!.ItemIds.Order());
+        Assert.Contains(2, adventure.GetLocation(2)!.ItemIds);
+        Assert.Empty(state.Player.CarriedItemIds);
+        Assert.Equal(("Hallway", "Orchard"), (adventure.GetLocation(1)!.Name, adventure.GetLocation(3)!.Name));
+    }
+
+    [Fact]
+    public void CompoundAssignmentChecksItsTargetAndValue()
+    {
+        var result = new ScriptValidator().Validate("function.F(x)\n  return x\nendfunction\nlet a = 1\nGhost += 1\na += function.F(1, 2)");
+        Assert.Contains(result.Issues, i => i.Message.Contains("'Ghost'"));
+        Assert.Contains(result.Issues, i => i.Severity == ValidationSeverity.Error && i.Message.Contains("expects 1 argument"));
+    }
 }

@@ -81,4 +81,12 @@ public class VerifyTests
         Assert.True(result.IsValid, string.Join("\n", result.Errors));
         Assert.True(result.ScriptCount > 0);
     }
+
+    [Fact]
+    public void SoundAlikeCheckKeepsTheKSoundOfCk()
+    {
+        var adventure = Fixtures.LoadAdventure();
+        adventure.GetItem(2)!.Name = "black box";
+        Assert.DoesNotContain(Verify(adventure).Issues, i => i.Message.Contains("sound alike"));
+    }
 }

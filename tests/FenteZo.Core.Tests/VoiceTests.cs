@@ -147,4 +147,22 @@ public class VoiceTests
         Assert.Contains("take key 2", variants);
         Assert.True(VoiceInputNormaliser.IsYes("Yeah.", vocab));
     }
+
+    [Fact]
+    public void ProfileRateReadsTheSameUnderACommaDecimalCulture()
+    {
+        var comma = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        comma.NumberFormat.NumberGroupSeparator = ".";
+        var before = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = comma;
+        try
+        {
+            Assert.Equal(1.5f, DeliverySettings.FromProfile(new VoiceProfile { Rate = "1.5" }).Rate);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = before;
+        }
+    }
 }
