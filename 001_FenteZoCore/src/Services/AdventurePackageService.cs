@@ -59,7 +59,7 @@ namespace FenteZo.Core.Services
                         Author = adventure.Author,
                         PackageDate = DateTime.UtcNow,
                         CoverImage = string.IsNullOrEmpty(adventure.FrontScreenImage) ? null : adventure.FrontScreenImage,
-                        EngineLevel = 1,
+                        EngineLevel = EngineInfo.Level,
                         MinEngineLevel = adventure.MinEngineLevel
                     };
                     await WriteJsonEntry(zip, MetaEntryName, meta);
@@ -371,15 +371,15 @@ namespace FenteZo.Core.Services
         private static string ResolveSafeExtractionPath(string destFolder, string entryName)
         {
             string fullDest = Path.GetFullPath(Path.Combine(destFolder, entryName));
-            string base2 = Path.GetFullPath(destFolder);
+            string baseFolder = Path.GetFullPath(destFolder);
             // The trailing separator stops "/cache/cave" from accepting "/cache/caveX/file". The
             // comparison ignores case.
-            if (!base2.EndsWith(Path.DirectorySeparatorChar))
+            if (!baseFolder.EndsWith(Path.DirectorySeparatorChar))
             {
-                base2 += Path.DirectorySeparatorChar;
+                baseFolder += Path.DirectorySeparatorChar;
             }
 
-            if (!fullDest.StartsWith(base2, StringComparison.OrdinalIgnoreCase))
+            if (!fullDest.StartsWith(baseFolder, StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }

@@ -18,7 +18,7 @@ namespace FenteZo.Core.Services
 
         /// <summary>Checks an adventure against this engine version.</summary>
         public static CompatibilityResult For(Adventure adventure)
-            => Check(adventure.MinEngineLevel, 1);
+            => Check(adventure.MinEngineLevel, EngineInfo.Level);
 
         /// <summary>The player-facing explanation; empty when the adventure is playable.</summary>
         public string Message => CanPlay

@@ -30,7 +30,7 @@ public static class ErrorLog
     {
         // Does nothing while _file is null, that is before Configure or after Reset. Timestamps
         // are UTC, hence the Z suffix.
-        _file?.Write($"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}Z [{_appName} engine 1] {source}: {message}");
+        _file?.Write($"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}Z [{_appName} engine {EngineInfo.Level}] {source}: {message}");
     }
 
     // Wires the two unhandled-exception sources that no try/catch happens to cover.

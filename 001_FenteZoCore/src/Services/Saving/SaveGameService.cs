@@ -38,7 +38,7 @@ public static class SaveGameService
 
         // Set before the state is serialised below, so the stored game state carries the level
         // this engine writes.
-        state.EngineLevel = 1;
+        state.EngineLevel = EngineInfo.Level;
 
         var baseline = JsonNode.Parse(original)!;
         var current = JsonSerializer.SerializeToNode(state.Adventure, JsonService.Canonical)!;
@@ -71,7 +71,7 @@ public static class SaveGameService
             ["adventureName"] = baseline[nameof(Adventure.AdventureName)]?.GetValue<string>() ?? string.Empty,
             ["revision"] = baseline[nameof(Adventure.RevisionNumber)]?.GetValue<int>() ?? 0,
             ["version"] = baseline[nameof(Adventure.Version)]?.GetValue<string>() ?? string.Empty,
-            ["engineLevel"] = 1,
+            ["engineLevel"] = EngineInfo.Level,
             ["gameState"] = game,
             ["changes"] = diff
         };
@@ -112,11 +112,11 @@ public static class SaveGameService
         int level = root["engineLevel"]?.GetValue<int>() ?? 0;
         // A newer level throws rather than returning Incompatible, so callers must catch it. A
         // missing level reads as 0 and is accepted.
-        if (level > 1)
+        if (level > EngineInfo.Level)
         {
             throw new InvalidDataException(
                 $"This save was made by a newer version of FenteZo (engine level {level}; " +
-                $"this version supports {1}). Update FenteZo to continue it.");
+                $"this version supports {EngineInfo.Level}). Update FenteZo to continue it.");
         }
 
         int savedRevision = root["revision"]?.GetValue<int>() ?? 0;
