@@ -8,7 +8,7 @@ namespace FenteZo.Core.Services
     /// <summary>One engine feature the generated game needs (compiler-reference §8.7): the runtime features (Alarm etc.) and what the generated scripts use (alarm calls, users, after-turn patterns).</summary>
     public sealed record EngineFeature(string Name, int Level, Func<Adventure, ParsedScripts, bool> IsUsed);
 
-    /// <summary>The engine's feature registry: FenteZoRuntime files declare native.min_engine_level, and the build's level is the highest one any present file requires. Authoring a new feature means registering it here (directive rule 3).</summary>
+    /// <summary>The engine's feature registry: FenteZoRuntime files declare native.min_engine_level, and the build's level is the highest one any present file requires. Authoring a new feature means registering it here.</summary>
     public static class FeatureRegistry
     {
         /// <summary>
