@@ -658,7 +658,7 @@ public class ScriptInterpreter : IScriptInterpreterContext
     {
         // An empty list prints nothing, not even the sort prefix.
         if (entries.Count == 0) return;
-        string sort = args.Count >= 1 ? Str(Evaluate(args[0])) : string.Empty;
+        string prefix = args.Count >= 1 ? Str(Evaluate(args[0])) : string.Empty;
         bool syndetic = args.Count >= 2 && IsTruthy(Evaluate(args[1]));
         // With no third argument the joined line has no connecting word: "a, b, c".
         string? syndeticWord = args.Count >= 3 ? Str(Evaluate(args[2])) : null;
@@ -667,12 +667,12 @@ public class ScriptInterpreter : IScriptInterpreterContext
         if (syndetic)
         {
             var joined = ApplySyndeticWord(entries, syndeticWord);
-            pi($"{sort}{joined}");
+            PrintLine($"{prefix}{joined}");
         }
         else
         {
-            if (!string.IsNullOrEmpty(sort)) pi(sort);
-            foreach (var e in entries) pi(e);
+            if (!string.IsNullOrEmpty(prefix)) PrintLine(prefix);
+            foreach (var e in entries) PrintLine(e);
         }
     }
 
@@ -707,6 +707,8 @@ public class ScriptInterpreter : IScriptInterpreterContext
     }
 
     private const int ReadingSpeedCharsPerMin = 1000;
+    private const int MaxRepeatCount = 1000;
+    private const int DefaultFadeMs = 1000;
 
     // For compound assignment: two numbers add as floats; anything else is concatenated as text.
     private static object? CompoundAdd(object left, object right) =>
@@ -714,9 +716,9 @@ public class ScriptInterpreter : IScriptInterpreterContext
 
     private void ExecuteRepeat(RepeatStmt rep)
     {
-        // The count is clamped to 0..1000 (ReadingSpeedCharsPerMin), so negative counts run
+        // The count is clamped to 0..1000 (MaxRepeatCount), so negative counts run
         // nothing.
-        int count = Math.Clamp(ToInt(Evaluate(rep.Count)), 0, ReadingSpeedCharsPerMin);
+        int count = Math.Clamp(ToInt(Evaluate(rep.Count)), 0, MaxRepeatCount);
         for (int i = 0; i < count && !_exitRequested && !_breakLoopRequested; i++)
         {
             Charge();
@@ -1632,7 +1634,7 @@ public class ScriptInterpreter : IScriptInterpreterContext
             // character of kept text before the tag. Markup such as <NL> still counts at its raw
             // length because substitution runs later. Example: 50 characters before a tag give 50
             // / 1000 * 60000 = 3000 ms.
-            int msDelay = (int)(charsHere / 1000.0 * 60000.0);
+            int msDelay = (int)(charsHere / (double)ReadingSpeedCharsPerMin * 60000.0);
 
             var pending = ParseInlineAudioTag(m.Value, msDelay);
             if (pending != null) _result.PendingAudio.Add(pending);
@@ -1716,13 +1718,13 @@ public class ScriptInterpreter : IScriptInterpreterContext
                 // fadein takes zero, one or two extra fields. None gives the registered volume
                 // over 1000 ms. One field is the fade time. Two fields are the volume, then the
                 // fade time. An unparsable field falls back the same way.
-                if (string.IsNullOrEmpty(p3)) { cmd.Volume = RegisteredVolume(alias); cmd.FadeMs = ReadingSpeedCharsPerMin; }
-                else if (string.IsNullOrEmpty(p4)) { cmd.Volume = RegisteredVolume(alias); cmd.FadeMs = int.TryParse(p3, out var fv) ? fv : ReadingSpeedCharsPerMin; }
-                else { cmd.Volume = double.TryParse(p3, out var fv2) ? fv2 : RegisteredVolume(alias); cmd.FadeMs = int.TryParse(p4, out var fv3) ? fv3 : ReadingSpeedCharsPerMin; }
+                if (string.IsNullOrEmpty(p3)) { cmd.Volume = RegisteredVolume(alias); cmd.FadeMs = DefaultFadeMs; }
+                else if (string.IsNullOrEmpty(p4)) { cmd.Volume = RegisteredVolume(alias); cmd.FadeMs = int.TryParse(p3, out var fv) ? fv : DefaultFadeMs; }
+                else { cmd.Volume = double.TryParse(p3, out var fv2) ? fv2 : RegisteredVolume(alias); cmd.FadeMs = int.TryParse(p4, out var fv3) ? fv3 : DefaultFadeMs; }
                 break;
             case "fadeout":
                 cmd.Type = AudioCommandType.FadeOut;
-                cmd.FadeMs = int.TryParse(p3, out var fo) ? fo : ReadingSpeedCharsPerMin;
+                cmd.FadeMs = int.TryParse(p3, out var fo) ? fo : DefaultFadeMs;
                 break;
             case "vol":
                 // A vol tag without a parsable volume produces no command.
@@ -1830,7 +1832,7 @@ public class ScriptInterpreter : IScriptInterpreterContext
     private Random _rng => _state.Rng;
 
     /// <summary>Charge, record and emit one output line.</summary>
-    private void pi(string s)
+    private void PrintLine(string s)
     {
         ChargeOutput(s);
         _result.OutputLines.Add(s);

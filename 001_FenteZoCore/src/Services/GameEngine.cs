@@ -44,6 +44,7 @@ public class GameEngine
     /// </summary>
     private string _lastInput = string.Empty;
     private const int MaxUndoLevels = 10;
+    private const int MaxVoiceAlternatives = 10;
     private string _defaultFailedScript = string.Empty;
     private readonly Dictionary<string, string> _actionFailedScripts = new();
     private readonly Dictionary<string, string> _suppressedActions = new();
@@ -447,11 +448,10 @@ public class GameEngine
         // Restoring the state put the random generator back at its value from before the
         // last turn, so the room re-describes the way it did then. The generator is put
         // back afterwards, so the re-describe uses up none of its numbers.
-        GameState base_ = _state;
-        var loc = base_.CurrentLocation;
+        var loc = _state.CurrentLocation;
         if (loc == null) return;
 
-        int[]? rng = base_.GetRngState();
+        int[]? rng = _state.GetRngState();
         var mediaResult = new ScriptResult();
         AddLocationMedia(loc, false, mediaResult);
         result.AddResult(mediaResult);
@@ -468,7 +468,7 @@ public class GameEngine
         {
             result.AddResult(ExecuteLook(), "OnExamine");
         }
-        base_.SetRngState(rng);
+        _state.SetRngState(rng);
     }
 
     private void FireNPCTrigger(int locationId, string trigger, ScriptResult result)
@@ -1492,7 +1492,7 @@ public class GameEngine
         return new ProblemReportData(
             adv.Version,
             adv.RevisionNumber,
-            1,
+            EngineInfo.Level,
             _state.Player.CurrentLocationId,
             _state.CurrentLocation?.Name ?? string.Empty,
             _state.TurnCount,
@@ -2986,20 +2986,20 @@ public class GameEngine
         if (!compound.Success) return null;
 
         string rest = compound.Groups["rest"].Value;
-        string @and = AndPattern;
+        string andPattern = AndPattern;
         // The translated "and" is matched as a whole word, so "candle" does not split.
-        if (!Regex.IsMatch(rest, @and + @"|,", RegexOptions.IgnoreCase)) return null;
+        if (!Regex.IsMatch(rest, andPattern + @"|,", RegexOptions.IgnoreCase)) return null;
 
         // Nothing in the rest may be able to mean more than one thing: a room item or an
         // NPC whose name carries the word "and" makes the whole input one noun.
         var ctx = MatchContext.FromGameState(_state);
         // Any visible item or NPC whose label contains "and" stops all splitting in this room,
         // whether or not the input names it.
-        if (ctx.VisibleItems.Any(i => Regex.IsMatch(i.Label, @and, RegexOptions.IgnoreCase))
-            || ctx.VisibleNPCs.Any(n => Regex.IsMatch(n.Label, @and, RegexOptions.IgnoreCase)))
+        if (ctx.VisibleItems.Any(i => Regex.IsMatch(i.Label, andPattern, RegexOptions.IgnoreCase))
+            || ctx.VisibleNPCs.Any(n => Regex.IsMatch(n.Label, andPattern, RegexOptions.IgnoreCase)))
             return null;
 
-        var parts = Regex.Split(rest, @"\s*(?:,|" + @and + @")\s*", RegexOptions.IgnoreCase)
+        var parts = Regex.Split(rest, @"\s*(?:,|" + andPattern + @")\s*", RegexOptions.IgnoreCase)
             .Select(p => p.Trim()).Where(p => p.Length > 0).ToList();
         // "take lamp," leaves a single part and is handled as one command.
         if (parts.Count < 2) return null;
@@ -3456,7 +3456,7 @@ public class GameEngine
                 .Select(a => VoiceInputNormaliser.Clean(a, VoiceVocab))
                 .Where(a => a.Length > 0 && !string.Equals(a, text, StringComparison.OrdinalIgnoreCase))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
-                .Take(MaxUndoLevels)
+                .Take(MaxVoiceAlternatives)
                 .ToList();
         }
 
