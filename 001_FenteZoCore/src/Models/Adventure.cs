@@ -94,8 +94,7 @@ public class Adventure
     /// </summary>
     public int AllocateNpcId()
     {
-        int id = NextNpcId++;
-        return id;
+        return NextNpcId++;
     }
 
     public string AdventurePatterns { get; set; } = string.Empty;
@@ -191,8 +190,7 @@ public class Adventure
 
     public int AllocateItemId()
     {
-        int id = NextItemId++;
-        return id;
+        return NextItemId++;
     }
 
     public Daemon GetDaemon(string name)

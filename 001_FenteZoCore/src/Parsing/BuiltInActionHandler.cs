@@ -550,7 +550,7 @@ public class BuiltInActionHandler
         var padded = (" " + match.TypedText + " ").ToLowerInvariant();
         if (!string.IsNullOrWhiteSpace(match.TypedText)) {
             var furniture = _state.CurrentLocation?.Furniture.FirstOrDefault(f =>
-                FurnitureUsePhrase(f, padded));
+                NamesFurniture(f, padded));
             // Furniture wins over a matched item unless the item's own name also appears in the
             // typed text as a whole phrase. This keeps "examine table" on the furniture when the
             // parser also matched a nearby item.
@@ -623,7 +623,7 @@ public class BuiltInActionHandler
 
     /// <summary>Whether an EXAMINE input names a piece of furniture, by its name or one
     /// of its aliases, as a whole phrase.</summary>
-    private static bool FurnitureUsePhrase(FurnitureItem item, string paddedText) =>
+    private static bool NamesFurniture(FurnitureItem item, string paddedText) =>
         HasNamePhrase(paddedText, item.Name) || item.Aliases.Any(alias => HasNamePhrase(paddedText, alias));
 
     private (ActionOutcome, string, ScriptResult) ExecuteListen(MatchResult match) {
@@ -879,12 +879,11 @@ public class BuiltInActionHandler
     private ScriptInterpreter MakeInterpreter(string ownerType, string ownerName, string trigger = "") {
         // The context reads, for example, "Item 'lamp' — OnExamine", or just "Item 'lamp'" when no
         // trigger is given.
-        var fresh = new ScriptInterpreter(_state, "") {
+        return new ScriptInterpreter(_state, "") {
             ContinueOnError = true,
             ScriptContext = string.IsNullOrEmpty(trigger)
                 ? ownerType + " '" + ownerName + "'"
                 : ownerType + " '" + ownerName + "' — " + trigger
         };
-        return fresh;
     }
 }

@@ -593,8 +593,8 @@ public static class PatternMatcher
         {
             for (var i = searchStart; i < words.Length; i++)
             {
-                var deps = Singulars(words[i]);
-                var matching = (ctx.ItemCandidatesOverride ?? ctx.VisibleItems).Where(x => Normalise(x.Label).Any(w => w == words[i] || deps.Contains(w))).ToList();
+                var singulars = Singulars(words[i]);
+                var matching = (ctx.ItemCandidatesOverride ?? ctx.VisibleItems).Where(x => Normalise(x.Label).Any(w => w == words[i] || singulars.Contains(w))).ToList();
                 if (matching.Count > 0)
                 {
                     found.AddRange(matching);

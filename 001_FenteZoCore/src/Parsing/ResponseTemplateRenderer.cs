@@ -92,8 +92,8 @@ public class ResponseTemplateRenderer
             firstWord.Equals("its", StringComparison.OrdinalIgnoreCase);
         // A title such as "Mr." takes no article either: a word of more than one
         // letter ending in a dot.
-        bool isTail = firstWord.Length > 1 && firstWord.EndsWith(".");
-        if (!ownsTheirArticle && !isPossessive && !isTail) return;
+        bool isTitle = firstWord.Length > 1 && firstWord.EndsWith(".");
+        if (!ownsTheirArticle && !isPossessive && !isTitle) return;
 
         // At most one article is removed. The break stops "the a " from losing both.
         foreach (string article in new[] { "the ", "an ", "a " })

@@ -52,9 +52,9 @@ namespace FenteZo.Core.Services
         public string Message { get; init; } = string.Empty;
 
         /// <summary>
-        /// Related script texts that also need to be shown (e.g., a trigger's outer script when an inline script has an error).
+        /// Owner and trigger of every script that a duplicate finding involves.
         /// </summary>
-        public List<(string Label, string ScriptText)> RelatedScripts { get; init; } = new();
+        public List<(string OwnerName, string TriggerName)> RelatedScripts { get; init; } = new();
 
         /// <summary>
         /// True for the advisory "redundant default" conditional-text finding.

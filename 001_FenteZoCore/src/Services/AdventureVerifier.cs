@@ -79,7 +79,7 @@ namespace FenteZo.Core.Services
         /// <summary>
         /// Maps a line within a library script to its line in the library's own text.
         /// </summary>
-        private int L(string ownerType, string ownerName, string trigger, int line)
+        private int LibraryLine(string ownerType, string ownerName, string trigger, int line)
         {
             // Only library scripts are shifted into library coordinates. A line of 0 or less means
             // "no line known" and is passed through unchanged.
@@ -306,7 +306,7 @@ namespace FenteZo.Core.Services
                     _level1ErroredScripts.Add(ScriptKey(ownerType, ownerName, trigger));
                     foreach (string err in parser.ParseErrors)
                         _result.AddError(ownerType, ownerName, trigger, script,
-                            L(ownerType, ownerName, trigger, ScriptException.ExtractLine(err)), err);
+                            LibraryLine(ownerType, ownerName, trigger, ScriptException.ExtractLine(err)), err);
                 }
                 else
                 {
@@ -319,7 +319,7 @@ namespace FenteZo.Core.Services
             {
                 _level1ErroredScripts.Add(ScriptKey(ownerType, ownerName, trigger));
                 _result.AddError(ownerType, ownerName, trigger, script,
-                    L(ownerType, ownerName, trigger, ScriptException.ExtractLine(ex.Message)),
+                    LibraryLine(ownerType, ownerName, trigger, ScriptException.ExtractLine(ex.Message)),
                     StripContext(ex.Message));
             }
             catch (Exception ex)
@@ -418,7 +418,7 @@ namespace FenteZo.Core.Services
                         OwnerName = ownerName,
                         TriggerName = trigger,
                         ScriptText = script,
-                        Line = L(ownerType, ownerName, trigger, issue.Line),
+                        Line = LibraryLine(ownerType, ownerName, trigger, issue.Line),
                         Message = issue.Message,
                     });
                 }
@@ -549,7 +549,7 @@ namespace FenteZo.Core.Services
                     Level = VerificationLevel.Reference,
                     OwnerType = ownerType, OwnerName = ownerName,
                     TriggerName = trigger, ScriptText = script,
-                    Line = L(ownerType, ownerName, trigger, tokens[pos].Line),
+                    Line = LibraryLine(ownerType, ownerName, trigger, tokens[pos].Line),
                     Message = $"{entityType}(\"{arg}\") names a specific {entityType.ToLower()}; " +
                               $"this won't work in other adventures",
                 });
@@ -563,7 +563,7 @@ namespace FenteZo.Core.Services
                     Level = VerificationLevel.Reference,
                     OwnerType = ownerType, OwnerName = ownerName,
                     TriggerName = trigger, ScriptText = script,
-                    Line = L(ownerType, ownerName, trigger, tokens[pos].Line),
+                    Line = LibraryLine(ownerType, ownerName, trigger, tokens[pos].Line),
                     Message = $"{entityType}(\"{arg}\") — " +
                               $"no {entityType.ToLower()} with this name exists",
                 });
@@ -589,7 +589,7 @@ namespace FenteZo.Core.Services
                 Level = VerificationLevel.Reference,
                 OwnerType = ownerType, OwnerName = ownerName,
                 TriggerName = trigger, ScriptText = script,
-                Line = L(ownerType, ownerName, trigger, line), Message = problem,
+                Line = LibraryLine(ownerType, ownerName, trigger, line), Message = problem,
             });
         }
 
@@ -615,7 +615,7 @@ namespace FenteZo.Core.Services
                     Level = VerificationLevel.Reference,
                     OwnerType = ownerType, OwnerName = ownerName,
                     TriggerName = trigger, ScriptText = script,
-                    Line = L(ownerType, ownerName, trigger, tokens[pos].Line),
+                    Line = LibraryLine(ownerType, ownerName, trigger, tokens[pos].Line),
                     Message = "Daemon \"" + arg + "\" — no daemon with this name exists in the adventure",
                 });
             }
@@ -640,7 +640,7 @@ namespace FenteZo.Core.Services
                     Level = VerificationLevel.Reference,
                     OwnerType = ownerType, OwnerName = ownerName,
                     TriggerName = trigger, ScriptText = script,
-                    Line = L(ownerType, ownerName, trigger, tokens[pos].Line),
+                    Line = LibraryLine(ownerType, ownerName, trigger, tokens[pos].Line),
                     Message = "Audio alias \"" + alias + "\" is not registered in the Media Manager",
                 });
             }
@@ -670,7 +670,7 @@ namespace FenteZo.Core.Services
                             Level = VerificationLevel.Reference,
                             OwnerType = ownerType, OwnerName = ownerName,
                             TriggerName = trigger, ScriptText = script,
-                            Line = L(ownerType, ownerName, trigger, t.Line),
+                            Line = LibraryLine(ownerType, ownerName, trigger, t.Line),
                             Message = "Inline audio alias \"" + alias + "\" is not registered in the Media Manager",
                         });
                     }

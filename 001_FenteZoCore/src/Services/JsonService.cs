@@ -78,8 +78,8 @@ public class JsonService
             throw new FileNotFoundException($"Save file not found: {filePath}");
 
         // The whole file is read as text and handed unparsed to SaveGameService.Load.
-        string rawBytes = await File.ReadAllTextAsync(filePath).ConfigureAwait(false);
-        return SaveGameService.Load(rawBytes, packageAdventure);
+        string json = await File.ReadAllTextAsync(filePath).ConfigureAwait(false);
+        return SaveGameService.Load(json, packageAdventure);
     }
 
     private void ValidateAdventure(Adventure adventure)

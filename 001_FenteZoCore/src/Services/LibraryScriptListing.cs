@@ -48,7 +48,7 @@ public static class LibraryScriptListing
 		HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		// The adventure library comes first, so an engine default entry with the same name is
 		// marked overridden.
-		foreach(var (library, isEngineDefault) in new[]
+		foreach(var (library, source) in new[]
 					{
 						(adventureLibrary, ScriptSource.AdventureLibrary),
 						(defaultLibrary ?? ScriptLibraryService.Default, ScriptSource.DefaultLibrary)
@@ -59,7 +59,7 @@ public static class LibraryScriptListing
 				continue;
 			}
 
-			bool engineDefault = isEngineDefault == ScriptSource.DefaultLibrary;
+			bool engineDefault = source == ScriptSource.DefaultLibrary;
 			// The adventure library takes the name set on the adventure and falls back to the
 			// source name of the library.
 			string libraryName = !engineDefault && !string.IsNullOrWhiteSpace(adventure.ScriptLibrary) ? adventure.ScriptLibrary : library.SourceName;
@@ -84,8 +84,7 @@ public static class LibraryScriptListing
 								  (script.IsFunction
 									  ? adventure.GlobalFunctions.ContainsKey(script.Name)
 									  : adventure.GlobalProcedures.ContainsKey(script.Name) || adventure.GlobalEvents.ContainsKey(script.Name));
-				// The loop variable holds the ScriptSource of the library, not a bool.
-				rows.Add(new LibraryListRow(script.Name, script.ToGlobalSource(), script.IsFunction, isEngineDefault, libraryDisplayName, owner, details, overridden));
+				rows.Add(new LibraryListRow(script.Name, script.ToGlobalSource(), script.IsFunction, source, libraryDisplayName, owner, details, overridden));
 			}
 		}
 

@@ -65,9 +65,9 @@ namespace FenteZo.Core.Services
                 texts.AddRange(npc.Patterns.Select(p => p.InlineScript));
             }
 
-            foreach (var extension in adventure.PatternOverrides.Values)
+            foreach (var patternOverride in adventure.PatternOverrides.Values)
             {
-                texts.AddRange(extension.OutcomeScripts.Select(o => o.Script));
+                texts.AddRange(patternOverride.OutcomeScripts.Select(o => o.Script));
             }
 
             // Null and blank scripts are dropped after gathering. Positions in Texts therefore do

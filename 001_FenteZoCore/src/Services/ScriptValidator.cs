@@ -280,7 +280,7 @@ public class ScriptValidator
                 // Both types come from inference alone, so an unresolved target or value is
                 // Unknown and passes every check below.
                 var targetType = InferMemberType(compound.Target, definedVars);
-                var opType = InferExprType(compound.Value, definedVars);
+                var valueType = InferExprType(compound.Value, definedVars);
                 CheckMember(compound.Target, definedVars, issues);
                 CheckExpr(compound.Value, definedVars, issues);
 
@@ -325,7 +325,7 @@ public class ScriptValidator
                     }
                     // The value is checked separately from the target, so a String value assigned
                     // into a String target reports two errors.
-                    if (opType == VariableType.String)
+                    if (valueType == VariableType.String)
                     {
                         issues.Add(new ValidationIssue
                         {

@@ -72,7 +72,7 @@ namespace FenteZo.Core.Services
         {
             // ID-to-name tables are built once per call, from the adventure as it is now.
             var adventure = state.Adventure;
-            var name = new Names(adventure);
+            var names = new Names(adventure);
 
             var root = new StateNode { Label = "Game" };
 
@@ -81,15 +81,15 @@ namespace FenteZo.Core.Services
 
             // Children are added in a fixed order, with Active Now always first.
             root.Children.Add(BuildVariables(GlobalVariables, adventure.GlobalVariables));
-            root.Children.Add(FromObject(PlayerGroup, state.Player, name, PlayerListedFirst));
-            root.Children.Add(Group(Locations, adventure.Locations, l => $"{l.Name} ({l.Id})", name));
-            root.Children.Add(Group(Items, adventure.Items, i => $"{i.Name} ({i.Id})", name));
-            root.Children.Add(Group(Npcs, adventure.NPCs, n => $"{n.Name} ({n.Id})", name));
-            root.Children.Add(Group(Daemons, adventure.Daemons, d => d.Name, name));
+            root.Children.Add(FromObject(PlayerGroup, state.Player, names, PlayerListedFirst));
+            root.Children.Add(Group(Locations, adventure.Locations, l => $"{l.Name} ({l.Id})", names));
+            root.Children.Add(Group(Items, adventure.Items, i => $"{i.Name} ({i.Id})", names));
+            root.Children.Add(Group(Npcs, adventure.NPCs, n => $"{n.Name} ({n.Id})", names));
+            root.Children.Add(Group(Daemons, adventure.Daemons, d => d.Name, names));
 
             // Group adds exactly one child per timer, in list order. That is what lets Children[i]
             // below pair with Timers[i].
-            var timers = Group(Timers, adventure.Timers, t => t.Name, name);
+            var timers = Group(Timers, adventure.Timers, t => t.Name, names);
             for (var i = 0; i < adventure.Timers.Count; i++)
             {
                 var timer = adventure.Timers[i];
@@ -107,7 +107,7 @@ namespace FenteZo.Core.Services
             // There may be no current location, which shows as "(none)".
             var location = state.CurrentLocation;
 
-            var node = new StateNode
+            return new StateNode
             {
                 Label = ActiveNow,
                 Value = "what the player can see; hidden things are in the groups below",
@@ -136,8 +136,6 @@ namespace FenteZo.Core.Services
                     new StateNode { Label = "Waiting For An Answer", Value = state.PendingQuestion?.Question ?? None },
                 }
             };
-
-            return node;
         }
 
         // An empty list says "(none)"; otherwise its value is the number of entries.

@@ -171,9 +171,9 @@ namespace FenteZo.Core.Scripting.Handlers
             {
                 double vol = Volume(c, alias);
                 // VolumeTo(30) ramps to 30 over 500 ms. VolumeTo(30, 2000) ramps over 2000 ms.
-                int to = c.Args.Count > 1 ? c.Ctx.ToInt(c.Ctx.Evaluate(c.Args[1])) : 500;
+                int rampMs = c.Args.Count > 1 ? c.Ctx.ToInt(c.Ctx.Evaluate(c.Args[1])) : 500;
                 c.Ctx.EmitAudio(new AudioCommand { Type = AudioCommandType.Ramp, Alias = alias,
-                    Volume = vol, FadeMs = to });
+                    Volume = vol, FadeMs = rampMs });
                 var s = Playing(c, alias); if (s != null) s.CurrentVolume = vol;
                 return null;
             })),

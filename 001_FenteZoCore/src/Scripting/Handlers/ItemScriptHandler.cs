@@ -171,7 +171,7 @@ namespace FenteZo.Core.Scripting.Handlers
 
             ScriptMember.Call("Duplicate", "Item.Duplicate(id|\"name\")",
                 "Copies the item, beside its source",
-                (c) => { Item v2 = Named(c); if (v2 != null) c.Ctx.DuplicateItem(v2); return null; },
+                (c) => { Item item = Named(c); if (item != null) c.Ctx.DuplicateItem(item); return null; },
                 noSelector: true),
 
             ScriptMember.Call("Create", "Item.Create(name, shortDescription, longDescription, isPickable)",
@@ -185,7 +185,7 @@ namespace FenteZo.Core.Scripting.Handlers
                 writable: true),
             ScriptMember.Prop("LastSeenLocation", "Item(\"x\").LastSeenLocation",
                 "The name of that location",
-                (c) => { Item l = Named(c); if (l == null) return ""; return c.Ctx.State.Adventure.GetLocation(l.LastSeenLocationId)?.Name ?? ""; }),
+                (c) => { Item item = Named(c); if (item == null) return ""; return c.Ctx.State.Adventure.GetLocation(item.LastSeenLocationId)?.Name ?? ""; }),
             ScriptMember.Prop("LastSeenTurn", "Item(\"x\").LastSeenTurn",
                 "The turn the player last saw it",
                 (c) => Named(c)?.LastSeenTurn,
@@ -230,7 +230,7 @@ namespace FenteZo.Core.Scripting.Handlers
                 writable: true),
             ScriptMember.Any("IsInLocation", "Item(\"x\").IsInLocation",
                 "True if it is in this location",
-                (c) => { Item l2 = Named(c); return l2 != null && c.Ctx.State.CurrentLocation?.ItemIds.Contains(l2.Id) == true; }),
+                (c) => { Item item = Named(c); return item != null && c.Ctx.State.CurrentLocation?.ItemIds.Contains(item.Id) == true; }),
             ScriptMember.Any("IsCarried", "Item(\"x\").IsCarried",
                 "True if the player is carrying it",
                 (c) => { Item ci = Named(c); return ci != null && c.Ctx.State.Player.HasItem(ci.Id); }),

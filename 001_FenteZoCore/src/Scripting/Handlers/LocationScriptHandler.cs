@@ -156,19 +156,19 @@ namespace FenteZo.Core.Scripting.Handlers
                 name = assign.Target.Args.Count >= 1 ? _ctx.Str(_ctx.Evaluate(assign.Target.Args[0]), true) : string.Empty;
             }
 
-            FurnitureItem burg = here?.Furniture.FirstOrDefault(f =>
+            FurnitureItem piece = here?.Furniture.FirstOrDefault(f =>
                 f.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-            if (burg == null) return;
+            if (piece == null) return;
 
             if (_ctx.Eq(chain[2], "Description"))
             {
-                burg.Description = _ctx.Str(value, true);
+                piece.Description = _ctx.Str(value, true);
                 return;
             }
 
             // Only Description and Alias can be written. Any other child name, and any place or
             // furniture that doesn't resolve, is silently ignored.
-            if (_ctx.Eq(chain[2], "Alias")) burg.Aliases = Aliases(_ctx.Str(value, true));
+            if (_ctx.Eq(chain[2], "Alias")) piece.Aliases = Aliases(_ctx.Str(value, true));
         }
 
         // The Location.* members, by name, alone in one table.
@@ -312,18 +312,18 @@ namespace FenteZo.Core.Scripting.Handlers
                     // A missing place or an empty name adds nothing.
                     if (here == null || string.IsNullOrEmpty(name)) return null;
 
-                    FurnitureItem burg = here.Furniture.FirstOrDefault(f =>
+                    FurnitureItem piece = here.Furniture.FirstOrDefault(f =>
                         f.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-                    if (burg == null)
+                    if (piece == null)
                     {
-                        burg = new FurnitureItem { Name = name };
-                        here.Furniture.Add(burg);
+                        piece = new FurnitureItem { Name = name };
+                        here.Furniture.Add(piece);
                     }
 
                     // The description is always overwritten, with an empty one when only a name is
                     // given. Aliases are kept unless a third argument is passed.
-                    burg.Description = desc;
-                    if (c.Args.Count >= 3) burg.Aliases = Aliases(c.Ctx.Str(c.Ctx.Evaluate(c.Args[2]), true));
+                    piece.Description = desc;
+                    if (c.Args.Count >= 3) piece.Aliases = Aliases(c.Ctx.Str(c.Ctx.Evaluate(c.Args[2]), true));
 
                     return null;
                 }),
@@ -348,17 +348,17 @@ namespace FenteZo.Core.Scripting.Handlers
                         : c.Ctx.State.CurrentLocation;
                     string name = c.Args.Count >= 2 ? c.Ctx.Str(c.Ctx.Evaluate(c.Args[1]), true)
                         : c.Args.Count == 1 ? c.Ctx.Str(c.Ctx.Evaluate(c.Args[0]), true) : string.Empty;
-                    FurnitureItem burg = here?.Furniture.FirstOrDefault(f =>
+                    FurnitureItem piece = here?.Furniture.FirstOrDefault(f =>
                         f.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
                     // An unknown child name yields null. So does an unknown piece, except for
                     // Exists, which yields false.
                     return c.Chain[2].ToLowerInvariant() switch
                     {
-                        "exists"         => burg != null,
-                        "name"           => burg?.Name,
-                        "description"    => burg?.Description,
-                        "alias"          => burg == null ? null : string.Join(", ", burg.Aliases),
+                        "exists"         => piece != null,
+                        "name"           => piece?.Name,
+                        "description"    => piece?.Description,
+                        "alias"          => piece == null ? null : string.Join(", ", piece.Aliases),
                         _                => null,
                     };
                 }),

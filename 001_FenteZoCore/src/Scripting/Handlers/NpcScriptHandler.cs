@@ -91,9 +91,9 @@ internal class NpcScriptHandler
                         // cleared only when the resolved text actually differs, so the next
                         // Describe prints the long text again; assigning the same text leaves it
                         // set.
-                        var changed = npc.GetDescription();
+                        var before = npc.GetDescription();
                         npc.CurrentDescription = _ctx.Str(value, true);
-                        if (npc.GetDescription() != changed) npc.Interacted = false;
+                        if (npc.GetDescription() != before) npc.Interacted = false;
                     }
 
                     break;
