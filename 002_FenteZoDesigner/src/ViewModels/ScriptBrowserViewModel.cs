@@ -60,7 +60,7 @@ namespace FenteZo.Designer.ViewModels
 		private int _errorLine;
 		public int ErrorLine { get => _errorLine; set { if (Set(ref _errorLine, value)) OnPropertyChanged(nameof(StatusDisplay)); } }
 
-		/// <summary>Override note for the style marker, e.g. overriding a named procedure (QDV2-34).</summary>
+		/// <summary>Override note for the style marker, e.g. overriding a named procedure.</summary>
 		public string OverrideNote { get; init; } = string.Empty;
 
 		/// <summary>
@@ -171,7 +171,7 @@ namespace FenteZo.Designer.ViewModels
 		private string? _hiddenMatchHint;
 
 		/// <summary>
-		/// Hint shown above the list when the search has hidden matches (ADR-032).
+		/// Hint shown above the list when the search has hidden matches.
 		/// </summary>
 		public string? HiddenMatchHint
 		{
@@ -224,7 +224,7 @@ namespace FenteZo.Designer.ViewModels
 		public ICommand EditScriptCommand { get; private set; } = null!;
 		public ICommand CopyScriptCommand { get; private set; } = null!;
 		public AsyncRelayCommand VerifyAllCommand { get; private set; } = null!;
-		/// <summary>Command for the search box's Search binding (ADR-032).</summary>
+		/// <summary>Command for the search box's Search binding.</summary>
 		public ICommand SearchCommand { get; private set; } = null!;
 
 		/// <summary>
@@ -317,7 +317,7 @@ namespace FenteZo.Designer.ViewModels
 		private readonly Adventure _adventure;
 		private List<ScriptBrowserItemViewModel> _allItems = new();
 		private ScriptBrowserItemViewModel? _selectedItem;
-		/// <summary>Shared library state of the project (ADR-026).</summary>
+		/// <summary>Shared library state of the project.</summary>
 		private FenteZo.Core.Scripting.ScriptLibrary? _library;
 
 		public List<GnfLibrary> LoadedLibraries { get; } = new();
@@ -389,7 +389,7 @@ namespace FenteZo.Designer.ViewModels
 			// Global events
 			foreach (var (name, src) in adv.GlobalEvents)
 				yield return Make("Global", adv.AdventureName, name, src, overrideNote: Overrides(name));
-			// Global procedures — tagged daemon when a daemon with this name exists (ES-1520).
+			// Global procedures — tagged daemon when a daemon with this name exists.
 			foreach (var (name, src) in adv.GlobalProcedures)
 			{
 				// Exact, case-sensitive name match against the daemons.
@@ -397,7 +397,7 @@ namespace FenteZo.Designer.ViewModels
 				yield return Make("Procedure", adv.AdventureName, name, src, type: isDaemon ? "daemon" : "named", overrideNote: Overrides(name));
 			}
 			// Global functions — ones without a value return sit under Procedures,
-			// mirroring the AutoComplete (QD-841)
+			// mirroring the AutoComplete
 			foreach (var (name, src) in adv.GlobalFunctions.OrderBy(k => k.Key))
 			{
 				// A function counts as a procedure unless some "return" is followed by spaces or
@@ -441,7 +441,7 @@ namespace FenteZo.Designer.ViewModels
 						yield return Make("Pattern", npc.Name, cp.Pattern, cp.InlineScript, type: "inline");
 				}
 			}
-			// Overridden outcome scripts of the default commands (QDV2-34)
+			// Overridden outcome scripts of the default commands
 			foreach (var (actionName, over) in adv.PatternOverrides)
 			{
 				foreach (var outcome in over.OutcomeScripts)
@@ -450,7 +450,7 @@ namespace FenteZo.Designer.ViewModels
 						yield return Make("Pattern", "Default:" + actionName, actionName + ":" + outcome.Name, outcome.Script, type: "override");
 				}
 			}
-			// Library scripts (QDV2-28; ADR-019 phase 2C, ADR-026). Which of them are shown
+			// Library scripts. Which of them are shown
 			// is decided by the same predicate as Script Library v2's Scripts grid.
 			foreach (var libRow in LibraryScriptListing.Build(adv, _library))
 			{
@@ -485,7 +485,7 @@ namespace FenteZo.Designer.ViewModels
 			};
 		}
 
-		/// <summary>Mirrors the AutoComplete heuristic (QD-841): a global function with no value return is a procedure.</summary>
+		/// <summary>Mirrors the AutoComplete heuristic: a global function with no value return is a procedure.</summary>
 		private static bool IsFunctionProcedure(string src) =>
 			!Regex.IsMatch(src, @"\breturn[ \t]+\S", RegexOptions.Multiline);
 
@@ -499,7 +499,7 @@ namespace FenteZo.Designer.ViewModels
 			var keep = _selectedItem;
 			// Every category and status flag must pass. "Clean" means no error, warning or
 			// duplicate and a non-empty script.
-			var approxMatching = _allItems.Where(item =>
+			var matching = _allItems.Where(item =>
 				(ShowGlobal || item.Category != "Global")
 				&& (ShowProcedures || item.Category != "Procedure")
 				&& (ShowLocations || item.Category != "Location")
@@ -517,12 +517,12 @@ namespace FenteZo.Designer.ViewModels
 					|| item.TriggerName.ToLowerInvariant().Contains(search)
 					|| item.ScriptText.ToLowerInvariant().Contains(search))).ToList();
 
-			// Engine defaults are hidden like in Script Library v2's Scripts grid (ADR-032);
+			// Engine defaults are hidden like in Script Library v2's Scripts grid;
 			// the hint reports matches hidden that way.
-			var filtered = approxMatching.Where(IsShown).ToList();
+			var filtered = matching.Where(IsShown).ToList();
 			// The hidden count covers only matches dropped by the engine-default rule. For
 			// example, 7 matches with 5 shown gives 2.
-			HiddenMatchHint = LibraryScriptListing.HiddenMatchHint(search, filtered.Count, approxMatching.Count - filtered.Count);
+			HiddenMatchHint = LibraryScriptListing.HiddenMatchHint(search, filtered.Count, matching.Count - filtered.Count);
 
 			FilteredItems.Clear();
 			foreach (var item in filtered)
