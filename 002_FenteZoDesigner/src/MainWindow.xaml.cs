@@ -238,9 +238,9 @@ namespace FenteZo.Designer
 
             // MediaFolder is preferred. Otherwise the cache folder comes from the saved file path.
             // An adventure that was never saved has neither, so media cannot be added.
-            var loose = Vm.MediaFolder ?? (Vm.CurrentFilePath != null
+            var mediaFolder = Vm.MediaFolder ?? (Vm.CurrentFilePath != null
                 ? AdventurePackageService.GetMediaCacheFolder(Vm.CurrentFilePath) : null);
-            if (loose == null)
+            if (mediaFolder == null)
             {
                 MessageBox.Show("Please save the adventure as a .gnp file before adding media.\n\n" +
                     "Media files are stored inside the adventure package.",
@@ -248,7 +248,7 @@ namespace FenteZo.Designer
                 return;
             }
 
-            var dlg = new MediaManagerWindow(Vm.Adventure, loose) { Owner = this };
+            var dlg = new MediaManagerWindow(Vm.Adventure, mediaFolder) { Owner = this };
             dlg.ShowDialog();
             // The media dialog gives no result, so the adventure is always marked dirty after it
             // closes.

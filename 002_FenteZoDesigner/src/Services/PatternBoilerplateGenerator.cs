@@ -81,7 +81,6 @@ namespace FenteZo.Designer.Services
             // Universal outcomes — always available for all actions
             var nonoun = def.Outcomes.FirstOrDefault(o => o.Name == "nonoun");
             var failed = def.Outcomes.FirstOrDefault(o => o.Name == "failed");
-            var cant = def.Outcomes.FirstOrDefault(o => o.Name == "cant");
             var succeed = def.Outcomes.FirstOrDefault(o => o.Name == "succeed");
 
             // Action-specific outcomes (everything except the universals)

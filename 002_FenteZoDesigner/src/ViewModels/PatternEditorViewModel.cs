@@ -121,7 +121,7 @@ namespace FenteZo.Designer.ViewModels
             // Sorted by action key so that the language rows keep a stable order.
             foreach (var kvp in defaults.OrderBy(a => a.Key))
             {
-                string actionGlobal = kvp.Key;
+                string actionKey = kvp.Key;
                 ActionDefinition def = kvp.Value;
                 string verbWords = VerbWords(def.Patterns.Select(p => p.Raw));
                 // Stays null until the first pattern of this action is added, then holds that row
@@ -136,7 +136,7 @@ namespace FenteZo.Designer.ViewModels
                         IsDefault = true,
                         Owner = "(engine)",
                         OwnerId = 0,
-                        Action = actionGlobal,
+                        Action = actionKey,
                         Pattern = cp.Raw
                     };
 
@@ -151,7 +151,7 @@ namespace FenteZo.Designer.ViewModels
                     }
 
                     // Apply adventure overrides
-                    if (_adventure.PatternOverrides.TryGetValue(actionGlobal, out PatternOverride ov))
+                    if (_adventure.PatternOverrides.TryGetValue(actionKey, out PatternOverride ov))
                     {
                         entry.Status = ov.Status;
                         entry.CustomFailureText = ov.CustomFailureText;
@@ -188,7 +188,7 @@ namespace FenteZo.Designer.ViewModels
                     };
 
                     // Load existing verb gproc override on the primary row (GlobalProcedures keyed on the action verb)
-                    if (primaryVm == null && _adventure.GlobalProcedures.TryGetValue(actionGlobal.ToLowerInvariant(), out string gproc))
+                    if (primaryVm == null && _adventure.GlobalProcedures.TryGetValue(actionKey.ToLowerInvariant(), out string gproc))
                     {
                         // Only the primary row gets the procedure text, matching the save loop
                         // that reads primary rows only.
@@ -196,11 +196,11 @@ namespace FenteZo.Designer.ViewModels
                     }
 
                     // Merge built-in outcomes with the ones from the language responses
-                    ActionDefinitionInfo actionInfo = ActionOutcomeDefinitions.All.TryGetValue(actionGlobal.ToLowerInvariant(), out ActionDefinitionInfo inf) ? inf : null;
+                    ActionDefinitionInfo actionInfo = ActionOutcomeDefinitions.All.TryGetValue(actionKey.ToLowerInvariant(), out ActionDefinitionInfo inf) ? inf : null;
                     // A built-in outcome list for the action replaces the language responses as
                     // the set of outcomes shown. The response keys are used only when no built-in
                     // list exists.
-                    List<OutcomeDefinition> definitions = BuiltInOutcomes.ByAction.TryGetValue(actionGlobal, out BuiltInOutcome[] builtIn)
+                    List<OutcomeDefinition> definitions = BuiltInOutcomes.ByAction.TryGetValue(actionKey, out BuiltInOutcome[] builtIn)
                         ? builtIn.Select(o => new OutcomeDefinition(o.Name, o.Description)).ToList()
                         : null;
                     List<OutcomeDefinition> outcomeDefinitions = definitions ?? new List<OutcomeDefinition>();
@@ -217,7 +217,7 @@ namespace FenteZo.Designer.ViewModels
 
                     // Outcomes that exist only in the adventure's override are appended so that
                     // they stay visible and are written back on save.
-                    if (_adventure.PatternOverrides.TryGetValue(actionGlobal, out PatternOverride outcomeOverride))
+                    if (_adventure.PatternOverrides.TryGetValue(actionKey, out PatternOverride outcomeOverride))
                     {
                         foreach (PatternOutcome outcome in outcomeOverride.OutcomeScripts)
                         {
@@ -232,7 +232,7 @@ namespace FenteZo.Designer.ViewModels
                     // outcome to list.
                     if (actionInfo != null || outcomeDefinitions.Count > 0)
                     {
-                        vm.ActionDisplayName = actionInfo?.DisplayName ?? actionGlobal;
+                        vm.ActionDisplayName = actionInfo?.DisplayName ?? actionKey;
                         vm.ActionDescription = actionInfo?.Description ?? string.Empty;
                         vm.AvailableInputProperties = actionInfo?.AvailableInputProperties ?? Array.Empty<string>();
                         vm.BuiltInBehaviour = actionInfo?.BuiltInBehaviour ?? Array.Empty<string>();
@@ -251,7 +251,7 @@ namespace FenteZo.Designer.ViewModels
                                 .ToList() ?? new List<string>();
 
                             var outcomeOverrideViewModel = new OutcomeOverrideViewModel(outcomeInfo.Name, outcomeInfo.Description, defaultTemplate);
-                            if (_adventure.PatternOverrides.TryGetValue(actionGlobal, out PatternOverride currentOverride))
+                            if (_adventure.PatternOverrides.TryGetValue(actionKey, out PatternOverride currentOverride))
                             {
                                 PatternOutcome persistedOutcome = currentOverride.OutcomeScripts.FirstOrDefault(o => o.Name.Equals(outcomeInfo.Name, StringComparison.OrdinalIgnoreCase));
                                 if (persistedOutcome != null)
@@ -288,7 +288,7 @@ namespace FenteZo.Designer.ViewModels
                     var parsed = PatternFileParser.Parse(_adventure.AdventurePatterns);
                     foreach (var kvp in parsed.OrderBy(a => a.Key))
                     {
-                        string actionGlobal = kvp.Key;
+                        string actionKey = kvp.Key;
                         ActionDefinition cmdDef = kvp.Value;
                         // The outcomes belong to the action, so all its rows share the same
                         // outcome objects: a script edited on any row is saved once for the
@@ -326,7 +326,7 @@ namespace FenteZo.Designer.ViewModels
                                 Type = PatternType.Global,
                                 Owner = "(adventure)",
                                 OwnerId = 0,
-                                Action = actionGlobal,
+                                Action = actionKey,
                                 Pattern = phrasing
                             };
                             entry.Outcomes.AddRange(outcomes);

@@ -72,7 +72,7 @@ public partial class AdventurePatternEditor : Window
         var defaults = PatternFileParser.LoadDefaults();
         // One line per phrasing as "Name - raw", so an action with three patterns gives three
         // lines.
-        var sb = defaults.Values.SelectMany(a =>
+        var lines = defaults.Values.SelectMany(a =>
             a.Patterns.Select(p => $"{a.Name} - {p.Raw}")).ToList();
 
         var win = new Window
@@ -84,7 +84,7 @@ public partial class AdventurePatternEditor : Window
         };
         var tb = new TextBox
         {
-            Text = string.Join("\n", sb),
+            Text = string.Join("\n", lines),
             IsReadOnly = true,
             FontFamily = new System.Windows.Media.FontFamily("Consolas"),
             FontSize = 12,

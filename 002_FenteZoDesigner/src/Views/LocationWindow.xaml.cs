@@ -272,8 +272,7 @@ public partial class LocationWindow : Window
         foreach (Item container in containers)
         {
             MenuItem menuItem = new MenuItem { Header = container.Name };
-            Item cap = container;
-            menuItem.Click += (_, _) => MoveItemIntoContainer(entry.Item, cap);
+            menuItem.Click += (_, _) => MoveItemIntoContainer(entry.Item, container);
             menu.Items.Add(menuItem);
         }
         menu.IsOpen = true;
@@ -334,9 +333,9 @@ public partial class LocationWindow : Window
             // Any text that int.TryParse accepts counts as a location id: "12" links to location
             // 12 and "-3" to -3, while "north room" becomes a script. An empty destination gives a
             // link with no destinations.
-            if (int.TryParse(destText, out int dependentLocationId))
+            if (int.TryParse(destText, out int locationId))
             {
-                destinations.Add(new LinkDestination { LocationId = dependentLocationId });
+                destinations.Add(new LinkDestination { LocationId = locationId });
             }
             else
             {
@@ -490,8 +489,8 @@ public partial class LocationWindow : Window
         }
         // The editor gets a one-entry copy. Its result reaches Events only through the text box
         // and its TextChanged handler.
-        var editor = new Dictionary<string, string> { ["OnHint"] = TxtHintScript.Text };
-        ScriptEditorWindow win = new ScriptEditorWindow(title, "Location", editor, _adventure) { Owner = this };
+        var hintScripts = new Dictionary<string, string> { ["OnHint"] = TxtHintScript.Text };
+        ScriptEditorWindow win = new ScriptEditorWindow(title, "Location", hintScripts, _adventure) { Owner = this };
         if (win.ShowDialog() == true)
         {
             win.GetScripts().TryGetValue("OnHint", out string? hintScript);

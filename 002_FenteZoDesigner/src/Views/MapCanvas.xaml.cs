@@ -1067,17 +1067,14 @@ namespace FenteZo.Designer.Views
                 // ── Paste entries (shown when there is something in the clipboard) ─
                 if (_npcClip != null)
                 {
-                    // A local copy is captured for the paste handler.
-                    var capturedLocVm = locVm;
                     var pasteNpc = new MenuItem { Header = $"📋 Paste NPC '{_npcClip.Data.Name}' Here\tCtrl+V" };
-                    pasteNpc.Click += (_, _) => PasteNPC(capturedLocVm);
+                    pasteNpc.Click += (_, _) => PasteNPC(locVm);
                     ctx.Items.Add(pasteNpc);
                 }
                 if (_itemClip != null)
                 {
-                    var capturedLocVm = locVm;
                     var pasteItem = new MenuItem { Header = $"📋 Paste Item '{_itemClip.Data.Name}' Here\tCtrl+V" };
-                    pasteItem.Click += (_, _) => PasteItem(capturedLocVm);
+                    pasteItem.Click += (_, _) => PasteItem(locVm);
                     ctx.Items.Add(pasteItem);
                 }
 

@@ -93,20 +93,20 @@ public partial class PatternEditorWindow : Window
         {
             _vm.SelectedEntry = PatternGrid.SelectedItem as PatternEntryViewModel;
 
-            var e2       = _vm.SelectedEntry?.Entry;
-            var hasSelec = e2 is not null;
-            var isDefault = e2?.IsDefault == true;
+            var entry       = _vm.SelectedEntry?.Entry;
+            var hasSelec = entry is not null;
+            var isDefault = entry?.IsDefault == true;
             NoSelectionHint.Visibility      = hasSelec ? Visibility.Collapsed : Visibility.Visible;
             ValidateBtn.IsEnabled           = hasSelec;
             PatternTextBox.IsEnabled        = hasSelec;
-            PatternTextBox.Text             = e2?.Pattern ?? string.Empty;
-            CustomFailBox.Text              = e2?.CustomFailureText ?? string.Empty;
+            PatternTextBox.Text             = entry?.Pattern ?? string.Empty;
+            CustomFailBox.Text              = entry?.CustomFailureText ?? string.Empty;
             ValidateResult.Visibility       = Visibility.Collapsed;
             DeletePatternBtn.IsEnabled      = _vm.SelectedEntry?.CanDelete ?? false;
             // Restore Defaults is offered only for engine default rows that have been modified.
-            RestoreDefaultsBtn.Visibility   = e2?.IsDefault == true && e2.IsModified ? Visibility.Visible : Visibility.Collapsed;
+            RestoreDefaultsBtn.Visibility   = entry?.IsDefault == true && entry.IsModified ? Visibility.Visible : Visibility.Collapsed;
             ExtendPatternBtn.Visibility     = isDefault ? Visibility.Visible : Visibility.Collapsed;
-            CustomFailPanel.Visibility      = e2 is not null && e2.Status == PatternStatus.Suppressed
+            CustomFailPanel.Visibility      = entry is not null && entry.Status == PatternStatus.Suppressed
                                               ? Visibility.Visible : Visibility.Collapsed;
 
             NonDefaultPanel.Visibility      = isDefault ? Visibility.Collapsed : Visibility.Visible;
@@ -535,7 +535,7 @@ public partial class PatternEditorWindow : Window
     private void ValidateAllBtn_Click(object sender, RoutedEventArgs e)
     {
         int errorCount = 0;
-        int validCount = 0;
+        int checkedCount = 0;
 
         // Only adventure-authored commands are user-editable phrasings; the
         // read-only engine defaults in the grid are skipped.
@@ -544,7 +544,7 @@ public partial class PatternEditorWindow : Window
             // This counts every checked entry, including failures. For example, 10 checked with 2
             // failing reports "10 commands validated. 2 error(s) found." Only rows passing the
             // current filters are checked.
-            validCount++;
+            checkedCount++;
             try
             {
                 // Same check as ValidateBtn_Click, so single and bulk validation agree.
@@ -562,8 +562,8 @@ public partial class PatternEditorWindow : Window
 
         MessageBox.Show(
             errorCount == 0
-                ? $"{validCount} commands validated. No errors."
-                : $"{validCount} commands validated. {errorCount} error(s) found.",
+                ? $"{checkedCount} commands validated. No errors."
+                : $"{checkedCount} commands validated. {errorCount} error(s) found.",
             "Validate All",
             MessageBoxButton.OK,
             errorCount == 0 ? MessageBoxImage.Information : MessageBoxImage.Warning);

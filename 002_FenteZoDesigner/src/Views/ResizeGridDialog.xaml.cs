@@ -19,7 +19,7 @@ namespace FenteZo.Designer.Views
         /// The positions are captured before any auto-fit, because CompactAndAutoFit moves
         /// locations and Cancel must undo that.
         /// </summary>
-        private readonly List<(int windowId, double x, double y)> _snapshot;
+        private readonly List<(int locationId, double x, double y)> _snapshot;
 
         public ResizeGridDialog(MapViewModel map)
         {

@@ -306,7 +306,7 @@ namespace FenteZo.Designer.Views
 
             var name = vm.Source.RedundantDefaultScript;
             // Every owner type other than "Global" is looked up among the global procedures.
-            var events = vm.OwnerType == "Global"
+            var scripts = vm.OwnerType == "Global"
                 ? _adventure.GlobalEvents
                 : _adventure.GlobalProcedures;
 
@@ -321,7 +321,7 @@ namespace FenteZo.Designer.Views
 
             // The adventure is marked dirty only if a key was actually removed, but the results
             // are refreshed either way.
-            if (events.Remove(name)) (Application.Current.MainWindow?.DataContext as MainViewModel)?.MarkDirty();
+            if (scripts.Remove(name)) (Application.Current.MainWindow?.DataContext as MainViewModel)?.MarkDirty();
             RunVerification();
         }
 
