@@ -93,7 +93,7 @@ public partial class PatternEditorWindow : Window
         {
             _vm.SelectedEntry = PatternGrid.SelectedItem as PatternEntryViewModel;
 
-            var entry       = _vm.SelectedEntry?.Entry;
+            var entry    = _vm.SelectedEntry?.Entry;
             var hasSelec = entry is not null;
             var isDefault = entry?.IsDefault == true;
             NoSelectionHint.Visibility      = hasSelec ? Visibility.Collapsed : Visibility.Visible;
