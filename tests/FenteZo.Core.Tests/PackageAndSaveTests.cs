@@ -229,13 +229,16 @@ public class PackageAndSaveTests
     }
 
     [Fact]
-    public void DiffRemovesEveryDroppedElementThatSharesAKey()
+    public void DiffAddsAndRemovesEveryElementThatSharesAKey()
     {
-        var baseline = System.Text.Json.Nodes.JsonNode.Parse("""{ "Timers": [ { "Name": "t", "V": 1 }, { "Name": "t", "V": 2 }, { "Name": "t", "V": 3 } ] }""")!;
-        var current = System.Text.Json.Nodes.JsonNode.Parse("""{ "Timers": [ { "Name": "t", "V": 1 } ] }""")!;
-        var target = baseline.DeepClone();
-        var result = AdventureDiff.Apply(target, AdventureDiff.Compute(baseline, current));
-        Assert.Empty(result.Skipped);
-        Assert.True(System.Text.Json.Nodes.JsonNode.DeepEquals(current, target));
+        var three = System.Text.Json.Nodes.JsonNode.Parse("""{ "Timers": [ { "Name": "t", "V": 1 }, { "Name": "t", "V": 2 }, { "Name": "t", "V": 3 } ] }""")!;
+        var one = System.Text.Json.Nodes.JsonNode.Parse("""{ "Timers": [ { "Name": "t", "V": 1 } ] }""")!;
+        foreach (var (baseline, current) in new[] { (three, one), (one, three) })
+        {
+            var target = baseline.DeepClone();
+            var result = AdventureDiff.Apply(target, AdventureDiff.Compute(baseline, current));
+            Assert.Empty(result.Skipped);
+            Assert.True(System.Text.Json.Nodes.JsonNode.DeepEquals(current, target));
+        }
     }
 }

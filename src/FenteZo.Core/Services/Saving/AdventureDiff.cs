@@ -155,7 +155,7 @@ public static class AdventureDiff
     /// Elements are matched by key value and occurrence, not by position, so a reorder gives no
     /// change. Removing the first of two elements keyed "a" makes the old second one occurrence 1:
     /// it is compared with the old first, and "a"#2 is reported as removed. Added elements carry
-    /// the list's own path, not a selector.
+    /// a selector with their key value and occurrence, so an extra "a"#2 is added beside "a".
     /// </summary>
     private static void DiffKeyedList(List<DiffSegment> path, string key, JsonArray b, JsonArray c, List<SaveChange> changes)
     {
@@ -166,12 +166,13 @@ public static class AdventureDiff
 
         foreach (var e in newList)
         {
+            path.Add(DiffSegment.Select(key, e.Value, e.IsString, e.Occurrence));
             if (!old.TryGetValue(Id(e), out var o))
             {
                 changes.Add(new SaveChange("add", DiffPath.Format(path), e.Element.DeepClone()));
+                path.RemoveAt(path.Count - 1);
                 continue;
             }
-            path.Add(DiffSegment.Select(key, e.Value, e.IsString, e.Occurrence));
             Diff(path, o.Element, e.Element, changes);
             path.RemoveAt(path.Count - 1);
         }
@@ -269,11 +270,19 @@ public static class AdventureDiff
                     why = "list no longer exists";
                     return false;
                 }
-                if (change.Value is JsonObject item)
+                // A selector names the key value and occurrence; the add is skipped only when the
+                // list already holds that occurrence.
+                if (last.IsSelector && Find(list, last) != null)
+                {
+                    why = "an element with that key already exists";
+                    return false;
+                }
+                if (!last.IsSelector && change.Value is JsonObject item)
                 {
                     var keyName = DiffKeys.KeyFor(last.Property!);
-                    // An add is skipped when any element already has this key value, whatever its
-                    // occurrence. Keys are compared by JSON text, so "7" and 7 differ.
+                    // Without a selector, an add is skipped when any element already has this key
+                    // value, whatever its occurrence. Keys are compared by JSON text, so "7" and 7
+                    // differ.
                     if (keyName != null && item[keyName] != null && list.OfType<JsonObject>().Any(o => o[keyName] != null && o[keyName]!.ToJsonString() == item[keyName]!.ToJsonString()))
                     {
                         why = "an element with that key already exists";
