@@ -286,6 +286,11 @@ namespace FenteZo.Designer.ViewModels
                 try
                 {
                     var parsed = PatternFileParser.Parse(_adventure.AdventurePatterns);
+                    // The parser drops a phrasing that does not compile, so the rows take each
+                    // phrasing line ("verb - phrasing") from the text, and a bad one stays to be fixed.
+                    ILookup<string, string> phrasingLines = _adventure.AdventurePatterns.Split('\n').Select(l => l.Trim())
+                        .Where(l => !l.StartsWith('#') && l.Contains(" - ") && !l[..l.IndexOf(" - ", StringComparison.Ordinal)].Trim().Contains(' '))
+                        .ToLookup(l => l[..l.IndexOf(" - ", StringComparison.Ordinal)].Trim(), l => l[(l.IndexOf(" - ", StringComparison.Ordinal) + 3)..].Trim(), StringComparer.OrdinalIgnoreCase);
                     foreach (var kvp in parsed.OrderBy(a => a.Key))
                     {
                         string actionKey = kvp.Key;
@@ -319,7 +324,7 @@ namespace FenteZo.Designer.ViewModels
                         // An action with responses or scripts but no phrasing of its own (e.g.
                         // rewording a built-in action) gets one row with an empty phrasing, so it
                         // is kept on save.
-                        foreach (string phrasing in cmdDef.Patterns.Count > 0 ? cmdDef.Patterns.Select(p => p.Raw) : new[] { string.Empty })
+                        foreach (string phrasing in phrasingLines[actionKey].DefaultIfEmpty(string.Empty))
                         {
                             var entry = new PatternEditorEntry
                             {
