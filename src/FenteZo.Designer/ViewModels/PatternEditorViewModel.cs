@@ -288,9 +288,9 @@ namespace FenteZo.Designer.ViewModels
                     var parsed = PatternFileParser.Parse(_adventure.AdventurePatterns);
                     // The parser drops a phrasing that does not compile, so the rows take each
                     // phrasing line ("verb - phrasing") from the text, and a bad one stays to be fixed.
-                    ILookup<string, string> phrasingLines = _adventure.AdventurePatterns.Split('\n').Select(l => l.Trim())
-                        .Where(l => !l.StartsWith('#') && l.Contains(" - ") && !l[..l.IndexOf(" - ", StringComparison.Ordinal)].Trim().Contains(' '))
-                        .ToLookup(l => l[..l.IndexOf(" - ", StringComparison.Ordinal)].Trim(), l => l[(l.IndexOf(" - ", StringComparison.Ordinal) + 3)..].Trim(), StringComparer.OrdinalIgnoreCase);
+                    ILookup<string, string> phrasingLines = _adventure.AdventurePatterns.Split('\n').Select(l => l.Trim()).Where(l => !l.StartsWith('#'))
+                        .Select(l => l.Split(" - ", 2)).Where(p => p.Length == 2 && !p[0].Trim().Contains(' '))
+                        .ToLookup(p => p[0].Trim(), p => p[1].Trim(), StringComparer.OrdinalIgnoreCase);
                     foreach (var kvp in parsed.OrderBy(a => a.Key))
                     {
                         string actionKey = kvp.Key;
